@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using JalroLin.Core.Failure;
 using JalroLin.Core.Openness;
 using JalroLin.Core.Runtime;
 using JalroLin.Licensing;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using JalroLin.Scripting;
 
 namespace JalroLin.Models
 {
@@ -14,9 +13,9 @@ namespace JalroLin.Models
         /// Backing field, so the setter can raise change notices for this list and for the summary
         /// derived from it.
         /// </summary>
-        private List<JalroLin.Scripting.XmlDifference> _xmlDifferences;
+        private List<JalroLin.Models.XmlDifference> _xmlDifferences;
         public string RelativePath { get; set; }
-        public JalroLin.Services.CompareStatus Status { get; set; }
+        public JalroLin.Models.CompareStatus Status { get; set; }
         public string FilePathA { get; set; }
         public string FilePathB { get; set; }
         public string RelativePathA { get; set; }
@@ -25,7 +24,7 @@ namespace JalroLin.Models
         /// The setter also raises DiffSummary, because that text is computed from this list and a
         /// bound view would otherwise keep showing the old summary.
         /// </summary>
-        public List<JalroLin.Scripting.XmlDifference> XmlDifferences
+        public List<JalroLin.Models.XmlDifference> XmlDifferences
         {
             get => _xmlDifferences;
             set
@@ -48,10 +47,10 @@ namespace JalroLin.Models
                 // its enum name.
                 switch (Status)
                 {
-                    case JalroLin.Services.CompareStatus.Added:     return "ADD";
-                    case JalroLin.Services.CompareStatus.Removed:   return "DEL";
-                    case JalroLin.Services.CompareStatus.Modified:  return "MOD";
-                    case JalroLin.Services.CompareStatus.Unchanged: return "OK";
+                    case JalroLin.Models.CompareStatus.Added:     return "ADD";
+                    case JalroLin.Models.CompareStatus.Removed:   return "DEL";
+                    case JalroLin.Models.CompareStatus.Modified:  return "MOD";
+                    case JalroLin.Models.CompareStatus.Unchanged: return "OK";
                     default: return Status.ToString();
                 }
             }
@@ -64,19 +63,19 @@ namespace JalroLin.Models
             {
                 // Added and Removed are decided by status alone, so any differences attached to
                 // them are ignored.
-                if (Status == JalroLin.Services.CompareStatus.Added) return "new block";
-                if (Status == JalroLin.Services.CompareStatus.Removed) return "deleted";
+                if (Status == JalroLin.Models.CompareStatus.Added) return "new block";
+                if (Status == JalroLin.Models.CompareStatus.Removed) return "deleted";
                 // A null or empty list gives an empty summary, not "timestamps only".
                 if (XmlDifferences == null || XmlDifferences.Count == 0) return "";
 
                 // The counts always appear in the fixed order header, interface, network, tag,
                 // watch, whatever the list order. Example: 1 network, 3 interface gives "3
                 // interface, 1 network".
-                int header  = XmlDifferences.Count(d => d.Category == JalroLin.Scripting.XmlDiffCategory.Header);
-                int iface   = XmlDifferences.Count(d => d.Category == JalroLin.Scripting.XmlDiffCategory.Interface);
-                int network = XmlDifferences.Count(d => d.Category == JalroLin.Scripting.XmlDiffCategory.Network);
-                int tag     = XmlDifferences.Count(d => d.Category == JalroLin.Scripting.XmlDiffCategory.Tag);
-                int watch   = XmlDifferences.Count(d => d.Category == JalroLin.Scripting.XmlDiffCategory.WatchEntry);
+                int header  = XmlDifferences.Count(d => d.Category == JalroLin.Models.XmlDiffCategory.Header);
+                int iface   = XmlDifferences.Count(d => d.Category == JalroLin.Models.XmlDiffCategory.Interface);
+                int network = XmlDifferences.Count(d => d.Category == JalroLin.Models.XmlDiffCategory.Network);
+                int tag     = XmlDifferences.Count(d => d.Category == JalroLin.Models.XmlDiffCategory.Tag);
+                int watch   = XmlDifferences.Count(d => d.Category == JalroLin.Models.XmlDiffCategory.WatchEntry);
 
                 var parts = new List<string>();
                 if (header > 0)  parts.Add($"{header} header");

@@ -1,22 +1,5 @@
 namespace JalroLin.Models;
 
-public enum XmlDiffType
-{
-    Added,
-    Removed,
-    Modified
-}
-
-public enum XmlDiffCategory
-{
-    Header,
-    Interface,
-    Network,
-    Tag,
-    WatchEntry,
-    Other
-}
-
 public class XmlDifference
 {
     public string Label { get; set; }

@@ -37,5 +37,10 @@ namespace JalroLin.Services
     public sealed class ProActionFailedException : Exception
     {
         public ProResult Result { get; }
+
+        public ProActionFailedException(ProResult result) : base(result.Reason)
+        {
+            Result = result;
+        }
     }
 }

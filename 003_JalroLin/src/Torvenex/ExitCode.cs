@@ -12,4 +12,6 @@ public static class ExitCode
     /// 64 matches the sysexits convention for command-line usage errors.
     /// </summary>
     public const int Usage = 64;
+    public const int UsageError = Usage;
+    public const int FatalError = Fatal;
 }

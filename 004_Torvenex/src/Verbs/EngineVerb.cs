@@ -119,7 +119,7 @@ ENVIRONMENT
 
             // maxNumberOfServerInstances of 1 makes a second engine fail on the same name instead
             // of sharing the clients.
-            return new NamedPipeServerStream(
+            return NamedPipeServerStreamAcl.Create(
                 name, PipeDirection.InOut,
                 maxNumberOfServerInstances: 1,
                 transmissionMode: PipeTransmissionMode.Byte,
@@ -259,7 +259,7 @@ ENVIRONMENT
                 }
                 else
                 {
-                    code = Runner.Dispatch(argv, log, interactive: false);
+                    code = Runner.Dispatch(argv, log, allowDelegate: false);
                 }
             }
             catch (Exception ex)

@@ -299,8 +299,8 @@ EXAMPLE
                 log.WriteLine(
                     $"Incremental: exported {result.Total}, unchanged (kept) {result.Unchanged}, removed {move.Removed.Count} "
                     + $"in {sw.Elapsed.TotalSeconds:0.#}s (new {plan.Count(IncrementalVerdict.New)}, modified {plan.Count(IncrementalVerdict.Modified)}, "
-                    + $"no date {plan.Count(IncrementalVerdict.NoDate)}, file missing/changed {plan.Count(IncrementalVerdict.MissingOrChanged) + plan.Count(IncrementalVerdict.MissingFile)}, "
-                    + $"uses a changed type/block {plan.Count(IncrementalVerdict.UsesChanged)}; "
+                    + $"no date {plan.Count(IncrementalVerdict.NoDate)}, file missing/changed {plan.Count(IncrementalVerdict.FileChanged) + plan.Count(IncrementalVerdict.FileMissing)}, "
+                    + $"uses a changed type/block {plan.Count(IncrementalVerdict.DependencyChanged)}; "
                     + $"watch tables, external sources and HMI are always exported).");
             log.WriteLine($"Done in {sw.Elapsed.TotalSeconds:0.#}s — {result.Total} artifacts:");
             log.WriteLine($"  Blocks          {result.Blocks}");

@@ -207,9 +207,9 @@ namespace Torvenex.Verbs
         /// workspace (<see cref="ImplicitWorkspaceRoot"/>), created on first
         /// mutation only.
         /// </summary>
-        private ProjectWorkspace WorkspaceFor(JObject a, bool create)
+        private ProjectWorkspace WorkspaceFor(JObject a, bool writing)
         {
-            // An explicit workspace is returned even when create is false, so it is never replaced
+            // An explicit workspace is returned even when writing is false, so it is never replaced
             // by a project-scoped one.
             if (Workspace != null) return Workspace;
             var project = Str(a?["project"]);
@@ -218,9 +218,9 @@ namespace Torvenex.Verbs
             if (ImplicitWorkspaceRoot == null || string.IsNullOrWhiteSpace(project)) return null;
             try
             {
-                // Only create=true may make folders. Read paths use FindImplicit, so a read never
+                // Only writing=true may make folders. Read paths use FindImplicit, so a read never
                 // leaves a workspace on disk.
-                return create
+                return writing
                     ? ProjectWorkspace.OpenOrCreateImplicit(project, ImplicitWorkspaceRoot)
                     : ProjectWorkspace.FindImplicit(project, ImplicitWorkspaceRoot);
             }

@@ -5,9 +5,7 @@ using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using JalroLin.Analysis;
 using JalroLin.Core.Analysis;
-using JalroLin.Core.Analysis.TorvenexModel;
 
 namespace Torvenex.Verbs
 {

@@ -6,32 +6,11 @@ using System.Text;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using JalroLin.Core.Vendor;
-using JalroLin.Core.Model;
 using JalroLin.Services;
-using JalroLin.Service;
-using JalroLin.Integrity;
-using JalroLin.Core.Config;
-using JalroLin.Core.App;
-using JalroLin.Support;
 using JalroLin.Core.Analysis;
 using JalroLin.Core.Generation;
-using JalroLin.Core.Querying;
-using JalroLin.Core.Codecs;
-using JalroLin.Core.Apply;
 using JalroLin.Core.Workspace;
 using JalroLin.Core.Runtime;
-using JalroLin.V21.Services;
-using JalroLin.V21.Runtime;
-using JalroLin.V21.Commands.Read;
-using JalroLin.V21.Commands.Inspect;
-using JalroLin.V21.Commands.Codec;
-using JalroLin.V21.Commands.Write;
-using JalroLin.V21.Commands.Browse;
-using JalroLin.V21.Commands.Integrate;
-using JalroLin.V21.Codecs.Hardware;
-using JalroLin.Core.Model.Hardware;
-using JalroLin.Core.Codecs.Api;
 
 namespace Torvenex.Verbs
 {
@@ -454,7 +433,7 @@ namespace Torvenex.Verbs
         private static (string canonical, string projectPath, string zip) RestoreCanonical(JObject a)
         {
             var project = Need(a, "project");
-            TiaGuard.EnsurePortalClosed();
+            TiaGuard.EnsurePortalClosed(false);
             var zip = ProjectRestore.ResolveZip(project, (string)a["backup"]);
             // Bound to the project folder and the zip chosen; `latest` is resolved first so
             // new backups appearing later cannot swap the target out from under an approval.

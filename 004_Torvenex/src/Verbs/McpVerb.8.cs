@@ -8,7 +8,6 @@ using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using JalroLin.Core.Analysis;
-using JalroLin.Core.Olex;
 using JalroLin.Core.Workspace;
 using JalroLin.Services;
 using Scripting = JalroLin.Scripting;

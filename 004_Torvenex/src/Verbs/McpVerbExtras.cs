@@ -19,12 +19,11 @@ namespace Torvenex.Verbs
             var eqs = (a["equipment"] as JArray) ?? throw new ArgumentException("'equipment' (array) is required.");
             var res = BlockTemplates.Generate(eqs.OfType<JObject>().Select(e => new BlockTemplates.Instance
             {
+                Kind = (string)e["kind"],
                 Tag = (string)e["tag"],
-                Type = (string)e["type"],
-                Number = (int?)e["number"],
-                Name = (string)e["name"],
-                Folder = (string)e["folder"] ?? "Equipment",
-                Options = e["options"] as JObject
+                Description = (string)e["description"],
+                Io = (e["io"] as JObject)?.Properties().ToDictionary(p => p.Name, p => (string)p.Value, StringComparer.OrdinalIgnoreCase)
+                     ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             }).ToList(), (string)a["tag_table"] ?? "Equipment IO", "V21");
 
             var log = new System.Text.StringBuilder();
@@ -152,7 +151,7 @@ namespace Torvenex.Verbs
             log.AppendLine("Bit map:");
             // Only the first 64 map entries are listed; all of them are still in the generated
             // files.
-            foreach (var m in res.Map.Take(64)) log.AppendLine($"  {m.number,5}  Words[{m.word}].%X{m.bit}  {m.name}");
+            foreach (var m in res.Map.Take(64)) log.AppendLine($"  {m.Num,5}  Words[{m.Word}].%X{m.Bit}  {m.Name}");
             log.AppendLine("Next: build_from_source for the two .scl files (call \"Alarms\" after the equipment layer); Comfort: import HMI/DiscreteAlarms.csv; Unified: unified_build with spec_file=HMI/unified-alarms.json.");
             return Text(log.ToString(), false);
         }

@@ -65,7 +65,7 @@ OPTIONS
                 .Where(c => c.Length > 0)
                 .Select(c => c switch
                 {
-                    "claude" => McpClient.Claude,
+                    "claude" => McpClient.ClaudeDesktop,
                     "cursor" => McpClient.Cursor,
                     "vscode" or "code" => McpClient.VsCode,
                     _ => throw new ArgumentException($"unknown client '{c}'")

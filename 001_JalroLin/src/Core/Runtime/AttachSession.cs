@@ -54,7 +54,7 @@ namespace JalroLin.Core.Runtime
                     throw new InvalidOperationException(decision.Message);
 
                 T result;
-                if (decision.Outcome == GuardOutcome.OpenHeadless)
+                if (decision.Outcome == GuardOutcome.Proceed)
                 {
                     log(decision.Message ?? "Attach  : no TIA Portal UI left — opening headless.");
                     using (var service = new TiaPortalService(log))

@@ -28,7 +28,7 @@ namespace JalroLin.Core.Setup
         /// <summary>
         /// Every registered TIA Portal Openness version, as (registry name, version string).
         /// </summary>
-        IReadOnlyList<(string Name, string Version)> OpennessVersions { get; }
+        IReadOnlyList<(string displayName, string apiVersion)> OpennessVersions { get; }
 
         /// <summary>The process's own groups, for the SID check.</summary>
         IReadOnlyList<string> UserGroups { get; }

@@ -19,8 +19,8 @@ using JalroLin.Agent.CacheQuery;
 using JalroLin.Agent.Logging;
 using JalroLin.Agent.Toolsets;
 using JalroLin.Licensing;
-using JalroLin.Torvenex;
-using JalroLin.Torvenex.Verbs;
+using Torvenex;
+using Torvenex.Verbs;
 
 namespace JalroLin.Agent;
 
@@ -172,7 +172,7 @@ public static class Program
             case "approve":
                 return Approve(args, Console.In, Console.Out, interactive: !Console.IsInputRedirected);
             case "journal":
-                return new JalroLin.Torvenex.Verbs.JournalVerb().Run(args, Console.Out);
+                return new Torvenex.Verbs.JournalVerb().Run(args, Console.Out);
             case "policy":
                 return PolicyCommands.Run(args, Console.Out);
             case "selftest-scripts":
@@ -377,7 +377,7 @@ public static class Program
         var who = Environment.UserName; var host = Environment.MachineName;
         // --deny is handled before the terminal check. Refusing works even with redirected input;
         // only approving needs a person at a terminal.
-        if (a.HasFlag("deny")) { store.Decide(id, accepted: false, who, host); o.WriteLine("Denied. The assistant's next call with these arguments is refused."); return 0; }
+        if (a.HasFlag("deny")) { store.Decide(id, approve: false, who, host); o.WriteLine("Denied. The assistant's next call with these arguments is refused."); return 0; }
         // Returns 64 rather than 1, so a script can tell "not allowed to answer this way" apart
         // from "cancelled".
         if (!interactive) { o.WriteLine("Not approved: 'approve' must be answered by a person at a terminal (input is redirected). Run it yourself in a console window; an assistant must not run it for you."); return 64; }
@@ -387,7 +387,7 @@ public static class Program
         var typed = input.ReadLine()?.Trim();
         // Cancelling writes no decision, so the request stays pending until it expires.
         if (!string.Equals(typed, "yes", StringComparison.OrdinalIgnoreCase)) { o.WriteLine("Cancelled — nothing approved. (The request stays open until it expires; --deny refuses it.)"); return 1; }
-        store.Decide(id, accepted: true, who, host);
+        store.Decide(id, approve: true, who, host);
         // A session-covering request can allow more than the single call. The plan printed above
         // says what it covers, and the expiry time bounds it.
         if (req.CoversSession) o.WriteLine($"Approved by {who}@{host}. The assistant may repeat this call. " +

@@ -73,7 +73,7 @@ internal static class Workflows
     /// <summary>Knowledge documents served as jalrolin://knowledge/…, together with their file
     /// path: the repository bundle AND, marked 'learned', what earlier sessions learned
     /// (KnowledgePaths.LearnedRoots). Bundle first.</summary>
-    internal static IEnumerable<(string Uri, string File, string Title, string File2)> KnowledgeResources()
+    internal static IEnumerable<(string Uri, string Name, string Description, string Content)> KnowledgeResources()
     {
         // Learned is carried per root so that only the files from LearnedRoots get the "(learned,
         // not reviewed)" title suffix.
@@ -101,8 +101,8 @@ internal static class Workflows
             string title = null;
             foreach (var line in File.ReadLines(file))
                 if (line.StartsWith("# ")) { title = line.Substring(2).Trim(); break; }
-            // Without a "# " heading the relative path is used as the title. File2 is the full
-            // path on disk, while File is the URI-relative name.
+            // Without a "# " heading the relative path is used as the title. Content is the full
+            // path on disk, while Name is the URI-relative name.
             yield return ("jalrolin://knowledge/" + rel, rel, (title ?? rel)
                 + (learned ? " (learned, not reviewed)" : ""), file);
         }

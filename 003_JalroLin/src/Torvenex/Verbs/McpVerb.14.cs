@@ -4,11 +4,6 @@ public sealed partial class McpVerb : IVerb
 {
 }
 
-public sealed class UnknownToolException : ArgumentException
-{
-    public UnknownToolException(string name) : base("Unknown tool '" + name + "'.") { }
-}
-
 internal static class DictExt
 {
     /// <summary>

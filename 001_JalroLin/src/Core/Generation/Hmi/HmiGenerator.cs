@@ -100,7 +100,7 @@ public static class HmiGenerator {
         for (int sn = 0; sn < screens.Count; sn++) {
             var (page, area, items) = screens[sn];
             var scC = new List<ClassicScreenWriter.E>();
-            scC.Add(w.Text("title", 10, 5, 500, 36, L(area), 18, "Bold", left: "Left"));
+            scC.Add(w.Text("title", 10, 5, 500, 36, L(area), 18, "Bold", align: "Left"));
             scC.Add(w.NavButton("nav_overview", W - 130, 5, 120, 36, L("Overview"), "Overview", 14));
             var sc = scC;
             for (int i = 0; i < items.Count; i++) {
@@ -115,13 +115,13 @@ public static class HmiGenerator {
                         case "IOField" when tag != null: sc.Add(w.IoField(name, x0, y0, W0, H0, tag, "s9999999999")); break;
                         // An indicator is at least 20 px wide. It shows only while its tag equals
                         // 1, and falls back to a dot glyph when it has no text.
-                        case "Indicator" when tag != null: sc.Add(w.Text(name, x0, y0, Math.Max(W0, 20), H0, L((string)e0["text"] ?? "●"), 12, "Bold", "0, 120, 0", left: "Center", visibleTag: (tag, 1))); break;
+                        case "Indicator" when tag != null: sc.Add(w.Text(name, x0, y0, Math.Max(W0, 20), H0, L((string)e0["text"] ?? "●"), 12, "Bold", "0, 120, 0", align: "Center", vis: (tag, 1))); break;
                         // A button, IO field or indicator with no bind is left out entirely rather
                         // than drawn as text.
                         case "Button":
                         case "IOField":
                         case "Indicator": break;
-                        default: sc.Add(w.Text(name, x0, y0, W0, H0, L(Fill((string)e0["text"], it.I)), 12, "Bold", left: "Left")); break;
+                        default: sc.Add(w.Text(name, x0, y0, W0, H0, L(Fill((string)e0["text"], it.I)), 12, "Bold", align: "Left")); break;
                     }
                 }
             }
@@ -129,7 +129,7 @@ public static class HmiGenerator {
         }
         // overview screen
         var ovC = new List<ClassicScreenWriter.E>();
-        ovC.Add(w.Text("title", 10, 5, 500, 36, L(m.Plc + " overview"), 18, "Bold", left: "Left"));
+        ovC.Add(w.Text("title", 10, 5, 500, 36, L(m.Plc + " overview"), 18, "Bold", align: "Left"));
         var ov = ovC;
         // The classic overview uses 3 buttons per row, which fits the 800 px width: 10 + 2*260 +
         // 240 = 770.

@@ -1,0 +1,93 @@
+using System.IO;
+using Torvenex;
+using Torvenex.Verbs;
+
+namespace JalroLin.Tests.Offline;
+
+/// <summary>The offline verbs, called the way Runner calls them once the licence gate has passed.</summary>
+public class OfflineVerbTests
+{
+    static (int Code, string Out) Run(IVerb verb, params string[] argv)
+    {
+        var o = new StringWriter();
+        int code = verb.Run(VerbArgs.Parse(argv, 0), o);
+        return (code, o.ToString());
+    }
+
+    static string Scanned(TempDir t)
+    {
+        var exports = Exports.Write(t.Path);
+        var cache = Path.Combine(t.Path, ".torvenex");
+        Assert.Equal(0, Run(new ScanVerb(), exports, "--quiet").Code);
+        return cache;
+    }
+
+    [Fact]
+    public void Scan_writes_the_cache()
+    {
+        using var t = new TempDir();
+        var cache = Scanned(t);
+        Assert.True(File.Exists(Path.Combine(cache, "project.json")));
+        var index = File.ReadAllText(Path.Combine(cache, "index.jsonl"));
+        Assert.Contains("FC_Fill", index);
+        Assert.Contains("Main", index);
+    }
+
+    [Fact]
+    public void Query_answers_from_the_cache()
+    {
+        using var t = new TempDir();
+        var cache = Scanned(t);
+        var writes = Run(new QueryVerb(), "writes", "TankLevel", "--torvenex", cache);
+        Assert.Equal(0, writes.Code);
+        Assert.Contains("FC_Fill", writes.Out);
+        Assert.Contains("Main", Run(new QueryVerb(), "callers", "FC_Fill", "--torvenex", cache).Out);
+        var dead = Run(new QueryVerb(), "unreachable", "--torvenex", cache).Out;
+        Assert.Contains("FC_Orphan", dead);
+        Assert.DoesNotContain("FC_Fill", dead);
+        Assert.Contains("FC_Orphan", Run(new QueryVerb(), "search", "Orphan", "--torvenex", cache).Out);
+    }
+
+    [Fact]
+    public void Scl_turns_a_block_into_scl()
+    {
+        using var t = new TempDir();
+        var exports = Exports.Write(t.Path);
+        var r = Run(new SclVerb(), Path.Combine(exports, "PLC_1", "Blocks", "FC_Fill.xml"));
+        Assert.Equal(0, r.Code);
+        Assert.Contains("FUNCTION \"FC_Fill\"", r.Out);
+        Assert.Contains("END_FUNCTION", r.Out);
+        Assert.Contains("TankLevel", r.Out);
+    }
+
+    [Fact]
+    public void Report_writes_the_explorer_and_the_markdown_docs()
+    {
+        using var t = new TempDir();
+        var cache = Scanned(t);
+        var outDir = Path.Combine(t.Path, "report");
+        Assert.Equal(0, Run(new ReportVerb(), "--torvenex", cache, "--out", outDir).Code);
+        Assert.Contains("FC_Fill", File.ReadAllText(Path.Combine(outDir, "explorer.html")));
+        Assert.NotEmpty(Directory.GetFiles(outDir, "*.md", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public void Journal_verify_checks_the_hash_chain_and_finds_a_broken_link()
+    {
+        using var t = new TempDir();
+        var path = Path.Combine(t.Path, "journal.jsonl");
+        var journal = new JalroLin.Core.Workspace.Journal(path);
+        journal.Append("tool_write", new Newtonsoft.Json.Linq.JObject { ["tool"] = "compile_project" });
+        journal.Append("tool_write", new Newtonsoft.Json.Linq.JObject { ["tool"] = "import_block" });
+        journal.Append("tool_write", new Newtonsoft.Json.Linq.JObject { ["tool"] = "build_from_source" });
+        Assert.Equal(0, Run(new JournalVerb(), "verify", "--journal", path).Code);
+
+        var lines = File.ReadAllLines(path);
+        lines[1] = lines[1].Replace("import_block", "delete_block");
+        File.WriteAllLines(path, lines);
+        var broken = Run(new JournalVerb(), "verify", "--journal", path, "--json");
+        Assert.Equal(2, broken.Code);
+        var problem = Newtonsoft.Json.Linq.JObject.Parse(broken.Out)["problems"]!.Single();
+        Assert.Equal(3, (int)problem["line"]!);
+    }
+}
