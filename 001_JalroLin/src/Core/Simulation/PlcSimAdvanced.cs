@@ -50,6 +50,10 @@ namespace JalroLin.Core.Simulation
 
         public static IEnumerable<string> CandidateApiPaths()
         {
+            // JALROLIN_PLCSIM_API (the API dll or its folder) comes first; where there is no registry it is the only way.
+            var set = Environment.GetEnvironmentVariable("JALROLIN_PLCSIM_API");
+            if (!string.IsNullOrWhiteSpace(set)) yield return File.Exists(set) ? Path.GetDirectoryName(Path.GetFullPath(set)) : set;
+
             foreach (var key in new[]
                 {
                     @"SOFTWARE\Wow6432Node\Siemens\Shared Tools\PLCSIMADV_SimRT",
