@@ -104,7 +104,7 @@ internal static class PrivacyReport
         var overridden = Environment.GetEnvironmentVariable("JALROLIN_LICENSE_SERVER");
         // Whitespace-only values count as not set. The override is printed verbatim, after the
         // fixed default address.
-        sb.AppendLine("  licence server  https://license.example" + (string.IsNullOrWhiteSpace(overridden) ? "" : "   (overridden now by JALROLIN_LICENSE_SERVER=" + overridden + ")"));
+        sb.AppendLine("  licence server  " + ProductEndpoints.LicenseServer + (string.IsNullOrWhiteSpace(overridden) ? "" : "   (overridden now by JALROLIN_LICENSE_SERVER=" + overridden + ")"));
         foreach (var (path, trigger, data) in LicenseRequests)
         {
             // Paths are padded to 30 columns so the trigger and "sends:" lines line up beneath
