@@ -21,8 +21,8 @@ namespace JalroLin.Licensing
         public const string ServerOverrideVariable = "JALROLIN_LICENSE_SERVER";
 
         /// <summary>
-        /// The base URLs to try, in order: <paramref name="server"/> (--server), the server that
-        /// JALROLIN_LICENSE_SERVER names, <paramref name="recorded"/> (the server recorded at
+        /// The base URLs to try, in order: the server that JALROLIN_LICENSE_SERVER names,
+        /// <paramref name="server"/> (--server), <paramref name="recorded"/> (the server recorded at
         /// activation), then the licence server and its permanent alias. Blanks and repeats are
         /// left out.
         /// </summary>
@@ -30,7 +30,7 @@ namespace JalroLin.Licensing
         {
             var list = new List<string>();
             var seen = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var candidate in new[] { server, Environment.GetEnvironmentVariable(ServerOverrideVariable), recorded, LicenseServer, PermanentAlias })
+            foreach (var candidate in new[] { Environment.GetEnvironmentVariable(ServerOverrideVariable), server, recorded, LicenseServer, PermanentAlias })
             {
                 if (string.IsNullOrWhiteSpace(candidate)) continue;
                 var url = candidate.Trim().TrimEnd('/');
