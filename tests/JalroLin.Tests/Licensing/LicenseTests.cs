@@ -157,7 +157,8 @@ public sealed class LicenseTests : IDisposable
         var trial = await Assert.ThrowsAsync<LicenseException>(() => License(m, "trial", "--email", "me@example.com", "--server", "http://127.0.0.1:8"));
         Assert.Equal("License server error: HTTP 403 Forbidden - Refused: this server issues no licence.", trial.Message);
 
-        Assert.Equal(new[] { Server + "/api/license/activate", "http://127.0.0.1:8/api/license/trial" }, api.Requests);
+        // JALROLIN_LICENSE_SERVER comes before --server.
+        Assert.Equal(new[] { Server + "/api/license/activate", Server + "/api/license/trial" }, api.Requests);
         Assert.False(File.Exists(m.FilePath));
     }
 
