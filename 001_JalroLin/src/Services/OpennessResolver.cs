@@ -48,9 +48,17 @@ namespace JalroLin.Services
 
         static void Log(string msg) => Logger?.Invoke("[Resolver] " + msg);
 
+        /// <summary>Where there is no registry: a folder, or a list of dlls, holding Siemens.Engineering*.dll
+        /// (the setting the agent's script references read too).</summary>
+        public const string ReferencesVariable = "JALROLIN_OPENNESS_REFS";
+
         public static IReadOnlyList<OpennessVersion> GetInstalledVersions()
         {
             var versions = new List<OpennessVersion>();
+            // Off Windows there is no registry: the host is the one JALROLIN_OPENNESS_REFS names, and
+            // its portal version is the version of its Siemens.Engineering assembly.
+            if (!OperatingSystem.IsWindows())
+                return FromReferences();
             // Nothing is reported on a 32-bit Windows.
             if (!Environment.Is64BitOperatingSystem)
                 return versions.AsReadOnly();
@@ -117,6 +125,23 @@ namespace JalroLin.Services
                 .OrderBy(v => v.PortalVersion)
                 .ToList()
                 .AsReadOnly();
+        }
+
+        static IReadOnlyList<OpennessVersion> FromReferences()
+        {
+            var paths = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var setting = Environment.GetEnvironmentVariable(ReferencesVariable) ?? "";
+            foreach (var item in setting.Split(new[] { ';', Path.PathSeparator }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()))
+            {
+                var files = Directory.Exists(item) ? Directory.GetFiles(item, "Siemens.Engineering*.dll")
+                    : File.Exists(item) ? new[] { item } : new string[0];
+                foreach (var file in files)
+                    paths[Path.GetFileNameWithoutExtension(file)] = Path.GetFullPath(file);
+            }
+            if (paths.Count == 0)
+                return new List<OpennessVersion>().AsReadOnly();
+            var api = AssemblyName.GetAssemblyName(paths.TryGetValue("Siemens.Engineering", out var main) ? main : paths.Values.First()).Version;
+            return new List<OpennessVersion> { new OpennessVersion(new Version(api.Major, api.Minor), api, paths) }.AsReadOnly();
         }
 
         static void CollectAssemblyPaths(RegistryKey key, Dictionary<string, string> paths)

@@ -98,7 +98,7 @@ namespace JalroLin.Core.Runtime
                 IsBackground = true,
                 Name = _name
             };
-            if (_sta)
+            if (_sta && OperatingSystem.IsWindows())
             {
                 thread.SetApartmentState(ApartmentState.STA);
             }

@@ -52,8 +52,9 @@ namespace JalroLin.Core.Runtime
                 catch (Exception ex) { staError = ex; }
             });
             // The apartment must be set before Start; it cannot be changed once the thread is
-            // running.
-            thread.SetApartmentState(ApartmentState.STA);
+            // running. Apartments exist only on Windows.
+            if (OperatingSystem.IsWindows())
+                thread.SetApartmentState(ApartmentState.STA);
             // A background thread does not keep the process alive, so abandoned work stops when
             // the host process exits.
             thread.IsBackground = true;
