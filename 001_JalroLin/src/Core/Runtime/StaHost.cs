@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using JalroLin.Scripting;
 using JalroLin.Services;
 
 namespace JalroLin.Core.Runtime
