@@ -40,7 +40,7 @@ namespace Siemens.Engineering.Compiler
     {
         internal CompilerResultMessage(string path, string description, IEnumerable<CompilerResultMessage> children, bool error = false)
         {
-            Path = path; Description = description; DateTime = DateTime.Now;
+            Path = path; Description = description;
             Messages = new CompilerResultMessageComposition(children ?? Enumerable.Empty<CompilerResultMessage>());
             ErrorCount = (error ? 1 : 0) + Messages.Sum(m => m.ErrorCount);
             WarningCount = Messages.Sum(m => m.WarningCount);
@@ -49,7 +49,6 @@ namespace Siemens.Engineering.Compiler
 
         public string Path { get; }
         public string Description { get; }
-        public DateTime DateTime { get; }
         public CompilerResultState State { get; }
         public int ErrorCount { get; }
         public int WarningCount { get; }

@@ -24,15 +24,13 @@ namespace Siemens.Engineering.HW
             DeviceItems = new DeviceItemComposition(this);
         }
 
-        public string Name { get; set; }
+        public string Name { get; }
         public string TypeIdentifier { get; }
         public DeviceItemComposition DeviceItems { get; }
 
         internal Device Device => this as Device ?? ((HardwareObject)Parent).Device;
 
         internal IEnumerable<DeviceItem> AllItems() => DeviceItems.SelectMany(i => new[] { i }.Concat(i.AllItems()));
-
-        public bool CanPlugNew(string typeIdentifier, string name, int positionNumber) => PlugProblem(typeIdentifier, name, positionNumber) == null;
 
         /// <summary>Plugs a module from the hardware catalogue into this rack; its addresses are the next free ones of the device.</summary>
         public DeviceItem PlugNew(string typeIdentifier, string name, int positionNumber)
@@ -57,8 +55,6 @@ namespace Siemens.Engineering.HW
                 return "'" + name + "' is already a module of " + Device.Name + ".";
             return null;
         }
-
-        public abstract void Delete();
 
         internal void ReadItems(XElement e)
         {
@@ -87,12 +83,6 @@ namespace Siemens.Engineering.HW
         }
 
         internal XElement Write() => Write("Device");
-
-        public override void Delete()
-        {
-            var owner = Parent is DeviceGroup g ? g.Devices : ((Project)Parent).Devices;
-            owner.Items.Remove(this);
-        }
 
         /// <summary>The lowest start byte from which <paramref name="bytes"/> bytes of this kind are free in the device.</summary>
         internal int FreeStart(AddressIoType type, int bytes)
@@ -132,7 +122,7 @@ namespace Siemens.Engineering.HW
         public T GetService<T>() where T : class, IEngineeringService =>
             typeof(T) == typeof(SoftwareContainer) && Software != null ? new SoftwareContainer(Software) as T : null;
 
-        public override void Delete()
+        public void Delete()
         {
             if (IsBuiltIn) throw new InvalidOperationException(Name + " is built in and cannot be deleted.");
             ((HardwareObject)Parent).DeviceItems.Items.Remove(this);

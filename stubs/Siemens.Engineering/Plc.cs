@@ -78,7 +78,6 @@ namespace Siemens.Engineering.SW.Blocks
     public sealed class PlcBlockUserGroup : PlcBlockGroup
     {
         internal PlcBlockUserGroup(IEngineeringObject parent, string name) : base(parent, name) { }
-        public void Delete() => DeleteFolder();
     }
 
     public sealed class PlcBlockComposition : StoredComposition<PlcBlock>
@@ -93,17 +92,15 @@ namespace Siemens.Engineering.SW.Blocks
 
     /// <summary>
     /// A program block. The stand-in keeps one date per block file, so the interface and code
-    /// dates are the block's date. A block is consistent when everything it names exists.
+    /// dates are the block's date. A block that names what its PLC lacks is inconsistent and does not export.
     /// </summary>
     public sealed class PlcBlock : StoredObject, IEngineeringServiceProvider
     {
         internal PlcBlock(StoredFolder folder, string content, DateTime modified) : base(folder, content, modified) { }
 
         public int Number => int.TryParse(SimaticML.Attribute(Root, "Number"), out var n) ? n : 0;
-        public string ProgrammingLanguage => SimaticML.Attribute(Root, "ProgrammingLanguage");
         public DateTime InterfaceModifiedDate => ModifiedDate;
         public DateTime CodeModifiedDate => ModifiedDate;
-        public bool IsConsistent => Compiler.Checks.Of(this).Count == 0;
 
         /// <summary>FB, FC, OB or DB, from the document's root element.</summary>
         internal string Kind
@@ -154,7 +151,6 @@ namespace Siemens.Engineering.SW.Types
     public sealed class PlcTypeUserGroup : PlcTypeGroup
     {
         internal PlcTypeUserGroup(IEngineeringObject parent, string name) : base(parent, name) { }
-        public void Delete() => DeleteFolder();
     }
 
     public sealed class PlcTypeComposition : StoredComposition<PlcType>
@@ -170,8 +166,6 @@ namespace Siemens.Engineering.SW.Types
     public sealed class PlcType : StoredObject
     {
         internal PlcType(StoredFolder folder, string content, DateTime modified) : base(folder, content, modified) { }
-
-        public bool IsConsistent => Compiler.Checks.Of(this).Count == 0;
 
         /// <summary>A type another type still uses cannot be deleted.</summary>
         internal override string DeleteProblem()
@@ -212,7 +206,6 @@ namespace Siemens.Engineering.SW.Tags
     public sealed class PlcTagTableUserGroup : PlcTagTableGroup
     {
         internal PlcTagTableUserGroup(IEngineeringObject parent, string name) : base(parent, name) { }
-        public void Delete() => DeleteFolder();
     }
 
     public sealed class PlcTagTableComposition : StoredComposition<PlcTagTable>

@@ -315,7 +315,5 @@ namespace Siemens.Engineering
             if (Items.Any(l => l.Culture.Name == language.Culture.Name)) throw new InvalidOperationException(language.Culture.Name + " is already active.");
             Items.Add(language);
         }
-
-        public void Remove(Language language) => Items.RemoveAll(l => l.Culture.Name == language?.Culture.Name);
     }
 }

@@ -138,7 +138,7 @@ namespace Siemens.Engineering.SW
                 : "SW.Blocks." + u.BlockKind, new XAttribute("ID", 0), attributes);
             if (code)
             {
-                var body = string.Join("\n", u.Lines.Skip(u.Begin + 1)).Trim('\n');
+                var body = string.Join("\n", u.Lines.Skip(u.Begin + 1).Select(l => l.TrimEnd())).Trim('\n');
                 root.Add(new XElement("ObjectList",
                     new XElement("SW.Blocks.CompileUnit", new XAttribute("ID", 1), new XAttribute("CompositionName", "CompileUnits"),
                         new XElement("AttributeList",
@@ -180,7 +180,7 @@ namespace Siemens.Engineering.SW
                 var member = new XElement("Member", new XAttribute("Name", name), new XAttribute("Datatype", type));
                 if (m.Groups["init"].Success) member.Add(new XElement("StartValue", m.Groups["init"].Value.Trim()));
                 open.Peek().Add(member);
-                if (open.Count == 1 || open.Peek().Name == "Section") locals[name] = type;
+                if (open.Peek().Name == "Section") locals[name] = type;
                 if (string.Equals(type, "Struct", StringComparison.OrdinalIgnoreCase)) open.Push(member);
             }
             if (u.Kind == "FUNCTION")

@@ -139,12 +139,6 @@ namespace Siemens.Engineering
             return AddFolder(name);
         }
 
-        internal void DeleteFolder()
-        {
-            if (!(Parent is StoredFolder owner)) throw new InvalidOperationException(Name + " is a system group and cannot be deleted.");
-            owner.Remove(this);
-        }
-
         // ---- the files
 
         /// <summary>Adds this folder's objects to <paramref name="files"/> under <paramref name="path"/>.</summary>

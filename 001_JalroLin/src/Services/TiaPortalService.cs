@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using JalroLin.Core.Generation.Templates;
 using JalroLin.Core.Runtime;
 using JalroLin.Core.Serialization;
 using Siemens.Engineering;
@@ -11,6 +13,7 @@ using Siemens.Engineering.HW;
 using Siemens.Engineering.HW.Features;
 using Siemens.Engineering.SW;
 using Siemens.Engineering.SW.Blocks;
+using Siemens.Engineering.SW.ExternalSources;
 using Siemens.Engineering.SW.Tags;
 using Siemens.Engineering.SW.Types;
 
@@ -407,6 +410,382 @@ namespace JalroLin.Services
         {
             char[] bad = Path.GetInvalidFileNameChars().Concat(new[] { '/', '\\', ':', '*', '?', '"', '<', '>', '|' }).ToArray();
             return new string((name ?? "").Select(c => Array.IndexOf(bad, c) >= 0 ? '_' : c).ToArray());
+        }
+
+        // ---- writing: hardware, tag tables, SCL, deletes ----------------------------------
+
+        /// <summary>
+        /// Removes and plugs modules in a station and sets their start addresses. The station is the
+        /// one named, else the one holding the PLC; modules go into the rack that holds the CPU. What
+        /// cannot be done is a problem in the result; nothing throws for it.
+        /// </summary>
+        public HardwareResult ApplyModules(string station, List<string> remove, List<ModuleSpec> modules, string plc)
+        {
+            var result = new HardwareResult();
+            List<Device> devices = DeviceEnumerator.Devices<Device>(Project).ToList();
+            Device device;
+            if (!string.IsNullOrWhiteSpace(station))
+            {
+                device = devices.FirstOrDefault(d => string.Equals(d.Name, station.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (device == null)
+                {
+                    result.Problems.Add("station '" + station + "' not found. Stations: " + string.Join(", ", devices.Select(d => d.Name)) + ".");
+                    return result;
+                }
+                if (!string.IsNullOrWhiteSpace(plc))
+                {
+                    var target = TargetResolver.Pick(Targets<PlcSoftware>(), t => t.Name, t => new[] { t.Item, t.Device }, plc, "PLC");
+                    if (!string.Equals(target.Device, device.Name, StringComparison.OrdinalIgnoreCase))
+                    {
+                        result.Problems.Add("station '" + device.Name + "' does not hold PLC " + target.Name + " (it is in " + target.Device + ").");
+                        return result;
+                    }
+                }
+            }
+            else
+            {
+                var target = TargetResolver.Pick(Targets<PlcSoftware>(), t => t.Name, t => new[] { t.Item, t.Device }, plc, "PLC");
+                device = devices.First(d => d.Name == target.Device);
+            }
+
+            DeviceItem cpu = Items(device.DeviceItems).FirstOrDefault(i => i.GetService<SoftwareContainer>()?.Software is PlcSoftware);
+            if (cpu == null)
+            {
+                result.Problems.Add("station '" + device.Name + "' holds no PLC, so there is no rack to plug modules into.");
+                return result;
+            }
+            var rack = (HardwareObject)cpu.Parent;
+
+            foreach (string name in remove ?? new List<string>())
+            {
+                // A module already gone is not a problem: a build runs again on its own result.
+                DeviceItem item = Items(device.DeviceItems).FirstOrDefault(i => string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase));
+                if (item == null) continue;
+                try { item.Delete(); result.Removed.Add(name); }
+                catch (Exception ex) { result.Problems.Add("cannot remove " + name + ": " + ex.Message); }
+            }
+
+            foreach (ModuleSpec spec in modules ?? new List<ModuleSpec>())
+            {
+                CatalogEntry entry = Portal.HardwareCatalog.Find(spec.ArticleNumber)
+                    .Where(e => Plain(e.ArticleNumber) == Plain(spec.ArticleNumber))
+                    .OrderByDescending(e => Version.TryParse(e.Version.TrimStart('V', 'v'), out var v) ? v : new Version())
+                    .FirstOrDefault();
+                if (entry == null)
+                {
+                    result.Problems.Add(spec.Name + ": " + spec.ArticleNumber + " is not in the hardware catalogue.");
+                    continue;
+                }
+                DeviceItem module = rack.DeviceItems.FirstOrDefault(i => string.Equals(i.Name, spec.Name, StringComparison.OrdinalIgnoreCase));
+                // A module of another article or at another position is replaced; the same one is kept.
+                if (module != null && (Plain(Attribute(module, "OrderNumber") as string) != Plain(spec.ArticleNumber) || module.PositionNumber != spec.Position))
+                {
+                    try { module.Delete(); result.Removed.Add(spec.Name); module = null; }
+                    catch (Exception ex) { result.Problems.Add("cannot replace " + spec.Name + ": " + ex.Message); continue; }
+                }
+                if (module == null)
+                {
+                    try { module = rack.PlugNew(entry.TypeIdentifier, spec.Name, spec.Position); }
+                    catch (Exception ex) { result.Problems.Add("cannot plug " + spec.Name + " (" + spec.ArticleNumber + ") at position " + spec.Position + ": " + ex.Message); continue; }
+                    result.Added.Add(spec.Name + " (" + entry.ArticleNumber + " " + entry.Version + ") at position " + spec.Position);
+                }
+                Readdress(module, AddressIoType.Input, spec.InputStartByte, result);
+                Readdress(module, AddressIoType.Output, spec.OutputStartByte, result);
+            }
+            return result;
+        }
+
+        private static void Readdress(DeviceItem module, AddressIoType type, int? start, HardwareResult result)
+        {
+            if (start == null) return;
+            Address address = new[] { module }.Concat(Items(module.DeviceItems)).SelectMany(i => i.Addresses).FirstOrDefault(a => a.IoType == type);
+            if (address == null)
+            {
+                result.Problems.Add(module.Name + " has no " + type.ToString().ToLowerInvariant() + " addresses.");
+                return;
+            }
+            if (address.StartAddress == start.Value) return;
+            try
+            {
+                address.StartAddress = start.Value;
+                result.Readdressed.Add(module.Name + " " + type.ToString().ToLowerInvariant() + " from byte " + start.Value);
+            }
+            catch (Exception ex) { result.Problems.Add(module.Name + ": " + ex.Message); }
+        }
+
+        private static IEnumerable<DeviceItem> Items(DeviceItemComposition items) =>
+            items.SelectMany(i => new[] { i }.Concat(Items(i.DeviceItems)));
+
+        private static string Plain(string s) => (s ?? "").Replace(" ", "").ToUpperInvariant();
+
+        /// <summary>Imports every *.xml of <paramref name="folder"/> as a PLC tag table, replacing one of the same name; returns how many.</summary>
+        public int ImportPlcTagTables(string folder, string plc)
+        {
+            PlcSoftware sw = Plc(plc);
+            int imported = 0;
+            foreach (string file in Directory.GetFiles(folder, "*.xml").OrderBy(f => f, StringComparer.Ordinal))
+            {
+                sw.TagTableGroup.TagTables.Import(new FileInfo(file), ImportOptions.Override);
+                _log("  " + Path.GetFileName(file));
+                imported++;
+            }
+            return imported;
+        }
+
+        /// <summary>
+        /// Adds <paramref name="sclFile"/> as an external source (named after the file; an earlier
+        /// one of that name is replaced) and generates its blocks; returns the units it generated.
+        /// With <paramref name="group"/>, the blocks that are new go into that block group.
+        /// </summary>
+        public List<string> GenerateBlocksFromScl(string sclFile, string plc, string group = null)
+        {
+            PlcSoftware sw = Plc(plc);
+            string name = Path.GetFileNameWithoutExtension(sclFile);
+            List<string> units = SclSelfCheck.Units(File.ReadAllText(sclFile)).Where(u => !u.Stray && u.Name.Length > 0).Select(u => u.Name).ToList();
+            var before = new HashSet<string>(AllBlocks(sw.BlockGroup).Select(b => b.Name), StringComparer.OrdinalIgnoreCase);
+
+            sw.ExternalSourceGroup.ExternalSources.Find(name)?.Delete();
+            PlcExternalSource source = sw.ExternalSourceGroup.ExternalSources.CreateFromFile(name, sclFile);
+            source.GenerateBlocksFromSource();
+
+            var generated = units.Where(u => AllBlocks(sw.BlockGroup).Any(b => Same(b.Name, u)) || AllTypes(sw.TypeGroup).Any(t => Same(t.Name, u))).ToList();
+            if (!string.IsNullOrWhiteSpace(group))
+                foreach (string unit in generated.Where(u => !before.Contains(u)))
+                    MoveIntoGroup(sw, unit, group);
+            return generated;
+        }
+
+        /// <summary>Moves a new block from the top of the program blocks into a group (created when missing), by export and import.</summary>
+        private void MoveIntoGroup(PlcSoftware sw, string blockName, string groupPath)
+        {
+            PlcBlock block = sw.BlockGroup.Blocks.Find(blockName);
+            if (block == null) return;  // a PLC data type, or a block that already sits in a group
+            CompilerResult compiled = block.GetService<ICompilable>().Compile();
+            if (compiled.ErrorCount > 0)
+            {
+                _log("  " + blockName + " does not compile, so it stays at the top of the program blocks.");
+                return;
+            }
+            PlcBlockGroup target = sw.BlockGroup;
+            foreach (string part in groupPath.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries))
+                target = target.Groups.Find(part.Trim()) ?? (PlcBlockGroup)target.Groups.Create(part.Trim());
+            string file = Path.Combine(Path.GetTempPath(), "jalrolin-" + Guid.NewGuid().ToString("N") + ".xml");
+            try
+            {
+                block.Export(new FileInfo(file), ExportOptions.WithDefaults);
+                block.Delete();
+                target.Blocks.Import(new FileInfo(file), ImportOptions.Override);
+                _log("  " + blockName + " -> " + groupPath);
+            }
+            finally { File.Delete(file); }
+        }
+
+        /// <summary>
+        /// Deletes the external sources named (none named: all) of one PLC, or of every PLC when
+        /// <paramref name="plc"/> is null; a dry run only lists them. Returns the sources concerned.
+        /// </summary>
+        public List<string> DeleteExternalSources(List<string> names, bool dryRun, string plc = null)
+        {
+            IEnumerable<PlcSoftware> plcs = plc == null ? Targets<PlcSoftware>().Select(t => t.Software) : new[] { Plc(plc) };
+            var concerned = new List<string>();
+            foreach (PlcSoftware sw in plcs)
+                foreach (PlcExternalSource source in sw.ExternalSourceGroup.ExternalSources)
+                {
+                    if (names != null && names.Count > 0 && !names.Any(n => Same(n, source.Name) || Same(Path.GetFileNameWithoutExtension(n), source.Name)))
+                        continue;
+                    if (!dryRun) source.Delete();
+                    _log((dryRun ? "  would delete " : "  deleted ") + sw.Name + "/" + source.Name);
+                    concerned.Add(source.Name);
+                }
+            return concerned;
+        }
+
+        /// <summary>Deletes blocks by exact name: (deleted, not found).</summary>
+        public (List<string>, List<string>) DeleteBlocks(List<string> names, string plc)
+        {
+            PlcSoftware sw = Plc(plc);
+            var deleted = new List<string>();
+            var notFound = new List<string>();
+            foreach (string name in names)
+            {
+                PlcBlock block = AllBlocks(sw.BlockGroup).FirstOrDefault(b => Same(b.Name, name));
+                if (block == null) { notFound.Add(name); continue; }
+                block.Delete();
+                deleted.Add(block.Name);
+            }
+            return (deleted, notFound);
+        }
+
+        /// <summary>
+        /// Deletes PLC data types by exact name, in passes, so that orphans that use each other go
+        /// too: (deleted, kept with the reason).
+        /// </summary>
+        public (List<string>, List<string>) DeleteTypes(List<string> names, string plc)
+        {
+            PlcSoftware sw = Plc(plc);
+            var deleted = new List<string>();
+            var why = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var pending = new List<string>(names);
+            for (bool progress = true; progress && pending.Count > 0; )
+            {
+                progress = false;
+                foreach (string name in pending.ToList())
+                {
+                    PlcType type = AllTypes(sw.TypeGroup).FirstOrDefault(t => Same(t.Name, name));
+                    if (type == null) { why[name] = "not found"; pending.Remove(name); continue; }
+                    try
+                    {
+                        type.Delete();
+                        deleted.Add(type.Name);
+                        why.Remove(name);
+                        pending.Remove(name);
+                        progress = true;
+                    }
+                    catch (Exception ex) { why[name] = ex.Message; }
+                }
+            }
+            return (deleted, names.Where(why.ContainsKey).Select(n => n + " (" + why[n] + ")").ToList());
+        }
+
+        private static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+
+        private static IEnumerable<PlcType> AllTypes(PlcTypeGroup group) =>
+            group.Types.Concat(group.Groups.SelectMany(g => AllTypes(g)));
+
+        // ---- writing: one block or type --------------------------------------------------
+
+        /// <summary>Overrides the block <paramref name="name"/> with <paramref name="xml"/> in the group holding it, and saves.</summary>
+        public void ImportBlockInPlace(string xml, string name, string plc) =>
+            ImportInto(xml, HolderOf(name, plc, Blocks, "block"), "the group of block " + name);
+
+        /// <summary>Imports <paramref name="xml"/> into the group holding the block <paramref name="sibling"/>, and saves.</summary>
+        public void ImportBlockIntoGroupOf(string xml, string sibling, string plc) =>
+            ImportInto(xml, HolderOf(sibling, plc, Blocks, "block"), "the group of block " + sibling);
+
+        public void ImportTypeInPlace(string xml, string name, string plc) =>
+            ImportInto(xml, HolderOf(name, plc, Types, "PLC data type"), "the group of PLC data type " + name);
+
+        public void ImportTypeIntoGroupOf(string xml, string sibling, string plc) =>
+            ImportInto(xml, HolderOf(sibling, plc, Types, "PLC data type"), "the group of PLC data type " + sibling);
+
+        private static IEnumerable<(string Name, IEngineeringObject Group)> Blocks(PlcSoftware sw) =>
+            AllBlocks(sw.BlockGroup).Select(b => (b.Name, ((IEngineeringInstance)b).Parent));
+
+        private static IEnumerable<(string Name, IEngineeringObject Group)> Types(PlcSoftware sw) =>
+            AllTypes(sw.TypeGroup).Select(t => (t.Name, ((IEngineeringInstance)t).Parent));
+
+        /// <summary>
+        /// The group holding the one object of that name: in the PLC named, or in the only PLC that
+        /// has it. A name several PLCs have is AMBIGUOUS_TARGET; one no PLC has, NOT_FOUND.
+        /// </summary>
+        private IEngineeringObject HolderOf(string name, string plc, Func<PlcSoftware, IEnumerable<(string Name, IEngineeringObject Group)>> objects, string kind)
+        {
+            List<PlcSoftware> plcs = string.IsNullOrWhiteSpace(plc) ? Targets<PlcSoftware>().Select(t => t.Software).ToList() : new List<PlcSoftware> { Plc(plc) };
+            var hits = plcs.Select(sw => new { Plc = sw, Found = objects(sw).FirstOrDefault(o => Same(o.Name, name)) })
+                .Where(h => h.Found.Group != null).ToList();
+            List<string> searched = plcs.Select(p => p.Name).ToList();
+            if (hits.Count == 0)
+                throw new TargetResolutionException(TargetResolver.NotFound, kind + " '" + name + "' not found in " + string.Join(", ", searched) + ".", searched);
+            if (hits.Count > 1)
+                throw new TargetResolutionException(TargetResolver.Ambiguous, "'" + name + "' is a " + kind + " of " + hits.Count + " PLCs ("
+                    + string.Join(", ", hits.Select(h => h.Plc.Name)) + "). Name the PLC with " + TargetResolver.OptionFor("PLC") + ".", hits.Select(h => h.Plc.Name).ToList());
+            return hits[0].Found.Group;
+        }
+
+        /// <summary>Imports one block or type document into a group with Override, inside a transaction, and saves.</summary>
+        private void ImportInto(string xml, IEngineeringObject group, string where)
+        {
+            const string what = "torvenex import-block";
+            using (ExclusiveAccess access = Portal.ExclusiveAccess(what))
+            using (Transaction transaction = access.Transaction(Project, what))
+            {
+                if (group is PlcTypeGroup types) types.Types.Import(new FileInfo(xml), ImportOptions.Override);
+                else ((PlcBlockGroup)group).Blocks.Import(new FileInfo(xml), ImportOptions.Override);
+                transaction.CommitOnDispose();
+            }
+            _log("Imported " + Path.GetFileName(xml) + " into " + where + ".");
+            SaveProject();
+        }
+
+        // ---- writing: HMI and languages ----------------------------------------------------
+
+        /// <summary>
+        /// Imports every *.xml of <paramref name="folder"/> as one HMI tag into the tag table
+        /// <paramref name="table"/>, overriding a tag of the same name: (imported, failures). The
+        /// table must exist; a folder named after the HMI itself (build's HmiTags\&lt;device&gt;)
+        /// fills its default tag table.
+        /// </summary>
+        public (int, List<string>) ImportHmiTags(string folder, string table, string hmi)
+        {
+            HmiTarget target = Hmi(hmi);
+            Siemens.Engineering.Hmi.Tag.TagTable tags = target.TagFolder.TagTables.Find(table);
+            if (tags == null && Targets<HmiTarget>().Any(t => ReferenceEquals(t.Software, target) && new[] { t.Name, t.Item, t.Device }.Any(n => Same(n, table))))
+                tags = target.TagFolder.TagTables.FirstOrDefault(t => t.IsDefault);
+            if (tags == null)
+                return (0, new List<string> { "HMI tag table '" + table + "' not found in " + target.Name + "; create it first." });
+            int imported = 0;
+            var failures = new List<string>();
+            foreach (string file in Directory.GetFiles(folder, "*.xml").OrderBy(f => f, StringComparer.Ordinal))
+            {
+                try { tags.Tags.Import(new FileInfo(file), ImportOptions.Override); imported++; }
+                catch (Exception ex) { failures.Add(Path.GetFileName(file) + ": " + ex.Message); }
+            }
+            return (imported, failures);
+        }
+
+        /// <summary>Imports every *.xml of <paramref name="folder"/> as a whole HMI tag table, replacing one of the same name.</summary>
+        public int ImportHmiTagTables(string folder, string hmi)
+        {
+            HmiTarget target = Hmi(hmi);
+            int imported = 0;
+            foreach (string file in Directory.GetFiles(folder, "*.xml").OrderBy(f => f, StringComparer.Ordinal))
+            {
+                target.TagFolder.TagTables.Import(new FileInfo(file), ImportOptions.Override);
+                imported++;
+            }
+            return imported;
+        }
+
+        /// <summary>Imports every *.xml of <paramref name="folder"/> as a screen, overriding by name: (imported, failures).</summary>
+        public (int, List<string>) ImportHmiScreens(string folder, string hmi)
+        {
+            HmiTarget target = Hmi(hmi);
+            int imported = 0;
+            var failures = new List<string>();
+            foreach (string file in Directory.GetFiles(folder, "*.xml").OrderBy(f => f, StringComparer.Ordinal))
+            {
+                try { target.ScreenFolder.Screens.Import(new FileInfo(file), ImportOptions.Override); imported++; }
+                catch (Exception ex) { failures.Add(Path.GetFileName(file) + ": " + ex.Message); }
+            }
+            return (imported, failures);
+        }
+
+        /// <summary>The project's active languages, as culture names.</summary>
+        public List<string> GetProjectLanguages() =>
+            Project.LanguageSettings.ActiveLanguages.Select(l => l.Culture.Name).ToList();
+
+        /// <summary>Activates the cultures named that are not active yet; returns those added. Nothing is ever removed.</summary>
+        public List<string> AddProjectLanguages(List<string> cultures)
+        {
+            LanguageSettings settings = Project.LanguageSettings;
+            var added = new List<string>();
+            foreach (string name in cultures)
+            {
+                if (settings.ActiveLanguages.Any(l => Same(l.Culture.Name, name)))
+                {
+                    _log("  " + name + " is already active");
+                    continue;
+                }
+                CultureInfo culture;
+                try { culture = new CultureInfo(name); }
+                catch (CultureNotFoundException) { throw new ArgumentException("'" + name + "' is not a culture name such as de-DE."); }
+                Language language = settings.Languages.Find(culture)
+                    ?? throw new ArgumentException("TIA Portal offers no project language '" + name + "'.");
+                settings.ActiveLanguages.Add(language);
+                added.Add(culture.Name);
+                _log("  + " + culture.Name);
+            }
+            return added;
         }
 
         // ---- compile -------------------------------------------------------------------
