@@ -52,6 +52,8 @@ EXIT CODES
             }
 
             bool inPlace = args.HasFlag("in-place");
+            // The project's files are replaced on disk, so no TIA Portal may hold it.
+            TiaGuard.EnsurePortalClosed(false);
             string zip = ProjectRestore.ResolveZip(project, args.GetString("backup", null));
             var r = ProjectRestore.Restore(project, zip, inPlace, log);
 

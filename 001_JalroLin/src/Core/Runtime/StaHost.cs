@@ -85,8 +85,9 @@ namespace JalroLin.Core.Runtime
             // folders.
             string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
 
-            string drive = Path.GetPathRoot(Environment.SystemDirectory) ?? @"C:\";
-            string stx = Path.Combine(drive, "STX", tag);
+            // Off Windows there is no system drive: the fallback below is short enough there.
+            string drive = Path.GetPathRoot(Environment.SystemDirectory);
+            string stx = string.IsNullOrEmpty(drive) ? null : Path.Combine(drive, "STX", tag);
             try
             {
                 Directory.CreateDirectory(stx);
