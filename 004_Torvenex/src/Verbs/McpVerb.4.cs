@@ -182,7 +182,7 @@ namespace Torvenex.Verbs
                 }
                 case "alarm_texts":
                 {
-                    var action = Req(a, "action");
+                    var action = Need(a, "action");
                     // action is checked before it is concatenated into the command name. Without
                     // this check, any text would select a child command "alarm-texts-<anything>".
                     if (action != "export" && action != "import")
@@ -198,20 +198,20 @@ namespace Torvenex.Verbs
                     var build = SpecFile(a, "unified");
                     // unified-build does not use Argv, because its spec comes from SpecFile rather
                     // than a plain string argument.
-                    var v = new List<string> { "pro", "unified-build", Req(a, "project") };
+                    var v = new List<string> { "pro", "unified-build", Need(a, "project") };
                     Opt(v, "spec", build);
                     Switch(v, "what-if", IsTrue(a["what_if"]));
                     return ChildTool(v, id, progressToken);
                 }
                 case "plcsim":
                 {
-                    var action = Req(a, "action");
+                    var action = Need(a, "action");
                     var v = new List<string> { "plcsim", action };
                     Opt(v, "instance", (string)a["instance"]);
                     // tags is required only for read, and set only for write. For other actions
                     // these arguments are ignored.
                     if (action == "read")
-                        Opt(v, "tags", Req(a, "tags"));
+                        Opt(v, "tags", Need(a, "tags"));
                     if (action == "write")
                         Opt(v, "set", (a["set"] as JObject ?? throw new ArgumentException("'set' is required."))
                             .ToString(Formatting.None));
@@ -221,7 +221,7 @@ namespace Torvenex.Verbs
                 case "plcsim_test":
                 {
                     var v = new List<string> { "plcsim", "test" };
-                    Opt(v, "instance", Req(a, "instance"));
+                    Opt(v, "instance", Need(a, "instance"));
                     Opt(v, "spec", SpecFile(a, "plcsim-test"));
                     return ChildTool(v, id, progressToken);
                 }
@@ -234,9 +234,9 @@ namespace Torvenex.Verbs
 
         private static List<string> Argv(string action, JObject a, params (string, string)[] map)
         {
-            // project is required for every child tool built through Argv. Req throws if it is
+            // project is required for every child tool built through Argv. Need throws if it is
             // missing.
-            var argv = new List<string> { "pro", action, Req(a, "project") };
+            var argv = new List<string> { "pro", action, Need(a, "project") };
             // Optional values are read as strings; absent keys give null and are left to Opt.
             foreach (var (flag, key) in map)
                 Opt(argv, flag, (string)a[key]);
@@ -299,7 +299,7 @@ namespace Torvenex.Verbs
         {
             // The three required arguments are checked before the canonical string is built. A
             // token can therefore never be bound to a request lacking them.
-            Req(a, "project"); Req(a, "plc"); Req(a, "pc_interface");
+            Need(a, "project"); Need(a, "plc"); Need(a, "pc_interface");
             // The canonical string is built from the raw arguments, the same way on the issuing
             // call and the redeeming call. Any change to what gets downloaded or how yields a
             // different string, so the token no longer matches.
@@ -360,7 +360,7 @@ namespace Torvenex.Verbs
         /// </summary>
         private static string OutDir(JObject a)
         {
-            var dir = Path.GetFullPath(Req(a, "output_folder"));
+            var dir = Path.GetFullPath(Need(a, "output_folder"));
             Directory.CreateDirectory(dir);
             return dir;
         }

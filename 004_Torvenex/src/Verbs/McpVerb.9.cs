@@ -279,7 +279,7 @@ namespace Torvenex.Verbs
                 Symptom = Need(a, "symptom"),
                 Cause = Need(a, "cause"),
                 Fix = Need(a, "fix"),
-                Evidence = OptString(a, "evidence"),
+                Evidence = Str(a["evidence"]),
                 Tags = tags,
                 Project = Workspace?.ProjectPath,
             };
@@ -422,23 +422,23 @@ namespace Torvenex.Verbs
             switch (name)
             {
                 case "project_create":
-                    return ChildTool(new List<string> { "project", "create", Req(a, "project") }, id, progressToken);
+                    return ChildTool(new List<string> { "project", "create", Need(a, "project") }, id, progressToken);
                 case "project_archive":
                     {
-                        var argv = new List<string> { "project", "archive", Req(a, "project") };
+                        var argv = new List<string> { "project", "archive", Need(a, "project") };
                         // "out" is required here even though it is passed as an option, so a
                         // missing archive path fails before any child process starts.
-                        Opt(argv, "out", Req(a, "out"));
+                        Opt(argv, "out", Need(a, "out"));
                         return ChildTool(argv, id, progressToken);
                     }
                 case "project_retrieve":
                     {
-                        var argv = new List<string> { "project", "retrieve", Req(a, "archive") };
-                        Opt(argv, "out-dir", Req(a, "out_dir"));
+                        var argv = new List<string> { "project", "retrieve", Need(a, "archive") };
+                        Opt(argv, "out-dir", Need(a, "out_dir"));
                         return ChildTool(argv, id, progressToken);
                     }
                 case "scl_lint":
-                    return SclLint(Req(a, "scl_text"), IsTrue(a["style_check"]));
+                    return SclLint(Need(a, "scl_text"), IsTrue(a["style_check"]));
                 case "scl_apply":
                     return SclApply(a, id, progressToken);
                 case "plc_compare_online":
@@ -446,7 +446,7 @@ namespace Torvenex.Verbs
                         // Interface options are added only when given; Opt is expected to skip
                         // null values so the child falls back to the project's configured
                         // connection.
-                        var argv = new List<string> { "pro", "online-compare", Req(a, "project") };
+                        var argv = new List<string> { "pro", "online-compare", Need(a, "project") };
                         Opt(argv, "plc", (string)a["plc"]);
                         Opt(argv, "interface", (string)a["pc_interface"]);
                         // The interface number is passed in invariant culture so the child always
@@ -477,8 +477,8 @@ namespace Torvenex.Verbs
 
         private JObject SclApply(JObject a, JToken id, JToken progressToken)
         {
-            string project = Req(a, "project");
-            string sclText = Req(a, "scl_text");
+            string project = Need(a, "project");
+            string sclText = Need(a, "scl_text");
             bool confirm = IsTrue(a["confirm"]);
             // An absent or null compile means true; only a value IsTrue rejects turns compiling
             // off.
@@ -551,7 +551,7 @@ namespace Torvenex.Verbs
         /// <summary>compile_plc, but WITH the structured findings in the result: the child writes its CompilerRunResult (per-reference errors with the REAL block and network) as one JSON file, which becomes <c>_meta.structured.compile.messages[]</c>. scl_apply carries the same field the same way.</summary>
         private JObject CompileProject(JObject a, JToken id, JToken progressToken)
         {
-            var argv = new List<string> { "compile", Req(a, "project") };
+            var argv = new List<string> { "compile", Need(a, "project") };
             Targets(argv, a);
             List<string> blocks = NameList(a["block"], "block");
             if (blocks.Count > 0)

@@ -50,7 +50,7 @@ namespace Torvenex.Verbs
         // ------------------------------------------------------------------
         internal static JObject IoListImport(JObject a)
         {
-            var path = Path.GetFullPath(Req(a, "file"));
+            var path = Path.GetFullPath(Need(a, "file"));
             if (!File.Exists(path)) return Text("File not found: " + path, true);
             List<IoRow> rows;
             try { rows = IoListReader.Read(path); }
@@ -161,7 +161,7 @@ namespace Torvenex.Verbs
         // ------------------------------------------------------------------
         JObject ProjectDiffTool(JObject a)
         {
-            var old = Analysis.TorvenexIndex.Open(Req(a, "old_cache"));
+            var old = Analysis.TorvenexIndex.Open(Need(a, "old_cache"));
             // With no new_cache the cache already loaded in this server is the new side, so a diff
             // against the live state needs only old_cache.
             var neu = string.IsNullOrWhiteSpace((string)a["new_cache"]) ? _index : Analysis.TorvenexIndex.Open((string)a["new_cache"]);
@@ -182,7 +182,7 @@ namespace Torvenex.Verbs
         JObject ExportDocs(JObject a)
         {
             if (_index == null) return Text("No cache loaded.", true);
-            var path = Path.GetFullPath(Req(a, "output_file"));
+            var path = Path.GetFullPath(Need(a, "output_file"));
             // The output folder is created first so that all three formats can write straight to
             // it.
             Directory.CreateDirectory(Path.GetDirectoryName(path));

@@ -158,6 +158,12 @@ namespace JalroLin.Core.Workspace
 
         public IEnumerable<JObject> Open() => Items.OfType<JObject>().Where(f => (string)f["verdict"] == "open");
 
+        /// <summary>The stored verdict of a finding, or null when the store does not know it.</summary>
+        public string VerdictOf(string fingerprint) => (string)Find(fingerprint)?["verdict"];
+
+        /// <summary>A person has given the finding a verdict, so audits stop listing it.</summary>
+        public bool IsSettled(string fingerprint) => VerdictOf(fingerprint) is string v && v != "open";
+
         /// <summary>
         /// The trailing newline keeps the file ending the way text tools expect after each
         /// whole-file replace.

@@ -27,65 +27,6 @@ namespace Torvenex.Verbs
     // extension library with offline cache queries.
     public sealed partial class McpVerb : IVerb
     {
-        // Validate a manifest args object against its parameter JSON schema: required
-        // parameters, unknown arguments, JSON types, enums. Returns error messages (empty
-        // when valid) and writes the schema defaults into the effective argument set.
-        internal static List<string> ValidateExtensionArgs(JObject schema, JObject args, out JObject effective)
-        {
-            var errors = new List<string>();
-            // The caller's args are deep-cloned, so writing defaults into the effective set never
-            // changes the object that was passed in.
-            effective = (JObject)(args ?? new JObject()).DeepClone();
-            var props = schema?["properties"] as JObject ?? new JObject();
-            var required = (schema?["required"] as JArray)?.Select(r => (string)r).ToList() ?? new List<string>();
-            var additional = schema?["additionalProperties"] as JValue;
-            // Only an explicit boolean true allows extra arguments. If additionalProperties is
-            // missing or false, any argument not in properties is reported as unknown.
-            bool open = additional?.Type == JTokenType.Boolean && (bool)additional;
-
-            // Defaults are applied before the required check, so a required parameter that has a
-            // default never reports as missing. An explicit JSON null is also replaced by the
-            // default.
-            foreach (var prop in props.Properties())
-            {
-                var v = effective[prop.Name];
-                if ((v == null || v.Type == JTokenType.Null)
-                    && prop.Value is JObject pd && pd["default"] != null)
-                    effective[prop.Name] = pd["default"].DeepClone();
-            }
-
-            foreach (var req in required)
-            {
-                var v = effective[req];
-                // An empty string counts as missing for a required parameter, just like an absent
-                // key or a null.
-                if (v == null || v.Type == JTokenType.Null
-                    || (v.Type == JTokenType.String && ((string)v).Length == 0))
-                    errors.Add($"'{req}' is required");
-            }
-            foreach (var arg in effective.Properties().ToList())
-            {
-                // Properties whose schema entry is not an object also count as unknown here.
-                if (!(props[arg.Name] is JObject pd))
-                {
-                    if (!open)
-                        errors.Add($"unknown argument '{arg.Name}' (expected: {(props.Count == 0 ? "none" : string.Join(", ", props.Properties().Select(x => x.Name)))})");
-                    continue;
-                }
-                // "type" may be a single string or an array of alternatives. With no "type" at
-                // all, the value is not type-checked.
-                var types = pd["type"] is JArray ta ? ta.Select(t => (string)t).ToList()
-                    : pd["type"] != null ? new List<string> { (string)pd["type"] } : new List<string>();
-                // The enum is checked only after the type passes, so each argument gets at most
-                // one error. Defaults copied in above are checked like given values.
-                if (types.Count > 0 && !types.Any(t => TypeMatches(t, arg.Value)))
-                    errors.Add($"'{arg.Name}' must be {string.Join(" or ", types)} (got {Describe(arg.Value)})");
-                else if (pd["enum"] is JArray vals && !vals.Any(v => JToken.DeepEquals(v, arg.Value)))
-                    errors.Add($"'{arg.Name}' must be one of {vals.ToString(Formatting.None)} (got {arg.Value.ToString(Formatting.None)})");
-            }
-            return errors;
-        }
-
         /// <summary>
         /// "integer" also accepts a float within 1e-9 of a whole number: 3.0 passes, 3.5 fails.
         /// </summary>

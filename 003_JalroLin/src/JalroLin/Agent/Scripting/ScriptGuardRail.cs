@@ -22,6 +22,10 @@ namespace JalroLin.Agent.Scripting;
 /// </remarks>
 internal static class ScriptGuardRail
 {
+    /// <summary>The class and method a script's entry point must have.</summary>
+    internal const string ScriptClass = "Script";
+    internal const string EntryMethod = "Run";
+
     private static readonly (string Namespace, string Why)[] DeniedNamespaces =
     [
         ("System.Net", "network access is not allowed in scripts"),
