@@ -138,8 +138,14 @@ namespace Torvenex.Verbs
                 sb.AppendLine("TIA Portal: " + (pids.Length == 0 ? "not running" : "running, PID " + string.Join(", ", pids)));
             }
             catch (Exception e) { sb.AppendLine("TIA Portal: unknown — " + e.Message); }
+            if (_index == null)
+                sb.AppendLine("Cache:     none at " + (_cachePath ?? "?") + " (" + (_noCacheReason ?? "not scanned") + ")");
+            else
+            {
+                var stale = _index.StalenessWarning();
+                sb.AppendLine($"Cache:     {_index.Root} ({_index.Manifest.Count} artifacts) — " + (string.IsNullOrEmpty(stale) ? "fresh" : "STALE: " + stale.Trim()));
+            }
             sb.AppendLine("Scanner:   torvenex " + ProductInfo.Version);
-            sb.Append(WorkspaceStatusText());
             return Text(sb.ToString(), false);
         }
 
