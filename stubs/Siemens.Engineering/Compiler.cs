@@ -74,16 +74,30 @@ namespace Siemens.Engineering.Compiler
         {
             switch (_target)
             {
-                case PlcSoftware plc:
-                    return new CompilerResult(new CompilerResultMessage(plc.Name, "",
-                        plc.TypeGroup.AllObjects.Concat(plc.BlockGroup.AllObjects).Select(Node).Where(n => n != null)));
-                case HmiTarget hmi:
-                    return new CompilerResult(new CompilerResultMessage(hmi.Name, "",
-                        hmi.TagFolder.AllObjects.Concat(hmi.ScreenFolder.AllObjects).Select(Node).Where(n => n != null)));
+                case Software software:
+                    return new CompilerResult(Message(software));
+                case Device device:
+                    return new CompilerResult(new CompilerResultMessage(device.Name, "",
+                        device.AllItems().Where(i => i.Software != null).Select(i => Message(i.Software))));
                 case PlcBlock block:
                     return new CompilerResult(Node(block) ?? new CompilerResultMessage(Display(block), "", null));
                 default:
                     throw new NotSupportedException(_target.GetType().Name + " cannot be compiled.");
+            }
+        }
+
+        static CompilerResultMessage Message(Software software)
+        {
+            switch (software)
+            {
+                case PlcSoftware plc:
+                    return new CompilerResultMessage(plc.Name, "", plc.TypeGroup.AllObjects.Concat(plc.BlockGroup.AllObjects).Select(Node).Where(n => n != null));
+                case HmiTarget hmi:
+                    return new CompilerResultMessage(hmi.Name, "", hmi.TagFolder.AllObjects.Concat(hmi.ScreenFolder.AllObjects).Select(Node).Where(n => n != null));
+                case HmiUnified.HmiSoftware unified:
+                    return new CompilerResultMessage(unified.Name, "", unified.Screens.Concat<StoredObject>(unified.DiscreteAlarms).Select(Node).Where(n => n != null));
+                default:
+                    throw new NotSupportedException(software.GetType().Name + " cannot be compiled.");
             }
         }
 
@@ -109,6 +123,7 @@ namespace Siemens.Engineering.Compiler
     internal static class Checks
     {
         static readonly Regex Quoted = new Regex("\"([^\"]+)\"");
+        static readonly Regex ChangeScreen = new Regex(@"ChangeScreen\('((?:[^'\\]|\\.)*)'");
 
         /// <summary>The quoted type names the members of an object's interface use ("UDT_Pump", an FB of a multi-instance).</summary>
         internal static IEnumerable<string> TypesNamed(XElement root) =>
@@ -164,6 +179,28 @@ namespace Siemens.Engineering.Compiler
                         if (target != null && !plcs.Any(p => p.TagNames().Contains(target) || p.BlockNames().Contains(target)))
                             found.Add(new Finding("Tag " + SimaticML.Attribute(tag, "Name"), "The PLC tag \"" + target + "\" is not defined in any PLC of the project."));
                     }
+                    break;
+                }
+                case HmiUnified.HmiScreen screen:
+                {
+                    var hmi = (HmiUnified.HmiSoftware)screen.Folder.Software;
+                    HashSet<string> tags = hmi.TagNames(), screens = new HashSet<string>(hmi.Screens.Select(s => s.Name), StringComparer.OrdinalIgnoreCase);
+                    foreach (var item in SimaticML.Child(screen.Root, "ObjectList")?.Elements() ?? Enumerable.Empty<XElement>())
+                    {
+                        var where = SimaticML.Attribute(item, "Name");
+                        foreach (var tag in item.Elements("TagDynamization").Select(d => (string)d.Attribute("Tag")).Where(t => !string.IsNullOrEmpty(t) && !tags.Contains(t)))
+                            found.Add(new Finding(where, "The HMI tag \"" + tag + "\" is not defined."));
+                        foreach (Match m in item.Elements("Event").SelectMany(e => ChangeScreen.Matches(e.Value).Cast<Match>()))
+                            if (!screens.Contains(m.Groups[1].Value)) found.Add(new Finding(where, "The screen \"" + m.Groups[1].Value + "\" does not exist."));
+                    }
+                    break;
+                }
+                case HmiUnified.HmiDiscreteAlarm alarm:
+                {
+                    var hmi = (HmiUnified.HmiSoftware)alarm.Folder.Software;
+                    if (!hmi.TagNames().Contains(alarm.RaisedStateTag ?? "")) found.Add(new Finding("", "The HMI tag \"" + alarm.RaisedStateTag + "\" is not defined."));
+                    if (hmi.AlarmClasses.Count > 0 && hmi.AlarmClasses.Find(alarm.AlarmClass ?? "") == null)
+                        found.Add(new Finding("", "The alarm class \"" + alarm.AlarmClass + "\" is not defined."));
                     break;
                 }
                 case Hmi.Screen.Screen screen:

@@ -84,6 +84,55 @@ namespace Siemens.Engineering
     [Flags]
     public enum ImportOptions { None = 0, Override = 1 }
 
+    public enum OpenMode { ReadOnly, ReadWrite }
+
+    public enum OperationState { Success, Warning, Error }
+
+    /// <summary>The outcome of an import or a download: its state, its counts and one message per event.</summary>
+    public abstract class OperationResult
+    {
+        internal OperationResult(IEnumerable<OperationMessage> messages)
+        {
+            Messages = messages.ToList();
+            ErrorCount = Messages.Count(m => m.State == OperationState.Error);
+            WarningCount = Messages.Count(m => m.State == OperationState.Warning);
+            State = ErrorCount > 0 ? OperationState.Error : WarningCount > 0 ? OperationState.Warning : OperationState.Success;
+        }
+
+        public OperationState State { get; }
+        public int ErrorCount { get; }
+        public int WarningCount { get; }
+        public IList<OperationMessage> Messages { get; }
+    }
+
+    public sealed class OperationMessage
+    {
+        internal OperationMessage(OperationState state, string message) { State = state; Message = message; }
+        public OperationState State { get; }
+        public string Message { get; }
+    }
+
+    /// <summary>The packages this stand-in uses sit beside it; it is loaded from its own folder, so it finds them there.</summary>
+    internal static class Dependencies
+    {
+        static bool _installed;
+
+        internal static void Ensure()
+        {
+            lock (typeof(Dependencies))
+            {
+                if (_installed) return;
+                _installed = true;
+                var folder = System.IO.Path.GetDirectoryName(typeof(Dependencies).Assembly.Location) ?? ".";
+                AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
+                {
+                    var file = System.IO.Path.Combine(folder, new AssemblyName(args.Name).Name + ".dll");
+                    return System.IO.File.Exists(file) ? Assembly.LoadFrom(file) : null;
+                };
+            }
+        }
+    }
+
     /// <summary>
     /// The reflection surface every object of the stand-in shares: attributes are its public
     /// properties of simple types (plus the free attributes a project file gives it), compositions

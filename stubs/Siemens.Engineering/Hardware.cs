@@ -71,9 +71,12 @@ namespace Siemens.Engineering.HW
                 content, Extra.Select(x => new XAttribute(x.Key, x.Value)), DeviceItems.Select(i => i.Write()));
     }
 
-    public sealed class Device : HardwareObject
+    public sealed class Device : HardwareObject, IEngineeringServiceProvider
     {
         internal Device(IEngineeringObject parent, string name, string typeIdentifier) : base(parent, name, typeIdentifier) { }
+
+        /// <summary>Compiling a device compiles the software on its items.</summary>
+        public T GetService<T>() where T : class, IEngineeringService => new Compiler.Compiler(this) as T;
 
         internal static Device Read(XElement e, IEngineeringObject parent)
         {
@@ -105,7 +108,10 @@ namespace Siemens.Engineering.HW
         public int PositionNumber { get; }
         public bool IsBuiltIn { get; private set; }
         public AddressComposition Addresses { get; }
-        internal Software Software { get; private set; }
+        internal Software Software { get; set; }
+
+        Online.OnlineLink _link;
+        internal Online.OnlineLink Link => _link ?? (_link = new Online.OnlineLink());
 
         /// <summary>The article number, from a catalogue type identifier ("OrderNumber:&lt;article&gt;/&lt;version&gt;").</summary>
         public string OrderNumber => Part(0);
@@ -119,8 +125,11 @@ namespace Siemens.Engineering.HW
             return i < parts.Length ? parts[i] : null;
         }
 
+        /// <summary>The item's software container; a PLC's item also offers going online and downloading.</summary>
         public T GetService<T>() where T : class, IEngineeringService =>
-            typeof(T) == typeof(SoftwareContainer) && Software != null ? new SoftwareContainer(Software) as T : null;
+            (typeof(T) == typeof(SoftwareContainer) && Software != null ? new SoftwareContainer(Software)
+            : Software is SW.PlcSoftware && typeof(T) == typeof(Online.OnlineProvider) ? new Online.OnlineProvider(this)
+            : Software is SW.PlcSoftware && typeof(T) == typeof(Download.DownloadProvider) ? (object)new Download.DownloadProvider(this) : null) as T;
 
         public void Delete()
         {
@@ -141,7 +150,8 @@ namespace Siemens.Engineering.HW
             var softwareName = (string)e.Attribute("SoftwareName") ?? item.Name;
             if (string.Equals(software, "PLC", StringComparison.OrdinalIgnoreCase)) item.Software = new SW.PlcSoftware(item, softwareName);
             else if (string.Equals(software, "HMI", StringComparison.OrdinalIgnoreCase)) item.Software = new Hmi.HmiTarget(item, softwareName);
-            else if (software != null) throw new InvalidDataException("DeviceItem " + item.Name + ": Software is PLC or HMI, not '" + software + "'.");
+            else if (string.Equals(software, "Unified", StringComparison.OrdinalIgnoreCase)) item.Software = new HmiUnified.HmiSoftware(item, softwareName);
+            else if (software != null) throw new InvalidDataException("DeviceItem " + item.Name + ": Software is PLC, HMI or Unified, not '" + software + "'.");
             item.ReadItems(e);
             return item;
         }
@@ -149,7 +159,8 @@ namespace Siemens.Engineering.HW
         internal XElement Write() => Write("DeviceItem",
             new XAttribute("PositionNumber", PositionNumber),
             IsBuiltIn ? new XAttribute("IsBuiltIn", true) : null,
-            Software is SW.PlcSoftware ? new XAttribute("Software", "PLC") : Software != null ? new XAttribute("Software", "HMI") : null,
+            Software is SW.PlcSoftware ? new XAttribute("Software", "PLC") : Software is HmiUnified.HmiSoftware ? new XAttribute("Software", "Unified")
+                : Software != null ? new XAttribute("Software", "HMI") : null,
             Software != null && Software.Name != Name ? new XAttribute("SoftwareName", Software.Name) : null,
             Addresses.Select(a => new XElement("Address", new XAttribute("IoType", a.IoType), new XAttribute("StartAddress", a.StartAddress), new XAttribute("Length", a.Length))));
     }
@@ -273,7 +284,9 @@ namespace Siemens.Engineering.HW
         /// <summary>The category folders, under the names the project keeps them.</summary>
         internal abstract IEnumerable<KeyValuePair<string, StoredFolder>> Roots { get; }
 
-        public T GetService<T>() where T : class, IEngineeringService => new Compiler.Compiler(this) as T;
+        public T GetService<T>() where T : class, IEngineeringService => Service(typeof(T)) as T;
+
+        internal virtual object Service(Type type) => new Compiler.Compiler(this);
     }
 
     /// <summary>The modules the host can plug, from HardwareCatalog.xml beside this assembly.</summary>
@@ -287,7 +300,7 @@ namespace Siemens.Engineering.HW
             if (!File.Exists(file)) return new List<CatalogEntry>();
             return XElement.Load(file).Elements("Entry").Select(e => new CatalogEntry(
                 (string)e.Attribute("ArticleNumber"), (string)e.Attribute("Version"), (string)e.Attribute("Description"),
-                (int?)e.Attribute("InputBytes") ?? 0, (int?)e.Attribute("OutputBytes") ?? 0)).ToList();
+                (int?)e.Attribute("InputBytes") ?? 0, (int?)e.Attribute("OutputBytes") ?? 0, (string)e.Attribute("Software"))).ToList();
         });
 
         /// <summary>The entries whose article number, type identifier or description contain <paramref name="filter"/> (blanks and case ignored).</summary>
@@ -300,15 +313,19 @@ namespace Siemens.Engineering.HW
         internal static CatalogEntry Entry(string typeIdentifier) =>
             Entries.Value.FirstOrDefault(e => Plain(e.TypeIdentifier) == Plain(typeIdentifier));
 
+        /// <summary>The entry of an article in a firmware version; with none given, the article's first entry.</summary>
+        internal static CatalogEntry ByArticle(string article, string version) =>
+            Entries.Value.FirstOrDefault(e => Plain(e.ArticleNumber) == Plain(article) && (version == null || Plain(e.Version) == Plain(version)));
+
         static string Plain(string s) => (s ?? "").Replace(" ", "").ToUpperInvariant();
     }
 
     public sealed class CatalogEntry
     {
-        internal CatalogEntry(string articleNumber, string version, string description, int inputBytes, int outputBytes)
+        internal CatalogEntry(string articleNumber, string version, string description, int inputBytes, int outputBytes, string software)
         {
             ArticleNumber = articleNumber; Version = version; Description = description ?? "";
-            InputBytes = inputBytes; OutputBytes = outputBytes;
+            InputBytes = inputBytes; OutputBytes = outputBytes; Software = software;
         }
 
         public string ArticleNumber { get; }
@@ -317,6 +334,8 @@ namespace Siemens.Engineering.HW
         public string TypeIdentifier => "OrderNumber:" + ArticleNumber + "/" + Version;
         internal int InputBytes { get; }
         internal int OutputBytes { get; }
+        /// <summary>"PLC" for a CPU: plugged by a CAx import, it gets a PLC program.</summary>
+        internal string Software { get; }
     }
 }
 

@@ -13,7 +13,7 @@ using Siemens.Engineering.SW.WatchAndForceTables;
 
 namespace Siemens.Engineering.SW
 {
-    public sealed class PlcSoftware : Software
+    public sealed class PlcSoftware : Software, Library.Types.IUpdateProjectScope
     {
         internal PlcSoftware(DeviceItem item, string name) : base(item, name)
         {
@@ -22,6 +22,7 @@ namespace Siemens.Engineering.SW
             TagTableGroup = new PlcTagTableSystemGroup(this);
             WatchAndForceTableGroup = new PlcWatchAndForceTableSystemGroup(this);
             ExternalSourceGroup = new PlcExternalSourceSystemGroup(this);
+            TextListGroup = new TextLists.PlcTextListSystemGroup(this);
         }
 
         public PlcBlockSystemGroup BlockGroup { get; }
@@ -29,12 +30,23 @@ namespace Siemens.Engineering.SW
         public PlcTagTableSystemGroup TagTableGroup { get; }
         public PlcWatchAndForceTableSystemGroup WatchAndForceTableGroup { get; }
         public PlcExternalSourceSystemGroup ExternalSourceGroup { get; }
+        internal TextLists.PlcTextListSystemGroup TextListGroup { get; }
 
         internal override IEnumerable<KeyValuePair<string, StoredFolder>> Roots => new Dictionary<string, StoredFolder>
         {
             ["Blocks"] = BlockGroup, ["Types"] = TypeGroup, ["TagTables"] = TagTableGroup,
-            ["WatchTables"] = WatchAndForceTableGroup, ["ExternalSources"] = ExternalSourceGroup,
+            ["WatchTables"] = WatchAndForceTableGroup, ["ExternalSources"] = ExternalSourceGroup, ["TextLists"] = TextListGroup,
         };
+
+        internal override object Service(Type type) =>
+            type == typeof(Alarm.PlcAlarmTextListProvider) ? new Alarm.PlcAlarmTextListProvider(this) : base.Service(type);
+
+        /// <summary>The project (left) against what the PLC holds (right); the PLC must be online.</summary>
+        public Compare.CompareResult CompareToOnline()
+        {
+            if (((DeviceItem)Parent).Link.State != Online.OnlineState.Online) throw new InvalidOperationException(Name + " is not online; go online before comparing.");
+            return Online.OnlineRecord.Compare(this);
+        }
 
         /// <summary>The names of the PLC tags and user constants of every tag table.</summary>
         internal HashSet<string> TagNames() => new HashSet<string>(
@@ -83,6 +95,10 @@ namespace Siemens.Engineering.SW.Blocks
     public sealed class PlcBlockComposition : StoredComposition<PlcBlock>
     {
         internal PlcBlockComposition(PlcBlockGroup owner) : base(owner) { }
+
+        /// <summary>A block made from a version of a block type, named as the type.</summary>
+        public PlcBlock CreateFrom(Library.Types.LibraryTypeVersion version, Library.Types.UpdatePathsMode updatePathsMode) => CreateFrom(version);
+        public PlcBlock CreateFrom(Library.Types.LibraryTypeVersion version) => (PlcBlock)((StoredFolder)Owner).CreateFrom(version, false);
     }
 
     public sealed class PlcBlockUserGroupComposition : StoredFolderComposition<PlcBlockUserGroup>
@@ -156,6 +172,10 @@ namespace Siemens.Engineering.SW.Types
     public sealed class PlcTypeComposition : StoredComposition<PlcType>
     {
         internal PlcTypeComposition(PlcTypeGroup owner) : base(owner) { }
+
+        /// <summary>A PLC data type made from a version of a PLC data type type, named as the type.</summary>
+        public PlcType CreateFrom(Library.Types.LibraryTypeVersion version, Library.Types.UpdatePathsMode updatePathsMode) => CreateFrom(version);
+        public PlcType CreateFrom(Library.Types.LibraryTypeVersion version) => (PlcType)((StoredFolder)Owner).CreateFrom(version, true);
     }
 
     public sealed class PlcTypeUserGroupComposition : StoredFolderComposition<PlcTypeUserGroup>

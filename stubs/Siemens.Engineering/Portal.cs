@@ -28,12 +28,14 @@ namespace Siemens.Engineering
             Mode = mode;
             Projects = new ProjectComposition(this);
             HardwareCatalog = new HardwareCatalog(this);
+            GlobalLibraries = new Library.GlobalLibraryComposition(this);
             lock (Live) Live.Add(this);
         }
 
         internal TiaPortalMode Mode { get; }
         public ProjectComposition Projects { get; }
         public HardwareCatalog HardwareCatalog { get; }
+        public Library.GlobalLibraryComposition GlobalLibraries { get; }
 
         /// <summary>The portals running in this process.</summary>
         public static IList<TiaPortalProcess> GetProcesses()
@@ -116,7 +118,7 @@ namespace Siemens.Engineering
     /// An open project. It is read from its files when opened and written back by <see cref="Save"/>;
     /// until then every change lives only here.
     /// </summary>
-    public sealed class Project : EngineeringObject
+    public sealed class Project : EngineeringObject, IEngineeringServiceProvider
     {
         internal const string SoftwareFolder = "Software";
 
@@ -132,6 +134,10 @@ namespace Siemens.Engineering
         public DeviceUserGroupComposition DeviceGroups { get; private set; }
         public DeviceSystemGroup UngroupedDevicesGroup { get; private set; }
         public LanguageSettings LanguageSettings { get; private set; }
+        public Library.ProjectLibrary ProjectLibrary { get; private set; }
+
+        public T GetService<T>() where T : class, IEngineeringService =>
+            typeof(T) == typeof(Cax.CaxProvider) ? new Cax.CaxProvider(this) as T : null;
 
         string Folder => Path.DirectoryName;
 
@@ -197,6 +203,8 @@ namespace Siemens.Engineering
         internal Dictionary<string, ProjectFile> Capture()
         {
             var root = new XElement("Project", LanguageSettings.Write());
+            var library = ProjectLibrary.Write();
+            if (library.HasElements) root.Add(library);
             foreach (var d in Devices) root.Add(d.Write());
             foreach (var g in DeviceGroups) root.Add(g.Write("Group"));
             if (UngroupedDevicesGroup.Devices.Count + UngroupedDevicesGroup.Groups.Count > 0) root.Add(UngroupedDevicesGroup.Write("Ungrouped"));
@@ -217,6 +225,7 @@ namespace Siemens.Engineering
             DeviceGroups = new DeviceUserGroupComposition(this);
             UngroupedDevicesGroup = new DeviceSystemGroup(this, "Ungrouped devices");
             LanguageSettings = new LanguageSettings(this, root.Element("Languages"));
+            ProjectLibrary = new Library.ProjectLibrary(this, root.Element("Library"));
             foreach (var e in root.Elements())
             {
                 if (e.Name == "Device") Devices.Add(Device.Read(e, this));

@@ -129,6 +129,17 @@ namespace Siemens.Engineering
             return existing;
         }
 
+        /// <summary>An object made from a library type version, named as the type.</summary>
+        internal StoredObject CreateFrom(Library.Types.LibraryTypeVersion version, bool plcType)
+        {
+            var type = version?.Type ?? throw new ArgumentNullException(nameof(version));
+            if (type.IsPlcType != plcType)
+                throw new InvalidOperationException("'" + type.Name + "' is " + (type.IsPlcType ? "a PLC data type" : "a block type") + " and is not made in " + System.Name + ".");
+            if (System.AllObjects.Any(o => string.Equals(o.Name, type.Name, StringComparison.OrdinalIgnoreCase)))
+                throw new InvalidOperationException("'" + type.Name + "' already exists in " + System.Name + ".");
+            return Add(version.Instance(type.Name), DateTime.UtcNow, null);
+        }
+
         internal StoredFolder FolderNamed(string name) =>
             Folders.FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
 
