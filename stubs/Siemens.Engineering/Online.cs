@@ -267,7 +267,7 @@ namespace Siemens.Engineering.Download
         internal override bool Answered => CurrentSelection != OverwriteSystemDataSelections.NoAction;
     }
 
-    /// <summary>Asked when the PLC runs: it goes to STOP for the download.</summary>
+    /// <summary>Asked when the download changes a running PLC: it goes to STOP for the download.</summary>
     public sealed class StopModules : DownloadConfiguration
     {
         public StopModulesSelections CurrentSelection { get; set; }
@@ -334,7 +334,7 @@ namespace Siemens.Engineering.Download
             var now = software ? OnlineRecord.Objects(plc) : was;
             var questions = new List<DownloadConfiguration>();
             if (hardware) questions.Add(new OverwriteSystemData());
-            if ((string)before?.Attribute("State") == "Run") questions.Add(new StopModules());
+            if ((string)before?.Attribute("State") == "Run" && (hardware || !now.OrderBy(o => o.Key).SequenceEqual(was.OrderBy(o => o.Key)))) questions.Add(new StopModules());
             if (software && plc.BlockGroup.AllObjects.OfType<SW.Blocks.PlcBlock>().Any(b => b.Kind == "DB"
                     && was.TryGetValue((OnlineRecord.Categories[0], b.Name), out var hash) && hash != now[(OnlineRecord.Categories[0], b.Name)]))
                 questions.Add(new DataBlockReinitialization());

@@ -99,4 +99,155 @@ public class ProVerbTests
         var ex = Assert.Throws<TiaOperationException>(() => Pro("library-use", project, "--global", Library(t.Path, "InWork"), "--type", "FB_Ghost", "--no-backup"));
         Assert.Contains("Library type 'FB_Ghost' not found. Types: UDT_Valve, Valves/FB_Valve", ex.Message);
     }
+
+    [Fact]
+    public void Alarm_texts_go_out_to_an_xlsx_and_come_back_into_another_project()
+    {
+        using var t = new TempDir();
+        var from = Project(Directory.CreateDirectory(Path.Combine(t.Path, "a")).FullName);
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Software(from, "PLC_1", "TextLists")).FullName, "ValveState.xml"), """
+<Document><SW.TextLists.PlcTextList ID="0"><AttributeList><Name>ValveState</Name></AttributeList><ObjectList>
+<Entry From="0" To="0"><Text Culture="en-US">Closed</Text></Entry><Entry From="1" To="3"><Text Culture="de-DE">Offen</Text></Entry>
+</ObjectList></SW.TextLists.PlcTextList></Document>
+""");
+        var xlsx = Path.Combine(t.Path, "texts.xlsx");
+        var r = Pro("alarm-texts-export", from, "--xlsx", xlsx);
+        Assert.Equal(0, r.Code);
+        Assert.Contains("Exported the PLC alarm text lists of PLC_1 to " + xlsx, r.Out);
+
+        var into = Project(Directory.CreateDirectory(Path.Combine(t.Path, "b")).FullName);
+        r = Pro("alarm-texts-import", into, "--xlsx", xlsx, "--no-backup");
+        Assert.Equal(0, r.Code);
+        Assert.Contains("Imported texts.xlsx into PLC_1: state Success", r.Out);
+        var list = File.ReadAllText(Software(into, "PLC_1", "TextLists", "ValveState.xml"));
+        Assert.Contains("<Entry From=\"0\" To=\"0\">\n        <Text Culture=\"en-US\">Closed</Text>", list);
+        Assert.Contains("<Entry From=\"1\" To=\"3\">\n        <Text Culture=\"de-DE\">Offen</Text>", list);
+        Assert.Contains("[Success] ValveState: 2 entries (new list).", File.ReadAllText(Path.Combine(t.Path, "texts.import-log.txt")));
+    }
+
+    [Fact]
+    public void Online_state_names_the_pc_interfaces_and_the_target_interface()
+    {
+        using var t = new TempDir();
+        var r = Pro("online-state", Project(t.Path));
+        Assert.Equal(0, r.Code);
+        Assert.Contains("PLC PLC_1: online state Offline", r.Out);
+        Assert.Contains($"mode PN/IE · PC interface \"{Nic}\" #1\n    target interface \"CPU_1\"", r.Out.ReplaceLineEndings("\n"));
+    }
+
+    static string Nic => NetworkInterface.GetAllNetworkInterfaces()[0].Name;
+
+    [Fact]
+    public void Download_needs_confirmed_and_then_records_what_went_to_the_plc()
+    {
+        using var t = new TempDir();
+        var project = Project(t.Path);
+        var record = Path.Combine(Path.GetDirectoryName(project)!, "Online", "PLC_1.xml");
+        var r = Pro("download", project, "--plc", "PLC_1", "--interface", Nic, "--ip", "192.0.2.1");
+        Assert.Equal(64, r.Code);
+        Assert.False(File.Exists(record));
+
+        r = Pro("download", project, "--plc", "PLC_1", "--interface", Nic, "--ip", "192.0.2.1", "--confirmed");
+        Assert.Equal(0, r.Code);
+        Assert.Contains("Download Success: errors 0, warnings 0", r.Out);
+        Assert.Contains($"Downloaded 3 block(s), 0 PLC data type(s), 1 tag table(s) to PLC_1 through {Nic} #1, target interface CPU_1 at 192.0.2.1.", r.Out);
+        Assert.Contains("PLC_1 is in RUN.", r.Out);
+        Assert.Contains("Address=\"192.0.2.1\"", File.ReadAllText(record));
+
+        // The PLC runs now: a download that changes it needs --allow-stop.
+        File.Delete(Software(project, "PLC_1", "Blocks", "FC_Orphan.xml"));
+        var ex = Assert.Throws<TiaOperationException>(() => Pro("download", project, "--plc", "PLC_1", "--interface", Nic, "--ip", "192.0.2.1", "--confirmed"));
+        Assert.Contains("allow_stop was not set", ex.Message);
+    }
+
+    [Fact]
+    public void Online_compare_reads_the_plc_as_the_last_download_left_it()
+    {
+        using var t = new TempDir();
+        var project = Project(t.Path);
+        Assert.Equal(0, Pro("download", project, "--plc", "PLC_1", "--interface", Nic, "--ip", "192.0.2.1", "--confirmed").Code);
+        var r = Pro("online-compare", project);
+        Assert.Equal(0, r.Code);
+        Assert.Contains("(left = project, right = PLC): FolderContentsIdentical", r.Out);
+        Assert.Contains("No differences: the PLC runs what the project holds.", r.Out);
+
+        File.WriteAllText(Software(project, "PLC_1", "Blocks", "FC_Fill.xml"), Exports.Orphan.Replace("FC_Orphan", "FC_Fill"));
+        File.Delete(Software(project, "PLC_1", "Blocks", "FC_Orphan.xml"));
+        r = Pro("online-compare", project, "--interface", Nic);
+        Assert.Equal(0, r.Code);
+        Assert.Contains("FC_Fill: ObjectsDifferent — changed since the download of", r.Out);
+        Assert.Contains("FC_Orphan: LeftMissing — on the PLC only", r.Out);
+        Assert.Contains("2 element(s) differ.", r.Out);
+    }
+
+    /// <summary>A project with a WinCC Unified HMI (HMI_U) holding one tag table and one alarm class, and a spec for it.</summary>
+    static (string Project, string Spec) Unified(string root, string navigate = "Detail")
+    {
+        var project = Project(root, projectXml: """
+<Project><Languages Active="en-US,de-DE" />
+  <Device Name="Panel_1"><DeviceItem Name="HMI_RT_1" PositionNumber="1" Software="Unified" SoftwareName="HMI_U" /></Device>
+</Project>
+""");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Software(project, "HMI_U", "HmiTags")).FullName, "Tank.xml"), """
+<Document><HmiTagTable><AttributeList><Name>Tank</Name></AttributeList><ObjectList>
+<HmiTag><AttributeList><Name>Tank_Level</Name><DataType>Int</DataType></AttributeList></HmiTag>
+<HmiTag><AttributeList><Name>AlarmWord1</Name><DataType>Word</DataType></AttributeList></HmiTag>
+</ObjectList></HmiTagTable></Document>
+""");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Software(project, "HMI_U", "AlarmClasses")).FullName, "Errors.xml"),
+            "<Document><HmiAlarmClass><AttributeList><Name>Errors</Name></AttributeList></HmiAlarmClass></Document>");
+        var spec = Path.Combine(root, "unified.json");
+        File.WriteAllText(spec, $$"""
+{ "screens": [
+    { "name": "Overview", "width": 1280, "height": 800, "items": [
+      { "type": "HmiText", "name": "title", "left": 10, "top": 5, "text": { "en-US": "Tank", "de-DE": "Behälter" } },
+      { "type": "HmiIOField", "name": "level", "tag": "Tank_Level" },
+      { "type": "HmiButton", "name": "next", "text": "Details", "navigate": "{{navigate}}" },
+      { "type": "HmiCircle", "name": "lamp", "tag": "Ghost", "property": "BackColor" } ] },
+    { "name": "Detail", "items": [ { "type": "HmiButton", "name": "back", "navigate": "Overview" } ] } ],
+  "alarms": [ { "name": "HighLevel", "tag": "AlarmWord1", "bit": 3, "class": "Errors", "text": "Tank level high", "id": 7 },
+              { "name": "Leak", "tag": "AlarmWord1", "bit": 4, "class": "Warnings" } ] }
+""");
+        return (project, spec);
+    }
+
+    [Fact]
+    public void Unified_build_makes_screens_items_and_alarms_and_a_failed_compile_saves_nothing()
+    {
+        using var t = new TempDir();
+        var (project, spec) = Unified(t.Path);
+        var r = Pro("unified-build", project, "--spec", spec, "--no-backup");
+        Assert.Equal(0, r.Code);
+        Assert.Contains("! gen_lamp: HMI tag 'Ghost' does not exist — binding skipped", r.Out);
+        Assert.Contains("! alarm Leak: class 'Warnings' not on this panel (Errors) — skipped", r.Out);
+        Assert.Contains("Unified build on HMI_U: 5 item(s), 2 alarm(s) requested, 2 skipped, 0 hand-made item(s) preserved.", r.Out);
+        Assert.Contains("HMI compile: Success — errors 0, warnings 0", r.Out);
+        var overview = File.ReadAllText(Software(project, "HMI_U", "Screens", "Overview.xml"));
+        Assert.Contains("<Item Culture=\"de-DE\">&lt;body&gt;&lt;p&gt;Behälter&lt;/p&gt;&lt;/body&gt;</Item>", overview);
+        Assert.Contains("<TagDynamization Property=\"ProcessValue\" Tag=\"Tank_Level\" />", overview);
+        Assert.Contains("ChangeScreen('Detail', '~');</Event>", overview);
+        Assert.Contains("<RaisedStateTagBitNumber>3</RaisedStateTagBitNumber>", File.ReadAllText(Software(project, "HMI_U", "DiscreteAlarms", "HighLevel.xml")));
+
+        File.WriteAllText(spec, File.ReadAllText(spec).Replace("\"navigate\": \"Detail\"", "\"navigate\": \"Trends\""));
+        r = Pro("unified-build", project, "--spec", spec, "--no-backup");
+        Assert.Equal(1, r.Code);
+        Assert.Contains("The screen \"Trends\" does not exist.", r.Out);
+        Assert.Equal(overview, File.ReadAllText(Software(project, "HMI_U", "Screens", "Overview.xml")));
+    }
+
+    [Fact]
+    public void Unified_build_what_if_writes_nothing()
+    {
+        using var t = new TempDir();
+        var (project, spec) = Unified(t.Path);
+        var before = File.ReadAllText(project);
+        var r = Pro("unified-build", project, "--spec", spec, "--what-if");
+        Assert.Equal(0, r.Code);
+        Assert.Contains("Screen Overview: 4 item(s) generated so far", r.Out);
+        Assert.Contains("WHAT-IF: nothing saved. The project file is unchanged.", r.Out);
+        Assert.DoesNotContain("Backup", r.Out);
+        Assert.Equal(before, File.ReadAllText(project));
+        Assert.False(Directory.Exists(Software(project, "HMI_U", "Screens")));
+        Assert.Empty(Directory.GetFiles(t.Path, "*.zip"));
+    }
 }
