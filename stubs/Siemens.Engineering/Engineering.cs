@@ -10,7 +10,9 @@
 // groups) and the external sources as they were given. A project is read when opened and written
 // when saved; export writes what it holds, import reads SimaticML in, external sources are turned
 // into blocks from the SCL units they hold, and compiling checks that every block, tag and type a
-// project object names exists.
+// project object names exists. The project file also keeps the project library; a PLC's alarm text
+// lists and a WinCC Unified HMI are files under Software/ too; what a download brought to a PLC is
+// recorded in Online/ beside them (Cax.cs, Library.cs, TextLists.cs, Online.cs, Unified.cs).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -126,8 +128,10 @@ namespace Siemens.Engineering
                 var folder = System.IO.Path.GetDirectoryName(typeof(Dependencies).Assembly.Location) ?? ".";
                 AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
                 {
-                    var file = System.IO.Path.Combine(folder, new AssemblyName(args.Name).Name + ".dll");
-                    return System.IO.File.Exists(file) ? Assembly.LoadFrom(file) : null;
+                    // The host's own assemblies are the resolver's (OpennessResolver) to give.
+                    var name = new AssemblyName(args.Name).Name;
+                    var file = System.IO.Path.Combine(folder, name + ".dll");
+                    return !name.StartsWith("Siemens", StringComparison.Ordinal) && System.IO.File.Exists(file) ? Assembly.LoadFrom(file) : null;
                 };
             }
         }
