@@ -119,7 +119,7 @@ public class ProVerbTests
         r = Pro("alarm-texts-import", into, "--xlsx", xlsx, "--no-backup");
         Assert.Equal(0, r.Code);
         Assert.Contains("Imported texts.xlsx into PLC_1: state Success", r.Out);
-        var list = File.ReadAllText(Software(into, "PLC_1", "TextLists", "ValveState.xml"));
+        var list = File.ReadAllText(Software(into, "PLC_1", "TextLists", "ValveState.xml")).ReplaceLineEndings("\n");
         Assert.Contains("<Entry From=\"0\" To=\"0\">\n        <Text Culture=\"en-US\">Closed</Text>", list);
         Assert.Contains("<Entry From=\"1\" To=\"3\">\n        <Text Culture=\"de-DE\">Offen</Text>", list);
         Assert.Contains("[Success] ValveState: 2 entries (new list).", File.ReadAllText(Path.Combine(t.Path, "texts.import-log.txt")));
