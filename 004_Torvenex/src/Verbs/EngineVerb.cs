@@ -108,6 +108,9 @@ ENVIRONMENT
 
         static NamedPipeServerStream CreatePipe(string name)
         {
+            // Off Windows the pipe is a socket that only its owner can open; no access rule applies.
+            if (!OperatingSystem.IsWindows())
+                return new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly, 64 * 1024, 64 * 1024);
             // Only the current user and LocalSystem get access; with explicit rules, other local
             // accounts cannot open the pipe.
             var security = new PipeSecurity();

@@ -118,8 +118,9 @@ public static class Program
         policy    show prints the effective policy (machine policy over workspace policy) with the
                   file behind every value; exit 2 when a policy file is invalid. init writes a
                   commented example policy.json into the workspace or, with --machine (elevated
-                  prompt; folder restricted to administrators), %ProgramData%\JalroLin. Without a
-                  policy, plc_download / plc_online / plc_compare_online are refused: --allow-online.
+                  prompt; folder restricted to administrators), %ProgramData%\JalroLin. Online tools
+                  (plc_download / plc_online / plc_compare_online) run unless a policy sets
+                  "allow_online": false; --allow-online writes it true.
                   An existing file is replaced only with --force (a timestamped copy is kept).
         journal   verify checks the hash chain of a workspace journal (who did what, approved by
                   whom); export writes it as JSON lines or --csv. Same as 'torvenex journal'.
@@ -245,7 +246,7 @@ public static class Program
         torvenexDir ??= ToolDir;
         var verb = McpVerb.ForCache(cachePath);
         var launcher = new ProcessEngineLauncher(torvenexDir, idleMinutes);
-        var oneShotExe = Path.Combine(torvenexDir, "torvenex.exe");
+        var oneShotExe = Path.Combine(torvenexDir, EngineRouter.ProgramFile("torvenex.exe"));
         // The first delegate builds one EngineClient per flavour through the shared launcher. The
         // second is the one-shot torvenex.exe path, used when UseEngine is false.
         var router = new EngineRouter(flavour => new EngineClient(flavour, launcher),

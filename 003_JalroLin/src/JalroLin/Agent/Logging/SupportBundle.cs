@@ -62,7 +62,6 @@ internal sealed class SupportBundle
     public static SupportBundle ForThisMachine(Func<string?> doctor, Func<string?> license)
     {
         var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         return new SupportBundle
         {
             AgentConfigPath = AgentConfig.DefaultPath(),
@@ -70,7 +69,7 @@ internal sealed class SupportBundle
             LogDirectory = AgentLog.DefaultDirectory(),
             InstallLogPath = string.IsNullOrEmpty(localAppData) ? null : Path.Combine(localAppData, "JalroLin", "install-init.log"),
             SelftestDirectory = CapabilityRegistry.SelftestDir,
-            PolicyPath = string.IsNullOrEmpty(programData) ? null : Path.Combine(programData, "JalroLin", "policy.json"),
+            PolicyPath = JalroLin.Core.Policy.PolicyEngine.DefaultMachinePath(),
             Doctor = doctor,
             License = license,
         };
