@@ -198,32 +198,15 @@ namespace Torvenex.Verbs
         private (int exit, string output) RunChildVerb(string[] argv, JToken id, JToken progressToken, StreamWriter protocolOut)
         {
             var self = Environment.ProcessPath;
-            var psi = new ProcessStartInfo
-            {
-                UseShellExecute = false, CreateNoWindow = true,
-                RedirectStandardOutput = true, RedirectStandardError = true,
-                StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
-            };
             // Under `dotnet torvenex.dll` the process is the dotnet host: the child gets the same
             // entry assembly.
             if (string.Equals(Path.GetFileNameWithoutExtension(self), "dotnet", StringComparison.OrdinalIgnoreCase))
-            {
-                psi.FileName = self;
-                psi.Arguments = WindowsArgv.Join(new[] { System.Reflection.Assembly.GetEntryAssembly().Location }.Concat(argv).ToArray());
-            }
-            else
-            {
-                psi.FileName = self;
-                psi.Arguments = WindowsArgv.Join(argv);
-            }
+                argv = new[] { System.Reflection.Assembly.GetEntryAssembly().Location }.Concat(argv).ToArray();
 
-            var output = new StringBuilder();
             int lines = 0;
-            void OnLine(string line)
+            return RunProcess(self, argv, line =>
             {
-                if (line == null) return;
-                int n;
-                lock (output) { output.AppendLine(line); n = ++lines; }
+                int n = Interlocked.Increment(ref lines);
                 if (progressToken == null || protocolOut == null) return;
                 var note = new JObject
                 {
@@ -231,8 +214,27 @@ namespace Torvenex.Verbs
                     ["params"] = new JObject { ["progressToken"] = progressToken, ["progress"] = n, ["message"] = line },
                 };
                 lock (_stdoutLock) protocolOut.WriteLine(note.ToString(Formatting.None));
-            }
+            });
+        }
 
+        /// <summary>Runs a program to its end, collecting stdout and stderr; each line also goes
+        /// to <paramref name="onLine"/> as it comes.</summary>
+        internal static (int exit, string output) RunProcess(string file, IEnumerable<string> argv, Action<string> onLine)
+        {
+            var psi = new ProcessStartInfo(file)
+            {
+                UseShellExecute = false, CreateNoWindow = true,
+                RedirectStandardOutput = true, RedirectStandardError = true,
+                StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
+            };
+            foreach (var a in argv) psi.ArgumentList.Add(a);
+            var output = new StringBuilder();
+            void OnLine(string line)
+            {
+                if (line == null) return;
+                lock (output) output.AppendLine(line);
+                onLine?.Invoke(line);
+            }
             using (var p = new Process { StartInfo = psi })
             {
                 p.OutputDataReceived += (_, e) => OnLine(e.Data);
@@ -241,7 +243,7 @@ namespace Torvenex.Verbs
                 p.BeginOutputReadLine();
                 p.BeginErrorReadLine();
                 p.WaitForExit();
-                return (p.ExitCode, output.ToString());
+                lock (output) return (p.ExitCode, output.ToString());
             }
         }
     }

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text;
 using Newtonsoft.Json.Linq;
 using JalroLin.Core.Runtime;
 
@@ -68,28 +67,7 @@ internal sealed class EngineRouter : IDisposable
     public static (int, string) RunOneShot(string exe, string[] argv, Action<string>? onLine)
     {
         if (!File.Exists(exe)) throw new FileNotFoundException($"{exe} is not there", exe);
-        var psi = new ProcessStartInfo(exe)
-        {
-            UseShellExecute = false, CreateNoWindow = true,
-            RedirectStandardOutput = true, RedirectStandardError = true,
-            StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
-        };
-        foreach (var a in argv) psi.ArgumentList.Add(a);
-        var output = new StringBuilder();
-        void OnLine(string? line)
-        {
-            if (line == null) return;
-            lock (output) output.AppendLine(line);
-            onLine?.Invoke(line);
-        }
-        using var p = new Process { StartInfo = psi };
-        p.OutputDataReceived += (_, e) => OnLine(e.Data);
-        p.ErrorDataReceived += (_, e) => OnLine(e.Data);
-        p.Start();
-        p.BeginOutputReadLine();
-        p.BeginErrorReadLine();
-        p.WaitForExit();
-        lock (output) return (p.ExitCode, output.ToString());
+        return Torvenex.Verbs.McpVerb.RunProcess(exe, argv, onLine);
     }
 
     /// <summary>Lets go of a project an engine holds open (before a backup or restore touches
