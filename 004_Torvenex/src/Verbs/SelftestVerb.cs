@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -83,17 +82,7 @@ EXIT CODES
                 return (((bool?)result["isError"] ?? false) ? 1 : 0, (string)result["content"]?[0]?["text"]);
             }
             if (argv.Length >= 1 && argv[0] == "@agent")
-            {
-                var psi = new ProcessStartInfo(AgentPath()) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-                foreach (var a in argv.Skip(1)) psi.ArgumentList.Add(a);
-                using (var p = Process.Start(psi))
-                {
-                    var stderr = p.StandardError.ReadToEndAsync();
-                    string stdout = p.StandardOutput.ReadToEnd();
-                    p.WaitForExit();
-                    return (p.ExitCode, stdout + stderr.Result);
-                }
-            }
+                return McpVerb.RunProcess(AgentPath(), argv.Skip(1), null);
             var output = new StringWriter();
             int code = Runner.Dispatch(argv, output, allowDelegate: false);
             return (code, output.ToString());

@@ -161,7 +161,7 @@ namespace JalroLin.Core.Workspace
         /// <summary>The stored verdict of a finding, or null when the store does not know it.</summary>
         public string VerdictOf(string fingerprint) => (string)Find(fingerprint)?["verdict"];
 
-        /// <summary>A person has given the finding a verdict, so audits stop listing it.</summary>
+        /// <summary>A person has given the finding a verdict; audits still list it, marked settled.</summary>
         public bool IsSettled(string fingerprint) => VerdictOf(fingerprint) is string v && v != "open";
 
         /// <summary>
