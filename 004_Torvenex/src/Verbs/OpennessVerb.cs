@@ -11,7 +11,8 @@ namespace Torvenex.Verbs
 {
     /// <summary>
     /// The generic Openness explorer on a project: browse an object, read or set an attribute, run
-    /// an action. The answer goes to a result file as JSON, which the MCP tools openness_* read.
+    /// an action. The answer goes to a result file as JSON, which the MCP tools openness_* read,
+    /// or without one to the output.
     /// </summary>
     public sealed class OpennessVerb : IVerb
     {
@@ -23,12 +24,12 @@ namespace Torvenex.Verbs
             get
             {
                 return
-@"torvenex openness <project.apXX> browse|get|set|invoke --path=<ObjectPath> --result-file=<json> [options]
+@"torvenex openness <project.apXX> browse|get|set|invoke --path=<ObjectPath> [--result-file=<json>] [options]
 
 Walks the project's Openness object model by path. browse lists an object (its attributes,
 compositions and actions) or a composition; get reads one attribute; set writes one; invoke
 runs an action. The answer is written to the result file as JSON: {""ok"": true, ...} or
-{""ok"": false, ""error"": ...}.
+{""ok"": false, ""error"": ...}; without --result-file it is written to the output.
 
 PATH
   From the Project, segments separated by '/', one ['name'] or [0-based position] per segment,
@@ -41,7 +42,7 @@ OPTIONS
   --name=<attr|action>    get/set: the attribute (or '@Attribute' in the path); invoke: the action.
   --value-json=<json>     set: the value, in the JSON shape get returns.
   --args-json=<json>      invoke: the arguments, a JSON array (by position) or object (by name).
-  --result-file=<json>    Where the answer is written (required).
+  --result-file=<json>    Where the answer is written (default: the output).
   --no-backup             set/invoke: skip the backup zip (not recommended).
   --backup-dir=<dir>      set/invoke: where the backup zip goes (default: beside the project folder).
   --allow-tia-running     Proceed although a TIA Portal process is running.
@@ -63,9 +64,7 @@ EXIT CODES
             if (action != "browse" && action != "get" && action != "set" && action != "invoke")
                 throw new ArgumentException("unknown action '" + action + "' (browse, get, set or invoke)");
             string resultFile = args.GetString("result-file", null);
-            if (string.IsNullOrWhiteSpace(resultFile) || resultFile == "true")
-                throw new ArgumentException("--result-file=<json> is required");
-            resultFile = Path.GetFullPath(resultFile);
+            resultFile = string.IsNullOrWhiteSpace(resultFile) || resultFile == "true" ? null : Path.GetFullPath(resultFile);
             string path = args.GetString("path", "");
             if (path == "true") path = "";
             string name = args.GetString("name", null);
@@ -114,7 +113,7 @@ EXIT CODES
                 result["error"] = ex.GetBaseException().Message;
             }
             if (backup != null) result["backup"] = backup;
-            AtomicFile.WriteAllText(resultFile, result.ToString(Formatting.Indented) + "\n");
+            if (resultFile != null) AtomicFile.WriteAllText(resultFile, result.ToString(Formatting.Indented) + "\n");
             log.WriteLine(result.ToString(Formatting.Indented));
             return (bool)result["ok"] ? 0 : 1;
         }

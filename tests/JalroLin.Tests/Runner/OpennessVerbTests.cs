@@ -30,6 +30,10 @@ public sealed class OpennessVerbTests : IDisposable
         Assert.Equal(0, browse.Code);
         Assert.True((bool)browse.Result["ok"]!);
         Assert.Contains("BlockGroup", browse.Result.ToString());
+        // Without --result-file the answer goes to the output.
+        var printed = StandIn.Run(new OpennessVerb(), project, "browse", "--path=plc:", "--depth=1");
+        Assert.Equal(0, printed.Code);
+        Assert.Contains(browse.Result.ToString(), printed.Out);
 
         var get = Openness(project, "get", "--path=plc:PLC_1/BlockGroup/Blocks[\"FC_Fill\"]@Name");
         Assert.Equal(0, get.Code);
