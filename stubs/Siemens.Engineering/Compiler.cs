@@ -1,6 +1,7 @@
 // STAND-IN (see Engineering.cs): compiling. The stand-in has no code generator; compiling checks
-// what a compiler first checks, that every block, tag and type an object names exists, and reports
-// each miss as an error under the object that makes it.
+// what a compiler first checks, that every block, tag and type an object names exists (or is one of
+// the host's system blocks that JalroLin's generated code calls), and reports each miss as an error
+// under the object that makes it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -125,6 +126,9 @@ namespace Siemens.Engineering.Compiler
         static readonly Regex Quoted = new Regex("\"([^\"]+)\"");
         static readonly Regex ChangeScreen = new Regex(@"ChangeScreen\('((?:[^'\\]|\\.)*)'");
 
+        /// <summary>The host's system blocks that the built-in equipment templates call.</summary>
+        static readonly HashSet<string> SystemBlocks = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "TON_TIME" };
+
         /// <summary>The quoted type names the members of an object's interface use ("UDT_Pump", an FB of a multi-instance).</summary>
         internal static IEnumerable<string> TypesNamed(XElement root) =>
             SimaticML.Descendants(SimaticML.Child(root, "AttributeList"), "Member")
@@ -157,7 +161,7 @@ namespace Siemens.Engineering.Compiler
                         foreach (var call in SimaticML.Descendants(units[i], "CallInfo"))
                         {
                             var name = (string)call.Attribute("Name");
-                            if (!string.IsNullOrEmpty(name) && !blocks.Contains(name))
+                            if (!string.IsNullOrEmpty(name) && !blocks.Contains(name) && !SystemBlocks.Contains(name))
                                 found.Add(new Finding("Network " + (i + 1), "The block \"" + name + "\" is not defined."));
                         }
                     }
