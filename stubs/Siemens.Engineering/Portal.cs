@@ -153,20 +153,21 @@ namespace Siemens.Engineering
             var written = new HashSet<string>(StringComparer.Ordinal);
             foreach (var pair in files)
             {
-                var full = System.IO.Path.Combine(Folder, pair.Key.Replace('/', System.IO.Path.DirectorySeparatorChar));
+                var full = System.IO.Path.Combine(Folder, pair.Key.TrimEnd('/').Replace('/', System.IO.Path.DirectorySeparatorChar));
                 written.Add(full);
+                if (pair.Key.EndsWith("/", StringComparison.Ordinal)) { Directory.CreateDirectory(full); continue; }
                 if (File.Exists(full) && File.ReadAllText(full) == pair.Value.Content) continue;
                 Directory.CreateDirectory(System.IO.Path.GetDirectoryName(full));
                 File.WriteAllText(full, pair.Value.Content);
                 if (pair.Key != Path.Name) File.SetLastWriteTimeUtc(full, pair.Value.Modified);
             }
-            // What the project no longer holds leaves its folder, and so do the folders it emptied.
+            // What the project no longer holds leaves its folder, and so do the folders it emptied (but for its empty groups).
             var software = System.IO.Path.Combine(Folder, SoftwareFolder);
             if (!Directory.Exists(software)) return;
             foreach (var file in Directory.GetFiles(software, "*", SearchOption.AllDirectories))
                 if (!written.Contains(file)) File.Delete(file);
             foreach (var dir in Directory.GetDirectories(software, "*", SearchOption.AllDirectories).OrderByDescending(d => d.Length))
-                if (!Directory.EnumerateFileSystemEntries(dir).Any()) Directory.Delete(dir);
+                if (!written.Contains(dir) && !Directory.EnumerateFileSystemEntries(dir).Any()) Directory.Delete(dir);
         }
 
         /// <summary>Closes the project; what was not saved is dropped.</summary>
@@ -184,7 +185,7 @@ namespace Siemens.Engineering
 
         // ---- the project as files
 
-        /// <summary>The project file and every file under Software/, as they are on disk.</summary>
+        /// <summary>The project file and every file under Software/, as they are on disk; an empty folder as "folder/".</summary>
         Dictionary<string, ProjectFile> ReadDisk()
         {
             var files = new Dictionary<string, ProjectFile>(StringComparer.Ordinal)
@@ -196,6 +197,9 @@ namespace Siemens.Engineering
                 foreach (var file in Directory.GetFiles(software, "*", SearchOption.AllDirectories))
                     files[file.Substring(Folder.Length + 1).Replace(System.IO.Path.DirectorySeparatorChar, '/')] =
                         new ProjectFile(File.ReadAllText(file), File.GetLastWriteTimeUtc(file));
+            if (Directory.Exists(software))
+                foreach (var dir in Directory.GetDirectories(software, "*", SearchOption.AllDirectories).Where(d => !Directory.EnumerateFileSystemEntries(d).Any()))
+                    files[dir.Substring(Folder.Length + 1).Replace(System.IO.Path.DirectorySeparatorChar, '/') + "/"] = new ProjectFile("", Directory.GetLastWriteTimeUtc(dir));
             return files;
         }
 

@@ -152,9 +152,10 @@ namespace Siemens.Engineering
 
         // ---- the files
 
-        /// <summary>Adds this folder's objects to <paramref name="files"/> under <paramref name="path"/>.</summary>
+        /// <summary>Adds this folder's objects to <paramref name="files"/> under <paramref name="path"/>; an empty user group as "path/".</summary>
         internal void Collect(string path, IDictionary<string, ProjectFile> files)
         {
+            if (Parent is StoredFolder && !Objects.Any() && !Folders.Any()) files[path + "/"] = new ProjectFile("", DateTime.UtcNow);
             foreach (var o in Objects) files[path + "/" + o.FileName] = new ProjectFile(o.Content, o.ModifiedDate);
             foreach (var f in Folders) f.Collect(path + "/" + SimaticML.SafeFileName(f.Name), files);
         }
@@ -166,6 +167,7 @@ namespace Siemens.Engineering
             foreach (var pair in files.Where(p => p.Key.StartsWith(prefix, StringComparison.Ordinal)).OrderBy(p => p.Key, StringComparer.Ordinal))
             {
                 var rest = pair.Key.Substring(prefix.Length);
+                if (rest.Length == 0) continue;
                 var slash = rest.IndexOf('/');
                 if (slash < 0)
                 {
