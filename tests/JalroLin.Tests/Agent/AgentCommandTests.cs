@@ -213,8 +213,9 @@ public sealed class AgentCommandTests : IDisposable
         Assert.Equal("fail", (string)r["status"]!);
         Assert.Contains("'script' needs an active JalroLin license", (string)r["detail"]!);
 
-        Assert.Equal(0, Main("selftest-scripts", "--part=extensions", "--project=" + project, "--out=" + report));
-        Assert.Equal("skip", (string)JObject.Parse(File.ReadAllText(report))["status"]!);
+        // The built-in extension compiles and stops there too.
+        Assert.Equal(1, Main("selftest-scripts", "--part=extensions", "--project=" + project, "--out=" + report));
+        Assert.Contains("'script' needs an active JalroLin license", (string)JObject.Parse(File.ReadAllText(report))["detail"]!);
         Assert.Equal(64, Main("selftest-scripts", "--part=scripts"));
     }
 }

@@ -55,7 +55,8 @@ public sealed class ExtensionTests : IDisposable
         var list = Text(verb.InvokeTool("extension_list", new JObject { ["query"] = "block names" }));
         Assert.Contains("block_names", list);
         Assert.Contains("workspace", list);
-        Assert.Contains("No extension matches", Text(verb.InvokeTool("extension_list", new JObject { ["query"] = "watch tables" })));
+        // The built-in one names no origin after its category.
+        Assert.Matches(@"- watch_tables_list  \[script/read\] unverified  watch_tables\r?\n", Text(verb.InvokeTool("extension_list", new JObject { ["query"] = "watch tables" })));
 
         var show = Text(verb.InvokeTool("extension_show", new JObject { ["id"] = "block_names" }));
         Assert.Contains("Tia.Blocks", show);
