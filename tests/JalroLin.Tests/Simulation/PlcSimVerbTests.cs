@@ -57,14 +57,15 @@ public class PlcSimVerbTests : IDisposable
         Assert.Equal(0, start.Code);
         Assert.Contains("Line1: Run", start.Out);
         Assert.Contains("Line1  Run", Run("list").Out);
-        Download("Line1", ("Start", "Bool"), ("Speed", "Int16"), ("Level", "Float"));
+        Download("Line1", ("Start", "Bool"), ("Speed", "Int16"), ("Level", "Float"), ("Mode", "WChar"));
 
-        Assert.Equal(0, Run("write", "--instance", "Line1", "--set", "{\"Start\":true,\"Speed\":1500,\"Level\":2.5}").Code);
-        var read = Run("read", "--instance", "Line1", "--tags", "Start, Speed,Level");
+        Assert.Equal(0, Run("write", "--instance", "Line1", "--set", "{\"Start\":true,\"Speed\":1500,\"Level\":2.5,\"Mode\":\"A\"}").Code);
+        var read = Run("read", "--instance", "Line1", "--tags", "Start, Speed,Level,Mode");
         Assert.Equal(0, read.Code);
         Assert.Contains("Start = true", read.Out);
         Assert.Contains("Speed = 1500", read.Out);
         Assert.Contains("Level = 2.5", read.Out);
+        Assert.Contains("Mode = \"A\"", read.Out);
 
         // A tag the program does not have fails alone; the others are still read.
         var partial = Run("read", "--instance", "Line1", "--tags", "Speed,Nope");

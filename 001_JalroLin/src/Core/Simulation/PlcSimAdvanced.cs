@@ -233,9 +233,11 @@ namespace JalroLin.Core.Simulation
                 throw new NotSupportedException($"{tag}: data type {type} is not supported by the harness");
             var v = Invoke(_instance.GetType(), _instance, "Read" + s, tag);
             // Float is widened to double so the JSON value keeps a numeric type JValue handles
-            // consistently; other types go through unchanged.
+            // consistently, a Char or WChar is read back as the character (a string); other types
+            // go through unchanged.
             return v is bool b ? (JToken)new JValue(b)
                  : v is float f ? new JValue((double)f)
+                 : v is char c ? new JValue(c.ToString())
                  : new JValue(v);
         }
 
