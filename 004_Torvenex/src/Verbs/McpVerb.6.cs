@@ -465,6 +465,7 @@ namespace Torvenex.Verbs
                     "template_show runs SclSelfCheck on it.",
                     Props(("block",  "string",  "FB name or id in the cache."),
                           ("id",     "string",  "New template id (lower_snake_case)."),
+                          ("out",    "string",  "Template library folder (default: <workspace>/templates; required without a workspace)."),
                           ("overwrite", "boolean", "Replace an existing folder.")),
                     new[] { "block", "id" })
             };
