@@ -327,7 +327,7 @@ namespace Torvenex.Verbs
                 if (calls.Count == 0) return Text(banner + $"'{block}' calls nothing.", false);
                 var sb = new StringBuilder();
                 sb.AppendLine($"'{block}' calls {calls.Count} block(s):");
-                foreach (var c in calls) sb.AppendLine($"  {c["block_type"],-6} {c["target"]}");
+                foreach (var c in calls) sb.AppendLine($"  {c["block_type"],-6} {c["target"]}" + (c["instance"] != null ? $"   instance: {c["instance"]}" : ""));
                 return Text(banner + sb, false);
             }
             case "unreachable_blocks":
