@@ -143,7 +143,7 @@ namespace Torvenex.Verbs
             else
             {
                 var stale = _index.StalenessWarning();
-                sb.AppendLine($"Cache:     {_index.Root} ({_index.Manifest.Count} artifacts) — " + (string.IsNullOrEmpty(stale) ? "fresh" : "STALE: " + stale.Trim()));
+                sb.AppendLine($"Cache:     {_index.Root} ({_index.Manifest.Count} artifacts) — " + (string.IsNullOrEmpty(stale) ? "fresh" : stale.Trim()));
             }
             sb.AppendLine("Scanner:   torvenex " + ProductInfo.Version);
             return Text(sb.ToString(), false);
