@@ -820,8 +820,11 @@ namespace JalroLin.Services
             bool all = string.IsNullOrWhiteSpace(plc) && string.IsNullOrWhiteSpace(hmi);
             if (all) softwares.AddRange(Targets<PlcSoftware>().Select(t => t.Software));
             else if (!string.IsNullOrWhiteSpace(plc)) softwares.Add(Plc(plc));
-            if (all) softwares.AddRange(Targets<HmiTarget>().Select(t => t.Software));
-            else if (!string.IsNullOrWhiteSpace(hmi)) softwares.Add(Hmi(hmi));
+            // Classic and WinCC Unified HMIs.
+            var hmis = Targets<Software>().Where(t => t.Software is HmiTarget || t.Software.GetType().FullName.IndexOf("Unified", StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+            if (all) softwares.AddRange(hmis.Select(t => t.Software));
+            else if (!string.IsNullOrWhiteSpace(hmi)) softwares.Add(hmis.Count == 0 ? throw new NotSupportedException("The project has no HMI station.")
+                : TargetResolver.Pick(hmis, t => t.Name, t => new[] { t.Item, t.Device }, hmi, "HMI").Software);
             foreach (Software sw in softwares)
                 Add(report, sw.Name, sw.GetService<ICompilable>(), knowledge);
             return report;

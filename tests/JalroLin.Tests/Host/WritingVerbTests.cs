@@ -109,12 +109,17 @@ END_ORGANIZATION_BLOCK
     public void Compile_writes_what_fails_to_the_result_json_and_refuses_an_unknown_block()
     {
         using var t = new TempDir();
-        var project = Project(t.Path);
+        var project = Project(t.Path, projectXml: OnePlc.Replace("</Project>", "<Device Name=\"Panel_U\"><DeviceItem Name=\"RT_U\" PositionNumber=\"1\" Software=\"Unified\" SoftwareName=\"HMI_U\" /></Device></Project>"));
         File.WriteAllText(Software(project, "PLC_1", "Blocks", "FC_Bad.xml"), Exports.Fill.Replace("FC_Fill", "FC_Bad").Replace("TankLevel", "Valve"));
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Software(project, "HMI_U", "DiscreteAlarms")).FullName, "A1.xml"),
+            "<Document><HmiDiscreteAlarm><AttributeList><Name>A1</Name><RaisedStateTag>Ghost</RaisedStateTag></AttributeList></HmiDiscreteAlarm></Document>");
         var json = Path.Combine(t.Path, "compile.json");
         var r = Run(new CompileVerb(), project, "--no-backup", "--result-json=" + json);
         Assert.Equal(2, r.Code);
-        var message = JObject.Parse(File.ReadAllText(json))["messages"]!.Single();
+        Assert.Contains("\"Ghost\"", Run(new CompileVerb(), project, "--no-backup", "--hmi=HMI_U").Out);
+        var messages = JObject.Parse(File.ReadAllText(json))["messages"]!;
+        Assert.Equal("HMI_U", (string)messages.Last()["target"]!);
+        var message = messages.First();
         Assert.Equal("FC_Bad", (string)message["block"]!);
         Assert.Equal(1, (int)message["network"]!);
         Assert.Contains("\"Valve\"", (string)message["text"]!);
