@@ -58,6 +58,8 @@ internal sealed class AgentConfig
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var tmp = path + ".tmp";
         File.WriteAllText(tmp, JsonConvert.SerializeObject(this, Formatting.Indented));
+        // Only this user may read the token off Windows (the profile folder guards it on Windows).
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(tmp, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         File.Move(tmp, path, overwrite: true);
     }
 
@@ -69,8 +71,6 @@ internal sealed class AgentConfig
         if (!rotate && !string.IsNullOrEmpty(cfg.HttpToken)) return cfg.HttpToken;
         cfg.HttpToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
         cfg.Save();
-        // Only this user may read the token off Windows (the profile folder guards it on Windows).
-        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(DefaultPath(), UnixFileMode.UserRead | UnixFileMode.UserWrite);
         return cfg.HttpToken;
     }
 }
