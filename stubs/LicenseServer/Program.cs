@@ -51,7 +51,8 @@ Console.WriteLine($"licence server stand-in on http://127.0.0.1:{port} (refuses 
 app.Run();
 return 0;
 
-// "1.2.0" > "1.2.0-beta.1" > "1.1.9": numeric parts first, then a release above its pre-releases.
+// "1.2.0" > "1.2.0-beta.12" > "1.2.0-beta.3" > "1.1.9": numeric parts first, then a release above its
+// pre-releases, which compare their numeric identifiers as numbers.
 static bool Newer(string? a, string? b)
 {
     static (Version Number, string? Pre) Parse(string? v)
@@ -66,5 +67,6 @@ static bool Newer(string? a, string? b)
     var (nb, pb) = Parse(b);
     if (na != nb) return na > nb;
     if (pa == null || pb == null) return pa == null && pb != null;
-    return string.CompareOrdinal(pa, pb) > 0;
+    static string Padded(string p) => System.Text.RegularExpressions.Regex.Replace(p, @"(?<=^|\.)\d+(?=\.|$)", m => m.Value.PadLeft(20, '0'));
+    return string.CompareOrdinal(Padded(pa), Padded(pb)) > 0;
 }
