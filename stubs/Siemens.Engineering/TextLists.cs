@@ -103,7 +103,8 @@ namespace Siemens.Engineering.SW.Alarm
         /// <summary>
         /// Each list the workbook names gets the entries the workbook holds for it (a new list is made);
         /// an existing list is replaced only with <see cref="ImportOptions.Override"/>. Rows that cannot be
-        /// read are left out with a warning; every step is written to a log beside the workbook.
+        /// read are left out with a warning, a range whose To is below its From with an error; every step
+        /// is written to a log beside the workbook.
         /// </summary>
         public AlarmTextImportResult ImportFromXlsx(FileInfo path, ImportOptions importOptions)
         {
@@ -138,6 +139,7 @@ namespace Siemens.Engineering.SW.Alarm
                         continue;
                     }
                     var to = int.TryParse(Cell(r, "To"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var t) ? t : from;
+                    if (to < from) { log.Add(new OperationMessage(OperationState.Error, name + ": a row whose To (" + to + ") is below its From (" + from + "); left out.")); continue; }
                     entries.Add(new XElement("Entry", new XAttribute("From", from), new XAttribute("To", to),
                         languages.Where(c => !string.IsNullOrEmpty(Cell(r, c))).Select(c => new XElement("Text", new XAttribute("Culture", c), Cell(r, c)))));
                 }

@@ -436,7 +436,7 @@ namespace JalroLin.Services
             // Override replaces existing text entries with the XLSX values.
             var opts = Enum("Siemens.Engineering.ImportOptions", "Override");
             var log = Call(provider, "ImportFromXlsx", file, opts);
-            return $"Imported {file.Name} into {NameOf(plc)}: state {Get(log, "State")}; log {Get(log, "LogFilePath")}";
+            return $"Imported {file.Name} into {NameOf(plc)}: State: {Get(log, "State")}; log {Get(log, "LogFilePath")}";
         }
 
         // ----------------------------------------------------------------------------- download

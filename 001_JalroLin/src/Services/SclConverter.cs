@@ -1931,9 +1931,9 @@ namespace JalroLin.Services
 
         private static string GetMlText(XElement parent, string compositionName)
         {
-            // This returns the first non-empty Text in any language, searching all descendants. A
-            // network's text may therefore come from a nested element.
-            return parent.Descendants()
+            // This returns the first non-empty Text in any language of the element's own texts (its
+            // ObjectList), never those of a network or other element inside it.
+            return parent.Elements("ObjectList").Elements()
                 .Where(e => e.Name.LocalName == "MultilingualText" && e.Attribute("CompositionName")?.Value == compositionName)
                 .SelectMany(t => t.Descendants().Where(e => e.Name.LocalName == "Text"))
                 .Select(e => e.Value?.Trim())

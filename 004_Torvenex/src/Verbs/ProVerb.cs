@@ -167,8 +167,9 @@ SAFETY
                 return 1;
             }
 
-            // After a compare that went online through an interface, release the project.
-            if (action == "online-compare" && !string.IsNullOrWhiteSpace(args.GetString("interface")))
+            // After a what-if (its changes stay unsaved in the open project) or a compare that went
+            // online through an interface, release the project.
+            if (whatIf || action == "online-compare" && !string.IsNullOrWhiteSpace(args.GetString("interface")))
                 SessionCoordinator.ReleaseProject?.Invoke(path);
 
             var result = ProResult.FromLines(lines);

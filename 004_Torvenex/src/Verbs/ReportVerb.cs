@@ -58,7 +58,7 @@ EXAMPLES
             string outDir = args.GetString("out", null);
             if (string.IsNullOrEmpty(outDir))
                 outDir = Path.Combine(
-                    Path.GetDirectoryName(Path.GetFullPath(wsPath.TrimEnd(Path.DirectorySeparatorChar))) ?? ".",
+                    Path.GetDirectoryName(Path.GetFullPath(index.Root.TrimEnd(Path.DirectorySeparatorChar))) ?? ".",
                     "torvenex-report");
 
             outDir = Path.GetFullPath(outDir);

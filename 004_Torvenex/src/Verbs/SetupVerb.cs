@@ -38,7 +38,7 @@ OPTIONS
 
             // The agent is preferred only when it sits beside this executable; otherwise the
             // server runs as this torvenex.exe with the 'mcp' verb.
-            var agentExe = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "torvenex-agent.exe");
+            var agentExe = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), OperatingSystem.IsWindows() ? "torvenex-agent.exe" : "torvenex-agent");
             var spec = new McpServerSpec
             {
                 Name = args.GetString("name") ?? "jalrolin",
@@ -53,7 +53,10 @@ OPTIONS
             }
             else
             {
-                spec.Command = System.Reflection.Assembly.GetExecutingAssembly().Location;
+                // The running program; under `dotnet torvenex.dll` the dotnet host with the dll first.
+                spec.Command = Environment.ProcessPath;
+                if (string.Equals(Path.GetFileNameWithoutExtension(spec.Command), "dotnet", StringComparison.OrdinalIgnoreCase))
+                    spec.Args.Add(System.Reflection.Assembly.GetEntryAssembly().Location);
                 spec.Args.AddRange(new[] { "mcp", "--torvenex", torvenex });
             }
 
@@ -68,6 +71,7 @@ OPTIONS
                     "claude" => McpClient.ClaudeDesktop,
                     "cursor" => McpClient.Cursor,
                     "vscode" or "code" => McpClient.VsCode,
+                    "claude-code" => McpClient.ClaudeCode,
                     _ => throw new ArgumentException($"unknown client '{c}'")
                 });
 

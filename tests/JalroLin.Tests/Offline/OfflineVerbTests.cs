@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.IO;
+using Newtonsoft.Json.Linq;
 using Torvenex;
 using Torvenex.Verbs;
 
@@ -52,12 +54,38 @@ public class OfflineVerbTests
     public void Scl_turns_a_block_into_scl()
     {
         using var t = new TempDir();
-        var exports = Exports.Write(t.Path);
-        var r = Run(new SclVerb(), Path.Combine(exports, "PLC_1", "Blocks", "FC_Fill.xml"));
+        var file = Path.Combine(Exports.Write(t.Path), "PLC_1", "Blocks", "FC_Fill.xml");
+        // A network's title stays on the network; the block has none of its own.
+        File.WriteAllText(file, Exports.Fill.Replace("</AttributeList></SW.Blocks.CompileUnit>", "</AttributeList><ObjectList><MultilingualText CompositionName=\"Title\"><ObjectList><MultilingualTextItem><AttributeList><Text>Fill it</Text></AttributeList></MultilingualTextItem></ObjectList></MultilingualText></ObjectList></SW.Blocks.CompileUnit>"));
+        var r = Run(new SclVerb(), file);
         Assert.Equal(0, r.Code);
+        Assert.Contains("// Network 1: Fill it", r.Out);
+        Assert.DoesNotContain("// Title:", r.Out);
         Assert.Contains("FUNCTION \"FC_Fill\"", r.Out);
         Assert.Contains("END_FUNCTION", r.Out);
         Assert.Contains("TankLevel", r.Out);
+    }
+
+    [Fact]
+    public void Setup_writes_the_running_program_as_the_command()
+    {
+        using var t = new TempDir();
+        // torvenex as built, no agent beside it, started as its apphost and as `dotnet torvenex.dll`.
+        var bin = AppContext.BaseDirectory.Replace(Path.Combine("tests", "JalroLin.Tests"), "004_Torvenex");
+        JToken Entry(string file, params string[] first)
+        {
+            var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true };
+            foreach (var a in first.Concat(new[] { "setup", "--torvenex", t.Path, "--client", "claude-code" })) psi.ArgumentList.Add(a);
+            psi.Environment["CLAUDE_CONFIG_DIR"] = t.Path;
+            using (var p = Process.Start(psi)!) { p.StandardOutput.ReadToEnd(); p.WaitForExit(); Assert.Equal(0, p.ExitCode); }
+            return JObject.Parse(File.ReadAllText(Path.Combine(t.Path, ".claude.json")))["mcpServers"]!["jalrolin"]!;
+        }
+        var e = Entry(Path.Combine(bin, "torvenex"));
+        Assert.Equal(Path.Combine(bin, "torvenex"), (string)e["command"]!);
+        Assert.Equal("mcp", (string)e["args"]![0]!);
+        e = Entry("dotnet", Path.Combine(bin, "torvenex.dll"));
+        Assert.Equal("dotnet", Path.GetFileName((string)e["command"]!));
+        Assert.Equal(new[] { Path.Combine(bin, "torvenex.dll"), "mcp" }, e["args"]!.Take(2).Select(x => (string)x!));
     }
 
     [Fact]

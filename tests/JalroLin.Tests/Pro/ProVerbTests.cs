@@ -118,11 +118,23 @@ public class ProVerbTests
         var into = Project(Directory.CreateDirectory(Path.Combine(t.Path, "b")).FullName);
         r = Pro("alarm-texts-import", into, "--xlsx", xlsx, "--no-backup");
         Assert.Equal(0, r.Code);
-        Assert.Contains("Imported texts.xlsx into PLC_1: state Success", r.Out);
+        Assert.Contains("Imported texts.xlsx into PLC_1: State: Success", r.Out);
         var list = File.ReadAllText(Software(into, "PLC_1", "TextLists", "ValveState.xml")).ReplaceLineEndings("\n");
         Assert.Contains("<Entry From=\"0\" To=\"0\">\n        <Text Culture=\"en-US\">Closed</Text>", list);
         Assert.Contains("<Entry From=\"1\" To=\"3\">\n        <Text Culture=\"de-DE\">Offen</Text>", list);
         Assert.Contains("[Success] ValveState: 2 entries (new list).", File.ReadAllText(Path.Combine(t.Path, "texts.import-log.txt")));
+
+        // A range whose To is below its From fails the import: exit 1, nothing saved.
+        File.WriteAllText(Path.Combine(Software(from, "PLC_1", "TextLists"), "Bad.xml"), """
+<Document><SW.TextLists.PlcTextList ID="0"><AttributeList><Name>Bad</Name></AttributeList><ObjectList>
+<Entry From="3" To="1"><Text Culture="en-US">Odd</Text></Entry></ObjectList></SW.TextLists.PlcTextList></Document>
+""");
+        var bad = Path.Combine(t.Path, "bad.xlsx");
+        Assert.Equal(0, Pro("alarm-texts-export", from, "--xlsx", bad).Code);
+        r = Pro("alarm-texts-import", into, "--xlsx", bad, "--no-backup");
+        Assert.Equal(1, r.Code);
+        Assert.Contains("Imported bad.xlsx into PLC_1: State: Error", r.Out);
+        Assert.False(File.Exists(Software(into, "PLC_1", "TextLists", "Bad.xml")));
     }
 
     [Fact]

@@ -8,9 +8,13 @@ using Torvenex.Verbs;
 namespace JalroLin.Tests.Restore;
 
 /// <summary>The restore verb on a project folder made by hand with one restore point (holding "v1")
-/// and a later change ("v2").</summary>
-public class RestoreVerbTests
+/// and a later change ("v2"). A test may set the backups' clock, so the class is in the "Process" collection.</summary>
+[Collection("Process")]
+public class RestoreVerbTests : IDisposable
 {
+    readonly Func<DateTime> _clock = ProjectBackup.UtcNow;
+    public void Dispose() => ProjectBackup.UtcNow = _clock;
+
     static (int Code, string Out) Run(params string[] argv)
     {
         var o = new StringWriter();
@@ -42,14 +46,18 @@ public class RestoreVerbTests
     public void Restore_into_a_new_folder_leaves_the_project()
     {
         using var t = new TempDir();
+        // Two backups in one second: the second (-2.zip, holding "v2") is the newest.
+        ProjectBackup.UtcNow = () => new DateTime(2024, 1, 31, 14, 25, 0, DateTimeKind.Utc);
         var project = Project(t);
-        var r = Run(project);
+        var newer = ProjectBackup.Create(project, null, null, "pre-write").ZipPath;
+        var r = Run(project, "--backup", "latest");
         Assert.Equal(0, r.Code);
         var restored = Directory.GetDirectories(t.Path, "Line1_restored_*").Single();
         var copy = Directory.GetFiles(restored, "Line1.ap21", SearchOption.AllDirectories).Single();
         Assert.Contains(copy, r.Out);
-        Assert.Equal("v1", File.ReadAllText(copy));
+        Assert.Equal("v2", File.ReadAllText(copy));
         Assert.Equal("v2", File.ReadAllText(project));
+        Assert.NotEqual(newer, Assert.Single(ProjectBackup.Prune(project, null, 1)));
     }
 
     [Fact]

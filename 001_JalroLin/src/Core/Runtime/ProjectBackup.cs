@@ -157,8 +157,9 @@ namespace JalroLin.Core.Runtime
                 }
                 found.Add(info);
             }
-            // Entries with equal timestamps are ordered by path, so the order is stable for Prune.
-            return found.OrderByDescending(b => b.CreatedUtc).ThenByDescending(b => b.ZipPath, StringComparer.Ordinal).ToList();
+            // Entries with equal timestamps (one second) put the higher counter first: X-2.zip is
+            // newer than X.zip, X-10.zip than X-9.zip. Prune keeps the same order.
+            return found.OrderByDescending(b => b.CreatedUtc).ThenByDescending(b => b.ZipPath.Length).ThenByDescending(b => b.ZipPath, StringComparer.Ordinal).ToList();
         }
 
         /// <summary>
