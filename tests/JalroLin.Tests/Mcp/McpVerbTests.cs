@@ -84,6 +84,25 @@ public sealed class McpVerbTests : IDisposable
     }
 
     [Fact]
+    public void Export_docs_writes_one_document_without_links_to_report_pages()
+    {
+        var exports = Exports.Write(_dir.Path);
+        File.WriteAllText(Path.Combine(exports, "PLC_1", "Blocks", "FB_Tank.xml"), """
+<Document><SW.Blocks.FB ID="0"><AttributeList><Interface><Sections xmlns="http://www.siemens.com/automation/Openness/SW/Interface/v5">
+<Section Name="Static"><Member Name="Motor" Datatype="&quot;UDT_Motor&quot;" /><Member Name="Setup" Datatype="Struct"><Member Name="Speed" Datatype="Real" /></Member></Section>
+</Sections></Interface><Name>FB_Tank</Name><Number>1</Number><ProgrammingLanguage>SCL</ProgrammingLanguage></AttributeList></SW.Blocks.FB></Document>
+""");
+        var cache = Path.Combine(_dir.Path, ".torvenex");
+        ProjectScanner.Scan(exports, cache);
+        var file = Path.Combine(_dir.Path, "docs", "plant.md");
+        Assert.Null(Call(McpVerb.ForCache(cache), "export_docs", new JObject { ["output_file"] = file })["isError"]);
+        var md = File.ReadAllText(file);
+        Assert.Contains("| Motor | \"UDT_Motor\" |", md);
+        Assert.DoesNotContain("](./", md);
+        Assert.Contains("| \u00a0\u00a0Speed | Real |", md);
+    }
+
+    [Fact]
     public void A_long_answer_pages_with_continue_id()
     {
         var verb = Served();

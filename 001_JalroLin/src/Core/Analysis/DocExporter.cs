@@ -62,7 +62,7 @@ namespace JalroLin.Core.Analysis
                     sb.AppendLine();
                     sb.AppendLine("| Member | Type | Start | Comment |");
                     sb.AppendLine("|---|---|---|---|");
-                    Reporting.MarkdownReport.AppendMembers(sb, section["members"] as JArray, 0);
+                    Members(sb, section["members"] as JArray, 0);
                     sb.AppendLine();
                 }
                 var calls = index.Calls(name);
@@ -124,6 +124,15 @@ namespace JalroLin.Core.Analysis
                    "table{border-collapse:collapse;margin:0.5em 0}th,td{border:1px solid #999;padding:2px 6px;text-align:left}" +
                    "pre{background:#f4f4f4;padding:6px;white-space:pre-wrap}h2{page-break-before:auto;border-bottom:1px solid #ccc}</style>\n" +
                    "</head><body>\n" + Markdig.Markdown.ToHtml(markdown, pipeline) + "</body></html>\n";
+        }
+
+        static void Members(StringBuilder sb, JArray members, int depth)
+        {
+            foreach (var m in (members ?? new JArray()).OfType<JObject>())
+            {
+                sb.AppendLine($"| {new string('\u00a0', depth * 2)}{Cell(m["name"])} | {Cell(m["type"])} | {Cell(m["start_value"])} | {Cell(m["comment"])} |");
+                Members(sb, m["members"] as JArray, depth + 1);
+            }
         }
 
         /// <summary>A table cell: no line breaks, and a pipe cannot end the cell.</summary>

@@ -798,7 +798,7 @@ namespace JalroLin.Core.Reporting
             return sb.ToString();
         }
 
-        internal static void AppendMembers(StringBuilder sb, JArray members, int depth)
+        private static void AppendMembers(StringBuilder sb, JArray members, int depth)
         {
             if (members == null) return;
             foreach (var m in members.OfType<JObject>())
