@@ -12,8 +12,8 @@ public static class ProjectDiff
     {
         // Duplicate ids within one snapshot collapse to the first manifest entry. Ids are matched
         // case-insensitively, so ids differing only in case count as the same block.
-        var left  = a.Manifest.Where(e => Match(e, filter)).GroupBy(e => (string)e["id"]).ToDictionary(g => g.Key, g => g.First(), System.StringComparer.OrdinalIgnoreCase);
-        var right = b.Manifest.Where(e => Match(e, filter)).GroupBy(e => (string)e["id"]).ToDictionary(g => g.Key, g => g.First(), System.StringComparer.OrdinalIgnoreCase);
+        var left  = a.Manifest.Where(e => Match(e, filter)).GroupBy(e => (string)e["id"] ?? "", System.StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), System.StringComparer.OrdinalIgnoreCase);
+        var right = b.Manifest.Where(e => Match(e, filter)).GroupBy(e => (string)e["id"] ?? "", System.StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), System.StringComparer.OrdinalIgnoreCase);
         var changes = new List<Change>();
         foreach (var r in right.Where(r => !left.ContainsKey(r.Key)))
             changes.Add(new Change { Id = r.Key, Name = (string)r.Value["name"], Type = (string)r.Value["type"], Kind = "added" });
