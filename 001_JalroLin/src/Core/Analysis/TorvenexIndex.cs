@@ -346,7 +346,7 @@ namespace JalroLin.Core.Analysis
                 // twice.
                 bool classified = hasStl || hasGraph || lossy || isProtected;
                 if (!classified && (Eq(fid, "projection_partial") || Eq(fid, "unrepresentable") || Eq(fid, "absent")))
-                    report.OtherUnreadable++;
+                { report.OtherUnreadable++; classified = true; }
 
                 // mention scan only when a symbol is being asked about; covers the
                 // SCL text of STL/GRAPH networks and of lossy, opaque or partial ones
@@ -355,12 +355,14 @@ namespace JalroLin.Core.Analysis
                     {
                         string nfid = (string)n["fidelity"];
                         // "opaque" is accepted here at network level but is not counted by the
-                        // block-level tallies above. A network can therefore contribute a mention
-                        // while its block adds to no counter, unless the block also qualifies some
-                        // other way.
+                        // block-level tallies above. A block not yet counted that contributes a
+                        // mention this way is counted once in OtherUnreadable.
                         bool opaque = pd(n, "STL") || pd(n, "GRAPH") || Eq(nfid, "lossy") || Eq(nfid, "opaque") || Eq(nfid, "projection_partial");
                         if (opaque && Contains((string)n["scl"], symbol))
+                        {
                             report.TextMentions.Add(string.Format("{0} network {1} ({2})", name, (int?)n["index"] ?? 0, (string)n["language"] ?? lang));
+                            if (!classified) { report.OtherUnreadable++; classified = true; }
+                        }
                     }
             }
             return report;
