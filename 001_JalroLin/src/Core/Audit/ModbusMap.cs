@@ -50,7 +50,7 @@ namespace JalroLin.Core.Audit
                     int count = int.Parse(arr.Groups[2].Value) - int.Parse(arr.Groups[1].Value) + 1;
                     string et = arr.Groups[3].Value.Trim().Trim('"');
                     // Bool arrays pack 8 per byte from a fresh byte: 10 elements take 2 bytes.
-                    if (et.Equals("Bool", StringComparison.OrdinalIgnoreCase)) { Align(ref bytePos, ref bitPos, false); bytePos += (count + 7) / 8; }
+                    if (et.Equals("Bool", StringComparison.OrdinalIgnoreCase)) { Align(ref bytePos, ref bitPos, true); bytePos += (count + 7) / 8; }
                     else { if (!Size.TryGetValue(et, out int es)) { return false; } Align(ref bytePos, ref bitPos, true); bytePos += count * es; }
                     continue;
                 }
