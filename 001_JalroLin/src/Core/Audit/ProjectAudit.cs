@@ -253,7 +253,7 @@ namespace JalroLin.Core.Audit
                 RegexOptions.IgnoreCase);
             // Matches a named parameter assigned a decimal or 16# literal, or any P#DB pointer
             // literal. A symbolic argument such as dbNumber := DB_NO does not match.
-            var literal = new Regex(@"(dbNumber|byteOffset|bitOffset|srcBlock|dstBlock|area)\s*:=\s*(16#)?\d+|P#DB\d+", RegexOptions.IgnoreCase);
+            var literal = new Regex(@"(dbNumber|byteOffset|bitOffset|srcBlock|dstBlock)\s*:=\s*(16#)?\d+|P#DB\d+", RegexOptions.IgnoreCase);
             foreach (JObject r in code)
                 foreach (var net in Networks(r))
                     foreach (Match m in poke.Matches(StripComments(net.Text)))
