@@ -64,7 +64,7 @@ namespace JalroLin.Core.Generation.Hmi
                 t.C(new E("MultilingualTextItem", "Items")
                     .A("Culture", Cultures[i])
                     .A("Text", string.IsNullOrEmpty(texts[i]) ? null
-                        : "&lt;body&gt;&lt;p&gt;" + Esc(texts[i]) + "&lt;/p&gt;&lt;/body&gt;"));
+                        : "&lt;body&gt;&lt;p&gt;" + Esc(Esc(texts[i])) + "&lt;/p&gt;&lt;/body&gt;"));
             return t;
         }
 
