@@ -478,7 +478,7 @@ namespace JalroLin.Core.Generation.Model
                 var s = i.T.Signals.FirstOrDefault(x => x.Param.Equals(name, StringComparison.OrdinalIgnoreCase));
                 // A signal maps to its I/O tag only when it is wired. Otherwise the instance-DB
                 // path is used.
-                if (s != null && i.Io.ContainsKey(s.Role)) return TagName(i, s);
+                if (s != null && i.Io.TryGetValue(s.Role, out var lit) && !string.IsNullOrWhiteSpace(lit)) return TagName(i, s);
                 return "\"" + idb + "\"." + name;
             }
             var cases = new JArray();
