@@ -189,7 +189,7 @@ namespace JalroLin.Core.Generation.Templates
             // Without a BEGIN line the whole stripped source is treated as body. Header and
             // declaration text then count toward symbols and block words.
             string body = bodyStart.Success ? b.Substring(bodyStart.Index) : b;
-            foreach (var m in Regex.Matches(body, @"#([A-Za-z_][A-Za-z0-9_]*)").Cast<Match>().Select(m => m.Groups[1].Value).Distinct(System.StringComparer.OrdinalIgnoreCase))
+            foreach (var m in Regex.Matches(body, @"(?<![A-Za-z0-9_#])#([A-Za-z_][A-Za-z0-9_]*)").Cast<Match>().Select(m => m.Groups[1].Value).Distinct(System.StringComparer.OrdinalIgnoreCase))
                 if (!names.Contains(m)) p.Add("#" + m + " is used but not declared");
 
             var words = Regex.Matches(body, @"\b[A-Za-z_]+\b").Cast<Match>().Select(m => m.Value.ToUpperInvariant()).ToList();
