@@ -351,6 +351,10 @@ namespace JalroLin.Core.Openness
             }
 
             // Well-known structs — the same round-trippable text ToJson writes.
+            if (b == typeof(char))
+            {
+                return char.Parse(Str(token, b));
+            }
             if (b == typeof(DateTime))
             {
                 return DateTime.Parse(Str(token, b), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
