@@ -44,7 +44,10 @@ namespace JalroLin.Core.Policy
                 // A path that cannot be normalised is skipped, which leaves that file unguarded.
                 try { full = Path.GetFullPath(p); }
                 catch (Exception ex) when (ex is ArgumentException || ex is NotSupportedException || ex is PathTooLongException) { continue; }
-                if (!policies.ContainsKey(full)) policies[full] = Read(full);
+                if (policies.ContainsKey(full)) continue;
+                byte[] content = Read(full);
+                // A file that exists but cannot be read is not recorded as absent; it is skipped.
+                if (content != null || !File.Exists(full)) policies[full] = content;
             }
             return new ProtectedFileGuard(appr, Decisions(appr), policies);
         }
