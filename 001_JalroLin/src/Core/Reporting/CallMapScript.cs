@@ -86,7 +86,7 @@ function diagCallMap(){
     const dead = unreach.has(m.name);
     const col = TYPE_COLOR[m.type] || '#94a3b8';
     const badFid = b.fidelity && b.fidelity!=='native' && b.fidelity!=='derived';
-    s += `<g class=""nd cmnode${dead?' miss':''}"" data-n=""${esc(m.name)}"" onclick=""go('${esc(m.name)}')""
+    s += `<g class=""nd cmnode${dead?' miss':''}"" data-n=""${esc(m.name)}"" onclick=""go(this.dataset.n)""
         transform=""translate(${p.x},${p.y})"">
       <rect width=""${p.w}"" height=""${p.h}"" rx=""7""${dead?' stroke-dasharray=\""5 3\""':''}/>
       <rect width=""4"" height=""${p.h}"" rx=""2"" fill=""${col}""/>
