@@ -867,9 +867,9 @@ function diagTagFlow(sym){
 
   const hub = '◆ ' + sym;
   BY[hub] = {type:'PlcTagTable', name:hub};        // colour the hub like a tag
-  const nodes = [...W, hub, ...R], edges = [];
+  const nodes = [...new Set([...W, hub, ...R])], edges = [];
   W.forEach(w => edges.push([w, hub]));
-  R.forEach(r => edges.push([hub, r]));
+  R.forEach(r => { if(!W.has(r)) edges.push([hub, r]); });
   const html = renderGraph(nodes, edges, {roots: [...W], gapX: 170});
   delete BY[hub];
   return html;
@@ -1177,7 +1177,8 @@ function highlightView(q){
   const v = document.querySelector('#view');
   const walker = document.createTreeWalker(v, NodeFilter.SHOW_TEXT, {
     acceptNode: n => (n.nodeValue && n.nodeValue.trim().length &&
-                      !['SCRIPT','STYLE','MARK'].includes(n.parentNode.nodeName))
+                      !['SCRIPT','STYLE','MARK'].includes(n.parentNode.nodeName) &&
+                      !n.parentNode.closest('svg'))
         ? NodeFilter.FILTER_ACCEPT : NodeFilter.FILTER_REJECT
   });
 
@@ -1473,6 +1474,7 @@ function systemMapView(){
   });
 
   const CANVW = x + 16;
+  if(IORAIL) maxY = Math.max(maxY, 34 + tagTables.length*46);
 
   // ── data bus: global DBs along the bottom ──────────────────────────────
   const dbPos = {};
@@ -1667,7 +1669,7 @@ function diagCallMap(){
   const cols = {};
   code.forEach(m => { const L = cmLayer(m.name); (cols[L] = cols[L] || []).push(m.name); });
   Object.values(cols).forEach(a => a.sort((x,y)=>{
-    const nx=(BY[x].number||''), ny=(BY[y].number||'');
+    const nx=((BY[x]||{}).number||''), ny=((BY[y]||{}).number||'');
     return nx.localeCompare(ny, undefined, {numeric:true});
   }));
 
@@ -1712,7 +1714,7 @@ function diagCallMap(){
   // nodes — rich metadata
   code.forEach(m => {
     const p = pos[m.name]; if(!p) return;
-    const b = BY[m.name];
+    const b = BY[m.name] || {};
     const nets = (b.networks||[]).length;
     const calls = (b.calls||[]).length;
     const dead = unreach.has(m.name);
@@ -1778,7 +1780,7 @@ function universeView(){
 
   const cols={};
   code.forEach(m=>{ const L=layer(m.name); (cols[L]=cols[L]||[]).push(m.name); });
-  Object.values(cols).forEach(a=>a.sort((x,y)=>((BY[x].number||'')+'').localeCompare((BY[y].number||'')+'',undefined,{numeric:true})));
+  Object.values(cols).forEach(a=>a.sort((x,y)=>(((BY[x]||{}).number||'')+'').localeCompare(((BY[y]||{}).number||'')+'',undefined,{numeric:true})));
   const layers=Object.keys(cols).map(Number).sort((a,b)=>a-b);
 
   const pos={}, colX={};
@@ -1878,7 +1880,7 @@ function universeView(){
     s+=`<text x=""${colX[L]+NW/2}"" y=""${PAD+11}"" text-anchor=middle class=colh>${LNAME[L]} (${cols[L].length})</text>`;
   });
   code.forEach(m=>{ const p=pos[m.name]; if(!p) return;
-    const b=BY[m.name], nets=(b.networks||[]).length, calls=(b.calls||[]).length, dead=unreach.has(m.name);
+    const b=BY[m.name]||{}, nets=(b.networks||[]).length, calls=(b.calls||[]).length, dead=unreach.has(m.name);
     const col=TYPE_COLOR[m.type]||'#94a3b8';
     const inst=(XREF.instances[m.name]||[]).length;
     s+=`<g class=""nd cmnode${dead?' miss':''}"" data-n=""${esc(m.name)}"" onclick=""go(${jsa(m.name)})"" transform=""translate(${p.x},${p.y})"">
