@@ -89,7 +89,7 @@ namespace JalroLin.Core.Reporting
                 // placed.Add runs inside the filter, so a name already drawn in an earlier layer
                 // is dropped here and lands in one subgraph only; the sort is by the number as
                 // text, so "10" orders before "9".
-                var layer = callable.Where(layers[li].Item2).Where(e => placed.Add((string)e.SelectToken("name"))).OrderBy(e => (string)e.SelectToken("number"), StringComparer.OrdinalIgnoreCase).ToList();
+                var layer = callable.Where(layers[li].Item2).Where(e => (string)e.SelectToken("name") != null && placed.Add((string)e.SelectToken("name"))).OrderBy(e => (string)e.SelectToken("number"), StringComparer.OrdinalIgnoreCase).ToList();
                 if (layer.Count == 0) continue;
                     sb.AppendLine($"  subgraph L{li} [\"{layers[li].Item1} &nbsp;({layer.Count})\"]");
                 sb.AppendLine("  direction TB");
@@ -102,7 +102,7 @@ namespace JalroLin.Core.Reporting
             }
 
             // System blocks & instructions
-            var leftover = callable.Where(e => !placed.Contains((string)e.SelectToken("name"))).OrderBy(e => (string)e.SelectToken("name")).ToList();
+            var leftover = blocks.Where(e => edges.Any(x => string.Equals(x.to, (string)e.SelectToken("name"), StringComparison.OrdinalIgnoreCase)) && placed.Add((string)e.SelectToken("name"))).OrderBy(e => (string)e.SelectToken("name")).ToList();
             if (leftover.Count > 0)
             {
                 sb.AppendLine($"  subgraph LSYS [\"System &amp; instructions &nbsp;({leftover.Count})\"]");
@@ -113,7 +113,7 @@ namespace JalroLin.Core.Reporting
                 sb.AppendLine();
             }
 
-            foreach (var e in obs)
+            foreach (var e in obs.Where(x => (string)x.SelectToken("name") != null))
                 sb.AppendLine($"  SUM --> {nodes[(string)e.SelectToken("name")]}");
             sb.AppendLine();
 
