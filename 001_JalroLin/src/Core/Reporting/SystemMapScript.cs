@@ -82,6 +82,7 @@ function systemMapView(){
   });
 
   const CANVW = x + 16;
+  if(IORAIL) maxY = Math.max(maxY, 34 + tagTables.length*46);
 
   // ── data bus: global DBs along the bottom ──────────────────────────────
   const dbPos = {};
