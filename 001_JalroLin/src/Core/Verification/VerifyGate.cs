@@ -161,7 +161,7 @@ namespace JalroLin.Core.Verification
                     if (before == after) continue;
                     // Counts only manifest entries with no record load, so a block counts as
                     // declared here only when its own name or id matches a target. Block
-                    // membership through an FB instance is counted separately by changedHere.
+                    // membership through an FB instance is counted separately by changedHere and removedHere.
                     int added = right.Values.Count(e => (string)e["type"] == type && !left.ContainsKey((string)e["id"]) && Covered(e, null));
                     int removed = left.Values.Count(e => (string)e["type"] == type && !right.ContainsKey((string)e["id"]) && Covered(e, null));
                     // Added blocks that only qualify through their FB instance (InstanceOfName is
@@ -169,9 +169,11 @@ namespace JalroLin.Core.Verification
                     // counted both here and in added.
                     int changedHere = right.Values.Count(e => (string)e["type"] == type && !left.ContainsKey((string)e["id"]) && !Covered(e, null)
                         && Covered(e, candidate.LoadRecord(e)));
-                    // A material move is the net of all three.
-                    if (after - before != added + changedHere - removed)
-                        scan.Fail($"{type}: {before} → {after} (declared {added + changedHere - removed:+#;-#;0})");
+                    int removedHere = left.Values.Count(e => (string)e["type"] == type && !right.ContainsKey((string)e["id"]) && !Covered(e, null)
+                        && Covered(e, baseline.LoadRecord(e)));
+                    // A material move is the net of all four.
+                    if (after - before != added + changedHere - removed - removedHere)
+                        scan.Fail($"{type}: {before} → {after} (declared {added + changedHere - removed - removedHere:+#;-#;0})");
                 }
 
                 int failBefore = (pa["failures"] as JArray)?.Count ?? 0;
@@ -214,7 +216,7 @@ namespace JalroLin.Core.Verification
         /// the same as names elsewhere.
         /// </summary>
         static Dictionary<string, JObject> Entries(TorvenexIndex ix)
-            => ix.Manifest.GroupBy(e => (string)e["id"]).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+            => ix.Manifest.GroupBy(e => (string)e["id"], StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
         static string First(string s)
         {
