@@ -198,6 +198,7 @@ namespace JalroLin.Core.Workspace
                         // not stop the search.
                         try { seq = (long?)CacheJson.Parse(lines[i])["seq"]; }
                         catch (JsonException) { /* torn or garbage: keep looking back */ }
+                        catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException || e is OverflowException) { /* seq not a number: keep looking back */ }
                     }
                     // The window is capped near 64 MiB. If no line parses within it, seq falls
                     // back to 0.
