@@ -231,7 +231,9 @@ namespace JalroLin.Services
                 return null;
 
             if (_loadedAssemblies.TryGetValue(requested.Name, out var cached)
-                && cached.GetName().Name.Equals(requested.Name, StringComparison.OrdinalIgnoreCase))
+                && (cached.GetName().Name.Equals(requested.Name, StringComparison.OrdinalIgnoreCase)
+                    || (_loadedAssemblies.TryGetValue("Siemens.Engineering", out var monolithic)
+                        && ReferenceEquals(cached, monolithic))))
             {
                 Log($"OnResolve: '{requested.Name}' => cache hit '{cached.FullName}'");
                 return cached;
