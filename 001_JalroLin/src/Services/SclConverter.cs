@@ -690,11 +690,13 @@ namespace JalroLin.Services
         private static string BuildExpression(string uid, string? pin, FlgNetContext ctx, HashSet<string> visited)
         {
             string key = uid + "::" + pin;
-            // The visited set is keyed on uid::pin. Revisiting the same pin within one expression
-            // walk yields a marker instead of recursing forever on a wire loop. Reading a
+            // The visited set is keyed on uid::pin. Revisiting a pin already on the current
+            // expression path yields a marker instead of recursing forever on a wire loop. Reading a
             // different pin of the same node is not treated as a cycle.
             if (visited.Contains(key)) return "/* circular ref */";
             visited.Add(key);
+            try
+            {
 
             if (!ctx.Nodes.TryGetValue(uid, out var node)) return "?";
 
@@ -709,7 +711,7 @@ namespace JalroLin.Services
                         string lhs = node.IsNegated ? "NOT " + node.Label! : node.Label!;
                         string? inExpr = GetInputExpression(uid, "in", ctx, visited);
                         if (inExpr != null && inExpr != "TRUE")
-                            return inExpr + " AND " + lhs;
+                            return MaybeParenthesizeOr(inExpr) + " AND " + lhs;
                         return lhs;
                     }
 
@@ -742,6 +744,8 @@ namespace JalroLin.Services
                 default:
                     return "/* " + node.Kind + ": " + node.Name + " */";
             }
+            }
+            finally { visited.Remove(key); }
         }
 
         private static string? GetInputExpression(string uid, string pin, FlgNetContext ctx, HashSet<string> visited)
@@ -1026,7 +1030,7 @@ namespace JalroLin.Services
                         var operand = GetPinExpr("operand") ?? "?";
                         var in_ = GetPinExpr("in");
                         if (in_ == null || in_ == "TRUE") return operand;
-                        return in_ + " AND " + operand;
+                        return MaybeParenthesizeOr(in_) + " AND " + operand;
                     }
                 case "R_TRIG":
                 case "F_TRIG":
@@ -1109,6 +1113,10 @@ namespace JalroLin.Services
             var rhs = GetInputExpression(uid, "in2", ctx, visited) ?? "?";
             if (node.NegatedPins.Contains("in1")) lhs = "NOT (" + lhs + ")";
             if (node.NegatedPins.Contains("in2")) rhs = "NOT (" + rhs + ")";
+            // Operands containing a space are wrapped in parentheses, so "a + b" inside MUL gives
+            // "(a + b) * c".
+            if (lhs.Contains(' ')) lhs = "(" + lhs + ")";
+            if (rhs.Contains(' ')) rhs = "(" + rhs + ")";
             return lhs + " " + op + " " + rhs;
         }
 
@@ -1217,9 +1225,14 @@ namespace JalroLin.Services
 
         private static string InstRef(FlgNode node)
         {
-            // A global instance is quoted whole, so a dotted global path becomes a single quoted
-            // identifier.
-            return node.InstanceIsGlobal ? "\"" + node.InstanceName + "\"" : "#" + node.InstanceName;
+            // A global instance quotes only its data block, the first component of a dotted
+            // path; the members follow unquoted.
+            if (!node.InstanceIsGlobal) return "#" + node.InstanceName;
+            string path = node.InstanceName ?? "";
+            int dot = path.IndexOf('.');
+            string head = dot < 0 ? path : path.Substring(0, dot);
+            if (!head.StartsWith("\"")) head = "\"" + head + "\"";
+            return head + (dot < 0 ? "" : path.Substring(dot));
         }
 
         private static string? BuildInstancePath(XElement instance)
@@ -1239,8 +1252,8 @@ namespace JalroLin.Services
 
         private static string MaybeParenthesizeOr(string expr)
         {
-            // If the expression contains OR at the top level, parenthesize it
-            if (expr.Contains(" OR "))
+            // If the expression contains OR or XOR at the top level, parenthesize it
+            if (expr.Contains(" OR ") || expr.Contains(" XOR "))
                 return "(" + expr + ")";
             return expr;
         }
@@ -1532,8 +1545,10 @@ namespace JalroLin.Services
 
                 var lines = stlLines.ToString().Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
                 string? accu = null;
+                string? accu2 = null;
                 var rloStack = new List<string>();
                 string? stackOp = null;
+                bool newOrTerm = false;
 
                 foreach (var rawLine in lines)
                 {
@@ -1548,21 +1563,22 @@ namespace JalroLin.Services
                     {
                         case "BLD": continue; // Network delimiter
                         case "NOP": continue; // No operation
-                        case "L": accu = operand; sb.AppendLine("// L " + operand); break;
-                        // T stores the last value loaded by L. Arithmetic between L and T appears
-                        // only as comments, so the assigned text is the loaded operand.
+                        case "L": accu2 = accu; accu = operand; sb.AppendLine("// L " + operand); break;
+                        // T stores ACCU 1: the last value loaded by L or the result of the
+                        // arithmetic after it.
                         case "T": sb.AppendLine(operand + " := " + (accu ?? "/* accu */") + ";"); break;
 
                         case "A":
-                            // Switching from an OR chain to AND emits the pending OR terms as a
-                            // comment and starts a new chain. Mixed chains are never combined into
-                            // one expression.
-                            if (stackOp == null || stackOp == "AND") { rloStack.Add(operand); stackOp = "AND"; }
-                            else { FlushRlo(rloStack, stackOp, sb); rloStack.Add(operand); stackOp = "AND"; }
+                            // In an OR chain, AND binds to the last OR term (AND before OR); after a
+                            // bare O it starts a new OR term.
+                            if (stackOp == null || stackOp == "AND" || rloStack.Count == 0) { rloStack.Add(operand); stackOp = "AND"; }
+                            else if (newOrTerm) { rloStack.Add(operand); newOrTerm = false; }
+                            else rloStack[rloStack.Count - 1] += " AND " + operand;
                             break;
                         case "AN":
-                            if (stackOp == null || stackOp == "AND") { rloStack.Add("NOT " + operand); stackOp = "AND"; }
-                            else { FlushRlo(rloStack, stackOp, sb); rloStack.Add("NOT " + operand); stackOp = "AND"; }
+                            if (stackOp == null || stackOp == "AND" || rloStack.Count == 0) { rloStack.Add("NOT " + operand); stackOp = "AND"; }
+                            else if (newOrTerm) { rloStack.Add("NOT " + operand); newOrTerm = false; }
+                            else rloStack[rloStack.Count - 1] += " AND NOT " + operand;
                             break;
                         case "O":
                             // A bare O groups the AND terms so far. For example, "A x", "A y", "O"
@@ -1571,25 +1587,26 @@ namespace JalroLin.Services
                             {
                                 if (rloStack.Count > 0)
                                 {
-                                    var grouped = string.Join(" AND ", rloStack);
+                                    var grouped = JoinRlo(rloStack, stackOp);
                                     rloStack.Clear();
                                     rloStack.Add("(" + grouped + ")");
                                     stackOp = "OR";
+                                    newOrTerm = true;
                                 }
                             }
                             else if (stackOp == null || stackOp == "OR")
                             {
-                                rloStack.Add(operand); stackOp = "OR";
+                                rloStack.Add(operand); stackOp = "OR"; newOrTerm = false;
                             }
                             else
                             {
-                                FlushRlo(rloStack, stackOp, sb);
-                                rloStack.Add(operand); stackOp = "OR";
+                                GroupRlo(rloStack, stackOp);
+                                rloStack.Add(operand); stackOp = "OR"; newOrTerm = false;
                             }
                             break;
                         case "ON":
-                            if (stackOp == null || stackOp == "OR") { rloStack.Add("NOT " + operand); stackOp = "OR"; }
-                            else { FlushRlo(rloStack, stackOp, sb); rloStack.Add("NOT " + operand); stackOp = "OR"; }
+                            if (stackOp == null || stackOp == "OR") { rloStack.Add("NOT " + operand); stackOp = "OR"; newOrTerm = false; }
+                            else { GroupRlo(rloStack, stackOp); rloStack.Add("NOT " + operand); stackOp = "OR"; newOrTerm = false; }
                             break;
 
                         case "=":
@@ -1684,35 +1701,36 @@ namespace JalroLin.Services
                         case "CLR": rloStack.Clear(); rloStack.Add("FALSE"); stackOp = null; break;
 
                         case "NOT":
-                            // NOT inverts only the last term of the chain, not the joined RLO.
-                            if (rloStack.Count > 0) rloStack[rloStack.Count - 1] = "NOT (" + rloStack[rloStack.Count - 1] + ")";
+                            // NOT inverts the joined RLO.
+                            if (rloStack.Count > 0) { string negated = "NOT (" + JoinRlo(rloStack, stackOp) + ")"; rloStack.Clear(); rloStack.Add(negated); stackOp = null; }
                             break;
 
                         // Math with accumulator comments
                         case "+I": case "+D": case "+R":
-                            sb.AppendLine("// " + line + "  -->  accumulator := accumulator + " + operand); break;
+                            sb.AppendLine("// " + line + "  -->  accumulator := accumulator + " + operand); accu = AccuOp(accu2, accu, "+", operand); break;
                         case "-I": case "-D": case "-R":
-                            sb.AppendLine("// " + line + "  -->  accumulator := accumulator - " + operand); break;
+                            sb.AppendLine("// " + line + "  -->  accumulator := accumulator - " + operand); accu = AccuOp(accu2, accu, "-", operand); break;
                         case "*I": case "*D": case "*R":
-                            sb.AppendLine("// " + line + "  -->  accumulator := accumulator * " + operand); break;
+                            sb.AppendLine("// " + line + "  -->  accumulator := accumulator * " + operand); accu = AccuOp(accu2, accu, "*", operand); break;
                         case "/I": case "/D": case "/R":
-                            sb.AppendLine("// " + line + "  -->  accumulator := accumulator / " + operand); break;
+                            sb.AppendLine("// " + line + "  -->  accumulator := accumulator / " + operand); accu = AccuOp(accu2, accu, "/", operand); break;
 
                         // Comparison instructions
                         case "==I": case "==D": case "==R":
-                            // A comparison replaces the whole RLO with its result. When no L came
-                            // before it, accu1 stands in for the left operand.
-                            rloStack.Clear(); rloStack.Add("(" + (accu ?? "accu1") + " = " + operand + ")"); stackOp = null; break;
+                            // A comparison replaces the whole RLO with its result. Without an operand
+                            // it compares ACCU 2 with ACCU 1; accu2 and accu1 stand in for values
+                            // never loaded.
+                            rloStack.Clear(); rloStack.Add(AccuOp(accu2, accu, "=", operand)); stackOp = null; break;
                         case "<>I": case "<>D": case "<>R":
-                            rloStack.Clear(); rloStack.Add("(" + (accu ?? "accu1") + " <> " + operand + ")"); stackOp = null; break;
+                            rloStack.Clear(); rloStack.Add(AccuOp(accu2, accu, "<>", operand)); stackOp = null; break;
                         case ">I": case ">D": case ">R":
-                            rloStack.Clear(); rloStack.Add("(" + (accu ?? "accu1") + " > " + operand + ")"); stackOp = null; break;
+                            rloStack.Clear(); rloStack.Add(AccuOp(accu2, accu, ">", operand)); stackOp = null; break;
                         case "<I": case "<D": case "<R":
-                            rloStack.Clear(); rloStack.Add("(" + (accu ?? "accu1") + " < " + operand + ")"); stackOp = null; break;
+                            rloStack.Clear(); rloStack.Add(AccuOp(accu2, accu, "<", operand)); stackOp = null; break;
                         case ">=I": case ">=D": case ">=R":
-                            rloStack.Clear(); rloStack.Add("(" + (accu ?? "accu1") + " >= " + operand + ")"); stackOp = null; break;
+                            rloStack.Clear(); rloStack.Add(AccuOp(accu2, accu, ">=", operand)); stackOp = null; break;
                         case "<=I": case "<=D": case "<=R":
-                            rloStack.Clear(); rloStack.Add("(" + (accu ?? "accu1") + " <= " + operand + ")"); stackOp = null; break;
+                            rloStack.Clear(); rloStack.Add(AccuOp(accu2, accu, "<=", operand)); stackOp = null; break;
 
                         default:
                             sb.AppendLine("// " + line); break;
@@ -1739,6 +1757,22 @@ namespace JalroLin.Services
             if (rloStack.Count == 1) return rloStack[0];
             // A null operator joins with AND. For example, ["a","b"] gives "a AND b".
             return string.Join(" " + (op ?? "AND") + " ", rloStack);
+        }
+
+        // Result of an accumulator instruction: with no operand it combines ACCU 2 and ACCU 1.
+        private static string AccuOp(string? accu2, string? accu, string op, string operand)
+        {
+            if (string.IsNullOrEmpty(operand)) return "(" + (accu2 ?? "accu2") + " " + op + " " + (accu ?? "accu1") + ")";
+            return "(" + (accu ?? "accu1") + " " + op + " " + operand + ")";
+        }
+
+        // Joins the pending AND terms into one term so OR terms can follow.
+        private static void GroupRlo(List<string> rloStack, string? op)
+        {
+            if (rloStack.Count < 2) return;
+            string joined = JoinRlo(rloStack, op);
+            rloStack.Clear();
+            rloStack.Add(joined);
         }
 
         private static void FlushRlo(List<string> rloStack, string? currentOp, StringBuilder sb)
