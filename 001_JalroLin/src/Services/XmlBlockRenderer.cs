@@ -123,11 +123,13 @@ public static class XmlBlockRenderer
                 Datatype  = m.Attribute("Datatype")?.Value ?? "",
                 Depth     = depth,
                 Comment   = m.Descendants()
-                             .Where(e => e.Name.LocalName == "MultiLanguageText")
+                             .Where(e => e.Name.LocalName == "MultiLanguageText"
+                                         && e.Ancestors().First(a => a.Name.LocalName == "Member") == m)
                              .Select(e => e.Value?.Trim())
                              .FirstOrDefault(s => !string.IsNullOrEmpty(s)),
                 StartValue = m.Descendants()
-                              .FirstOrDefault(e => e.Name.LocalName == "StartValue")?.Value?.Trim(),
+                              .FirstOrDefault(e => e.Name.LocalName == "StartValue"
+                                                   && e.Ancestors().First(a => a.Name.LocalName == "Member") == m)?.Value?.Trim(),
             };
             target.Add(v);
 
@@ -749,7 +751,9 @@ public static class XmlBlockRenderer
                     if (partUid != null && partLabels.TryGetValue(partUid, out rawLbl))
                     {
                         // Keep only the part name before any '(', '[' or ' ', e.g. "AND.in1"
-                        var baseName = rawLbl.Split('(', '[', ' ')[0].Trim();
+                        // Contact and coil labels ("--[ ]--  x") are kept whole.
+                        var baseName = rawLbl.StartsWith("--") ? rawLbl.Trim()
+                            : (rawLbl.StartsWith("CALL ") ? rawLbl.Substring(5) : rawLbl).Split('(', '[', ' ')[0].Trim();
                         return baseName + "." + pinName;
                     }
                     // An unknown part still shows the pin name, for example "?.IN".
@@ -798,7 +802,7 @@ public static class XmlBlockRenderer
             else if (node.Name.LocalName == "Access")
             {
                 var lbl = BuildAccessLabel(node);
-                if (!string.IsNullOrEmpty(lbl) && lbl != "?") sb.Append(lbl);
+                if (!string.IsNullOrEmpty(lbl) && lbl != "?") sb.Append(lbl).Append('\n');
             }
         }
         // When no StmText, Statement or resolvable Access is found, all of the element's raw text
