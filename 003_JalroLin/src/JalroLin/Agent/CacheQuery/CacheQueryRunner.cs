@@ -96,28 +96,38 @@ internal static class CacheQueryRunner
     }
     return join.call(parts, s);
   });
-  function size(v, budget, depth) {
+  var special = /[\u0000-\u001f""\\\ud800-\udfff]/g;
+  function str(s) { return s.search(special) < 0 ? s.length + 2 : s.length + 5 * (s.length - s.replace(special, '').length) + 2; }
+  function size(v, budget, depth, calls) {
     if (v === null || v === undefined) return 4;
     var t = typeof v;
-    if (t === 'string') return v.length + 2;
+    if (t === 'string') return str(v);
     if (t === 'number' || t === 'boolean' || t === 'bigint') return 24;
     if (t === 'function' || t === 'symbol') return 0;
-    if (typeof v.toJSON === 'function') return 64;
+    if (typeof v.toJSON === 'function') return calls && depth <= 200 ? size(v.toJSON(''), budget, depth + 1, calls) : 64;
     if (depth > 200) return 2;
     var n = 2;
     if (Array.isArray(v)) {
-      for (var i = 0; i < v.length; i++) { n += 1 + size(v[i], budget - n, depth + 1); if (n > budget) return n; }
+      for (var i = 0; i < v.length; i++) { n += 1 + size(v[i], budget - n, depth + 1, calls); if (n > budget) return n; }
       return n;
     }
     var keys = Object.keys(v);
-    for (var j = 0; j < keys.length; j++) { n += keys[j].length + 4 + size(v[keys[j]], budget - n, depth + 1); if (n > budget) return n; }
+    for (var j = 0; j < keys.length; j++) { n += str(keys[j]) + 2 + size(v[keys[j]], budget - n, depth + 1, calls); if (n > budget) return n; }
     return n;
   }
   def(JSON, 'stringify', function (value, replacer, space) {
     var factor = space === undefined || space === null || space === 0 || space === '' ? 1 : 8;
-    var n = size(value, MAX / factor, 0) * factor;
+    var n = size(value, MAX / factor, 0, Array.isArray(replacer)) * factor;
     if (n > MAX) tooLong(n, 'JSON.stringify');
-    return stringify(value, replacer, space);
+    if (Array.isArray(replacer)) return stringify(value, replacer, space);
+    var total = 0;
+    return stringify(value, function (k, v) {
+      if (typeof replacer === 'function') v = replacer.call(this, k, v);
+      var c = typeof v === 'string' ? str(v) : v === null || v === undefined ? 4 : typeof v === 'object' ? 2 : 24;
+      total += ((Array.isArray(this) ? 1 : str(k) + 2) + c) * factor;
+      if (total > MAX) tooLong(total, 'JSON.stringify');
+      return v;
+    }, space);
   });
 })();
 ";
