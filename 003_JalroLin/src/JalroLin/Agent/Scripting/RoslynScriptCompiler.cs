@@ -135,6 +135,7 @@ namespace JalroLin.Agent.Scripting
             // binds any v19 plugin.
             var options = new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary,
                     optimizationLevel: OptimizationLevel.Release)
+                .WithDeterministic(true)
                 .WithAssemblyIdentityComparer(DesktopAssemblyIdentityComparer.Default)
                 .WithSpecificDiagnosticOptions(new Dictionary<string, ReportDiagnostic>
                 {
