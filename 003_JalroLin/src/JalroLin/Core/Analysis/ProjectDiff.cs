@@ -28,10 +28,10 @@ public static class ProjectDiff
         // Casting e["id"] to string assumes every manifest entry has an id; a null key would make
         // ToDictionary throw.
         var left = a.Manifest.Where(e => Match(e, filter))
-                             .GroupBy(e => (string)e["id"]!)
+                             .GroupBy(e => (string)e["id"]!, StringComparer.OrdinalIgnoreCase)
                              .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         var right = b.Manifest.Where(e => Match(e, filter))
-                              .GroupBy(e => (string)e["id"]!)
+                              .GroupBy(e => (string)e["id"]!, StringComparer.OrdinalIgnoreCase)
                               .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
         var changes = new List<Change>();
