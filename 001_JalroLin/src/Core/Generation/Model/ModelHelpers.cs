@@ -185,7 +185,7 @@ namespace JalroLin.Core.Generation.Model
                     var init = (string)m["start_value"];
                     // Comment newlines become spaces, since a line comment in SCL ends at the
                     // newline.
-                    scl.Append("      " + mn + " : " + ty + (init != null ? " := " + init : "") + ";" + (m["comment"] != null ? "   // " + ((string)m["comment"]).Replace("\n", " ") : "") + "\n");
+                    scl.Append("      " + mn + " : " + ty + (init != null ? " := " + init : "") + ";" + ((string)m["comment"] is string cm ? "   // " + cm.Replace("\n", " ") : "") + "\n");
                     if (kw == "VAR_INPUT") parameters.Add(new JObject { ["name"] = mn, ["type"] = ty, ["default"] = init, ["comment"] = (string)m["comment"] ?? mn });
                     // Only Bool outputs become statuses; other output types stay in the SCL but
                     // not in the manifest.

@@ -206,7 +206,7 @@ public static class ModelHelpers
                 // Line breaks in a comment are flattened so the trailing // comment stays on one
                 // line.
                 varBlock.Append($"      {fn} : {ft}{(def != null ? " := " + def : "")};" +
-                                $"{(f["comment"] != null ? "   // " + ((string?)f["comment"])!.Replace("\n", " ") : "")}\n");
+                                $"{((string?)f["comment"] is string cm ? "   // " + cm.Replace("\n", " ") : "")}\n");
                 if (section == "VAR_INPUT")
                     parameters.Add(new JObject { ["name"] = fn, ["type"] = ft, ["default"] = def, ["comment"] = (string?)f["comment"] ?? fn });
                 // Only Bool outputs become statuses; outputs of other types stay in the SCL but
