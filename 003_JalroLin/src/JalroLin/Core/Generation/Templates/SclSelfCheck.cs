@@ -216,7 +216,7 @@ public static class SclSelfCheck
         // Only the text from the first line that holds nothing but BEGIN is scanned for #names and
         // keywords. Without a BEGIN line, the whole text is scanned, declarations included.
         var code = begin.Success ? body.Substring(begin.Index) : body;
-        foreach (var name in Regex.Matches(code, @"#([A-Za-z_][A-Za-z0-9_]*)").Cast<Match>()
+        foreach (var name in Regex.Matches(code, @"(?<![A-Za-z0-9_#])#([A-Za-z_][A-Za-z0-9_]*)").Cast<Match>()
                      .Select(m => m.Groups[1].Value).Distinct(StringComparer.OrdinalIgnoreCase))
             if (!names.Contains(name))
                 p.Add("#" + name + " is used but not declared");
