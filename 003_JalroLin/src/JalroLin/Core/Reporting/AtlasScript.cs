@@ -114,7 +114,8 @@ function highlightView(q){
   const v = document.querySelector('#view');
   const walker = document.createTreeWalker(v, NodeFilter.SHOW_TEXT, {
     acceptNode: n => (n.nodeValue && n.nodeValue.trim().length &&
-                      !['SCRIPT','STYLE','MARK'].includes(n.parentNode.nodeName))
+                      !['SCRIPT','STYLE','MARK'].includes(n.parentNode.nodeName) &&
+                      !n.parentNode.closest('svg'))
         ? NodeFilter.FILTER_ACCEPT : NodeFilter.FILTER_REJECT
   });
 
