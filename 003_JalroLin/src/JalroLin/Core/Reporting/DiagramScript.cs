@@ -260,9 +260,9 @@ function diagTagFlow(sym){
 
   const hub = '◆ ' + sym;
   BY[hub] = {type:'PlcTagTable', name:hub};        // colour the hub like a tag
-  const nodes = [...W, hub, ...R], edges = [];
+  const nodes = [...new Set([...W, hub, ...R])], edges = [];
   W.forEach(w => edges.push([w, hub]));
-  R.forEach(r => edges.push([hub, r]));
+  R.forEach(r => { if(!W.has(r)) edges.push([hub, r]); });
   const html = renderGraph(nodes, edges, {roots: [...W], gapX: 170});
   delete BY[hub];
   return html;
