@@ -477,9 +477,9 @@ function blockView(){
         if(n.writes?.length||n.reads?.length){
           h+='<div class=edges>';
           if(n.writes?.length) h+='<div><b>writes</b> '+n.writes.map(w=>
-            `<a onclick="track('${esc(w)}')"><code>${esc(w)}</code></a>`).join(', ')+'</div>';
+            `<a onclick="track(${esc(JSON.stringify(w))})"><code>${esc(w)}</code></a>`).join(', ')+'</div>';
           if(n.reads?.length) h+='<div><b>reads</b> '+n.reads.map(w=>
-            `<a onclick="track('${esc(w)}')"><code>${esc(w)}</code></a>`).join(', ')+'</div>';
+            `<a onclick="track(${esc(JSON.stringify(w))})"><code>${esc(w)}</code></a>`).join(', ')+'</div>';
           h+='</div>';
         }
       }
@@ -1157,7 +1157,8 @@ function highlightView(q){
   const v = document.querySelector('#view');
   const walker = document.createTreeWalker(v, NodeFilter.SHOW_TEXT, {
     acceptNode: n => (n.nodeValue && n.nodeValue.trim().length &&
-                      !['SCRIPT','STYLE','MARK'].includes(n.parentNode.nodeName))
+                      !['SCRIPT','STYLE','MARK'].includes(n.parentNode.nodeName) &&
+                      !n.parentNode.closest('svg'))
         ? NodeFilter.FILTER_ACCEPT : NodeFilter.FILTER_REJECT
   });
 
@@ -1647,7 +1648,7 @@ function diagCallMap(){
   const cols = {};
   code.forEach(m => { const L = cmLayer(m.name); (cols[L] = cols[L] || []).push(m.name); });
   Object.values(cols).forEach(a => a.sort((x,y)=>{
-    const nx=(BY[x].number||''), ny=(BY[y].number||'');
+    const nx=((BY[x]||{}).number||'')+'', ny=((BY[y]||{}).number||'')+'';
     return nx.localeCompare(ny, undefined, {numeric:true});
   }));
 
@@ -1692,7 +1693,7 @@ function diagCallMap(){
   // nodes — rich metadata
   code.forEach(m => {
     const p = pos[m.name]; if(!p) return;
-    const b = BY[m.name];
+    const b = BY[m.name] || {};
     const nets = (b.networks||[]).length;
     const calls = (b.calls||[]).length;
     const dead = unreach.has(m.name);
@@ -1758,7 +1759,7 @@ function universeView(){
 
   const cols={};
   code.forEach(m=>{ const L=layer(m.name); (cols[L]=cols[L]||[]).push(m.name); });
-  Object.values(cols).forEach(a=>a.sort((x,y)=>((BY[x].number||'')+'').localeCompare((BY[y].number||'')+'',undefined,{numeric:true})));
+  Object.values(cols).forEach(a=>a.sort((x,y)=>(((BY[x]||{}).number||'')+'').localeCompare(((BY[y]||{}).number||'')+'',undefined,{numeric:true})));
   const layers=Object.keys(cols).map(Number).sort((a,b)=>a-b);
 
   const pos={}, colX={};
@@ -1858,7 +1859,7 @@ function universeView(){
     s+=`<text x="${colX[L]+NW/2}" y="${PAD+11}" text-anchor=middle class=colh>${LNAME[L]} (${cols[L].length})</text>`;
   });
   code.forEach(m=>{ const p=pos[m.name]; if(!p) return;
-    const b=BY[m.name], nets=(b.networks||[]).length, calls=(b.calls||[]).length, dead=unreach.has(m.name);
+    const b=BY[m.name]||{}, nets=(b.networks||[]).length, calls=(b.calls||[]).length, dead=unreach.has(m.name);
     const col=TYPE_COLOR[m.type]||'#94a3b8';
     const inst=(XREF.instances[m.name]||[]).length;
     s+=`<g class="nd cmnode${dead?' miss':''}" data-n="${esc(m.name)}" onclick="go('${esc(m.name)}')" transform="translate(${p.x},${p.y})">
