@@ -160,12 +160,13 @@ public static class VerifyGate
                 var after = (int?)byTypeA[type] ?? 0;
                 if (before == after) continue;
                 // Expected count delta for this type: declared blocks added, minus declared blocks
-                // removed, plus added blocks that join only through their instance record. For
+                // removed, plus added minus removed blocks that join only through their instance record. For
                 // example, 2 declared added, 1 declared removed and 1 instance data block of a
                 // target give +2, so 10 → 12 passes and 10 → 13 fails.
                 var changedN = right.Values.Count(e => (string)e["type"]! == type && !left.ContainsKey((string)e["id"]!) && JoinsTarget(e, null))
                              - left.Values.Count(e => (string)e["type"]! == type && !right.ContainsKey((string)e["id"]!) && JoinsTarget(e, null))
-                             + right.Values.Count(e => (string)e["type"]! == type && !left.ContainsKey((string)e["id"]!) && !JoinsTarget(e, null) && JoinsTarget(e, candidate.LoadRecord(e)));
+                             + right.Values.Count(e => (string)e["type"]! == type && !left.ContainsKey((string)e["id"]!) && !JoinsTarget(e, null) && JoinsTarget(e, candidate.LoadRecord(e)))
+                             - left.Values.Count(e => (string)e["type"]! == type && !right.ContainsKey((string)e["id"]!) && !JoinsTarget(e, null) && JoinsTarget(e, baseline.LoadRecord(e)));
                 if (after - before != changedN)
                     checks[3].Fail($"{type}: {before} → {after} (declared {changedN:+#;-#;0})");
             }
@@ -211,7 +212,7 @@ public static class VerifyGate
     /// and the rest are ignored.
     /// </summary>
     private static Dictionary<string, JObject> Entries(TorvenexIndex ix) =>
-        ix.Manifest.GroupBy(e => (string)e["id"]!)
+        ix.Manifest.GroupBy(e => (string)e["id"]!, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
     private static string First(string s)
