@@ -87,7 +87,7 @@ public sealed class CompileReport
             {
                 // A problem without text produces only an indented Lines entry, with no Messages
                 // entry. Indentation is two spaces per depth.
-                if (desc.Length > 0) { Lines.Add($"{new string(' ', depth * 2)}[{state}] {path}: {desc}"); Messages.Add(ToMessage(target, chain, path, desc, state, knowledge)); }
+                if (desc.Length > 0) { Lines.Add($"{new string(' ', depth * 2)}[{state}] {path}: {desc}"); Messages.Add(ToMessage(target, chain, path, desc, state, knowledge)); if (state == "Error") Errors++; else Warnings++; }
                 else if (path.Length > 0) Lines.Add(new string(' ', depth * 2) + path);
             }
 
