@@ -308,6 +308,13 @@ public static class OpennessResolver
             }
         }
 
+        // No split DLL found on disk: fall back to the bundle alias cached under this name.
+        if (_loadedAssemblies.TryGetValue(name.Name, out asm))
+        {
+            Log($"OnResolve: '{name.Name}' => bundle alias '{asm.FullName}'");
+            return asm;
+        }
+
         // Returning null lets the runtime raise its usual load failure.
         Log("OnResolve: '" + name.Name + "' NOT FOUND");
         return null;
