@@ -762,7 +762,7 @@ public static class SclConverter
             // The rail shows up as "TRUE" and is dropped, so a first contact on the rail gives "a"
             // rather than "TRUE AND a".
             if (inExpr != null && inExpr != "TRUE")
-                return $"{inExpr} AND {contactExpr}";
+                return $"{MaybeParenthesizeOr(inExpr)} AND {contactExpr}";
             return contactExpr;
         }
 
@@ -813,14 +813,14 @@ public static class SclConverter
         // NameCon sources carry a pin, so they recurse for that pin. IdentCon sources have no pin
         // and stand for a bare operand or a pinless output.
         if (wire.SourcePin != null && wire.SourceUid != null)
-            return BuildExpression(wire.SourceUid, wire.SourcePin, ctx, visited);
+            return BuildExpression(wire.SourceUid, wire.SourcePin, ctx, new HashSet<string>(visited));
 
         if (wire.SourceUid != null)
         {
             // An Access source is read directly, which skips creating a visited entry for it.
             if (ctx.Nodes.TryGetValue(wire.SourceUid, out var srcNode) && srcNode.Kind == "Access")
                 return srcNode.Label;
-            return BuildExpression(wire.SourceUid, null, ctx, visited);
+            return BuildExpression(wire.SourceUid, null, ctx, new HashSet<string>(visited));
         }
 
         return null;
@@ -1120,8 +1120,10 @@ public static class SclConverter
         var r = GetInputExpression(uid, "in2", ctx, visited) ?? "?";
         if (node.NegatedPins.Contains("in1")) l = $"NOT ({l})";
         if (node.NegatedPins.Contains("in2")) r = $"NOT ({r})";
-        // No parentheses are added, so a nested operand such as "a + b" inside MUL gives "a + b *
-        // c". The audit does not report this.
+        // Operands containing a space are wrapped in parentheses, so a nested operand such as
+        // "a + b" inside MUL gives "(a + b) * c".
+        if (l.Contains(' ')) l = $"({l})";
+        if (r.Contains(' ')) r = $"({r})";
         return $"{l} {op} {r}";
     }
 
@@ -1505,9 +1507,13 @@ public static class SclConverter
 
             // Accumulator stack: last value loaded
             string? accu = null;
+            // Previous accumulator value (the value loaded before the last load)
+            string? accu2 = null;
             // RLO stack (last combining instruction pending)
             var rloStack = new List<string>();
             string? rloOp = null; // AND / OR pending
+            // Set by a bare O: the next A or AN starts a new OR term.
+            bool newOrTerm = false;
 
             foreach (var rawLine in lines)
             {
@@ -1525,6 +1531,7 @@ public static class SclConverter
                         continue;
 
                     case "L": // Load
+                        accu2 = accu;
                         accu = operand;
                         sb.AppendLine($"// L {operand}");
                         continue;
@@ -1534,20 +1541,15 @@ public static class SclConverter
                         continue;
 
                     case "A":  // AND
-                        // Consecutive A and AN lines build one AND list. Switching from OR to AND
-                        // flushes the pending OR list as a comment rather than nesting it, so
-                        // mixed chains lose their first half.
+                        // Consecutive A and AN lines build one AND list. In an OR list, AND binds to
+                        // the last OR term (AND before OR); after a bare O it starts a new OR term.
                         if (rloOp == null || rloOp == "AND")
                         {
                             rloStack.Add(operand);
                             rloOp = "AND";
                         }
-                        else
-                        {
-                            FlushRlo(rloStack, rloOp, sb);
-                            rloStack.Add(operand);
-                            rloOp = "AND";
-                        }
+                        else if (newOrTerm) { rloStack.Add(operand); newOrTerm = false; }
+                        else rloStack[rloStack.Count - 1] += $" AND {operand}";
                         continue;
 
                     case "AN": // AND NOT
@@ -1556,12 +1558,8 @@ public static class SclConverter
                             rloStack.Add($"NOT {operand}");
                             rloOp = "AND";
                         }
-                        else
-                        {
-                            FlushRlo(rloStack, rloOp, sb);
-                            rloStack.Add($"NOT {operand}");
-                            rloOp = "AND";
-                        }
+                        else if (newOrTerm) { rloStack.Add($"NOT {operand}"); newOrTerm = false; }
+                        else rloStack[rloStack.Count - 1] += $" AND NOT {operand}";
                         continue;
 
                     case "O": // OR (with operand) or OR( (empty operand = AND-OR bracket)
@@ -1576,6 +1574,7 @@ public static class SclConverter
                                 rloStack.Clear();
                                 rloStack.Add($"({joined})");
                                 rloOp = "OR";
+                                newOrTerm = true;
                             }
                         }
                         else
@@ -1584,10 +1583,13 @@ public static class SclConverter
                                 rloStack.Add(operand);
                             else
                             {
-                                FlushRlo(rloStack, rloOp, sb);
+                                var andExpr = JoinRlo(rloStack, rloOp);
+                                rloStack.Clear();
+                                rloStack.Add($"({andExpr})");
                                 rloStack.Add(operand);
                             }
                             rloOp = "OR";
+                            newOrTerm = false;
                         }
                         continue;
 
@@ -1596,10 +1598,13 @@ public static class SclConverter
                             rloStack.Add($"NOT {operand}");
                         else
                         {
-                            FlushRlo(rloStack, rloOp, sb);
+                            var andExpr = JoinRlo(rloStack, rloOp);
+                            rloStack.Clear();
+                            rloStack.Add($"({andExpr})");
                             rloStack.Add($"NOT {operand}");
                         }
                         rloOp = "OR";
+                        newOrTerm = false;
                         continue;
 
                     case "=": // Assign
@@ -1713,16 +1718,20 @@ public static class SclConverter
                     case "NOT": // Invert RLO
                         if (rloStack.Count > 0)
                         {
-                            var last = rloStack[rloStack.Count - 1];
-                            // NOT wraps only the last term. For a multi-term AND or OR chain, that
-                            // inverts one operand and not the whole RLO.
-                            rloStack[rloStack.Count - 1] = $"NOT ({last})";
+                            var last = JoinRlo(rloStack, rloOp);
+                            // NOT wraps the whole pending chain, so the complete RLO is inverted.
+                            rloStack.Clear();
+                            rloStack.Add($"NOT ({last})");
+                            rloOp = null;
                         }
                         continue;
 
                     // Arithmetic and comparison (I, D, R variants)
                     case "+I": case "+D": case "+R":
                         sb.AppendLine($"// {line}  -->  accumulator := accumulator + {operand}");
+                        accu = string.IsNullOrEmpty(operand)
+                            ? $"({accu2 ?? "accu2"} + {accu ?? "accu1"})"
+                            : $"({accu ?? "accu1"} + {operand})";
                         continue;
                     case "-I": case "-D": case "-R":
                         sb.AppendLine($"// {line}  -->  accumulator := accumulator - {operand}");
@@ -1737,7 +1746,9 @@ public static class SclConverter
                         rloStack.Clear();
                         // A comparison replaces the whole RLO with one term. With no load seen,
                         // the left side is shown as "accu1".
-                        rloStack.Add($"({accu ?? "accu1"} = {operand})");
+                        rloStack.Add(string.IsNullOrEmpty(operand)
+                            ? $"({accu2 ?? "accu2"} = {accu ?? "accu1"})"
+                            : $"({accu ?? "accu1"} = {operand})");
                         rloOp = null;
                         continue;
                     case "<>I": case "<>D": case "<>R":
@@ -2046,9 +2057,13 @@ public static class SclConverter
     // Qualify the instance path: local instance -> #name, global -> "name".
     private static string InstRef(FlgNode node)
     {
-        // A global instance gets quotes around the whole dotted path, for example "DB1.t". A local
-        // one gets the "#" prefix, for example #t.
-        return node.InstanceIsGlobal ? "\"" + node.InstanceName + "\"" : "#" + node.InstanceName;
+        // A global instance gets quotes around its first path component, for example "DB1".t,
+        // unless that component is already quoted. A local one gets the "#" prefix, for example #t.
+        if (!node.InstanceIsGlobal) return "#" + node.InstanceName;
+        var n = node.InstanceName ?? "";
+        if (n.StartsWith("\"")) return n;
+        var end = n.IndexOfAny(new[] { '.', '[' });
+        return end < 0 ? "\"" + n + "\"" : "\"" + n[..end] + "\"" + n[end..];
     }
 
     // Build instance path from an <Instance> element
