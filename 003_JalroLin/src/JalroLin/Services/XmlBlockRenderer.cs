@@ -113,9 +113,10 @@ public static class XmlBlockRenderer
                 Name = m.Attribute("Name")?.Value ?? "",
                 Datatype = m.Attribute("Datatype")?.Value ?? "",
                 Depth = depth,
-                Comment = m.Descendants().Where(e => e.Name.LocalName == "MultiLanguageText")
+                Comment = m.Elements().Where(e => e.Name.LocalName == "Comment")
+                    .Elements().Where(e => e.Name.LocalName == "MultiLanguageText")
                     .Select(e => e.Value?.Trim()).FirstOrDefault(s => !string.IsNullOrEmpty(s)),
-                StartValue = m.Descendants().FirstOrDefault(e => e.Name.LocalName == "StartValue")?.Value?.Trim()
+                StartValue = m.Elements().FirstOrDefault(e => e.Name.LocalName == "StartValue")?.Value?.Trim()
             });
 
             // Struct-like members nest their children under Sections/Section; other members nest
@@ -641,8 +642,11 @@ public static class XmlBlockRenderer
                 var pName = ep.Attribute("Name")?.Value ?? "";
                 if (nUid != null && partLabels.TryGetValue(nUid, out var pLabel))
                 {
-                    // First word of the part label, cut at '(', '[' or a space
-                    var shortPart = pLabel.Split('(', '[', ' ')[0].Trim();
+                    // First word of the part label, cut at '(', '[' or a space; contact and coil
+                    // labels are kept whole.
+                    var shortPart = pLabel.StartsWith("--")
+                        ? pLabel.Trim()
+                        : pLabel.Split('(', '[', ' ')[0].Trim();
                     return $"{shortPart}.{pName}";
                 }
                 return "?." + pName;
