@@ -51,7 +51,7 @@ namespace JalroLin.Services {
         /// would drop out of the relative path. For example, base C:\exp and file C:\exp\FB\a.xml
         /// give FB\a.xml.
         /// </summary>
-        private static string GetRelativePath(string basePath, string fullPath) { var baseUri = new Uri(basePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar); var fullUri = new Uri(fullPath); return Uri.UnescapeDataString(baseUri.MakeRelativeUri(fullUri).ToString().Replace('/', Path.DirectorySeparatorChar)); }
+        private static string GetRelativePath(string basePath, string fullPath) { var baseUri = new Uri(Path.GetFullPath(basePath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar); var fullUri = new Uri(Path.GetFullPath(fullPath)); return Uri.UnescapeDataString(baseUri.MakeRelativeUri(fullUri).ToString().Replace('/', Path.DirectorySeparatorChar)); }
     }
 
     /// <summary>

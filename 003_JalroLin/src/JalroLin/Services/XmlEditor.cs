@@ -405,8 +405,8 @@ public static class XmlEditor
         // The trailing separator makes the base a directory URI; without it MakeRelativeUri would
         // treat the last folder as a file and leave it out of the result. For example, base C:\x
         // and file C:\x\a\b.xml give a\b.xml.
-        var baseUri = new Uri(basePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
-        var fullUri = new Uri(fullPath);
+        var baseUri = new Uri(Path.GetFullPath(basePath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
+        var fullUri = new Uri(Path.GetFullPath(fullPath));
         // UnescapeDataString restores characters the URI escaped, such as %20 for a space.
         return Uri.UnescapeDataString(baseUri.MakeRelativeUri(fullUri).ToString()
             .Replace('/', Path.DirectorySeparatorChar));
