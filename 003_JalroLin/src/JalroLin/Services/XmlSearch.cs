@@ -13,6 +13,7 @@ public static class XmlSearchService
     public static List<TagUsage> FindTagUsages(XmlWorkspace workspace, string tagName)
     {
         var results = new List<TagUsage>();
+        if (tagName == "") return results;
 
         foreach (var block in workspace.AllBlocks)
         {
@@ -28,7 +29,7 @@ public static class XmlSearchService
 
                 // Matching is a case-insensitive substring search, so a tag name also matches
                 // inside longer names; for example, "Start" matches "StartDelay". An empty tagName
-                // is not guarded against.
+                // matches nothing.
                 while ((idx = content.IndexOf(tagName, idx, StringComparison.OrdinalIgnoreCase)) >= 0)
                 {
                     matches.Add(idx);
