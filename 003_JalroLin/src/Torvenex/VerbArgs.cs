@@ -47,7 +47,8 @@ public sealed class VerbArgs
                     // keeps the last value, and names match case-insensitively.
                     a._options[nameRaw.Substring(0, eq)] = nameRaw.Substring(eq + 1);
                 }
-                else if (i + 1 < args.Length && !args[i + 1].StartsWith("-", StringComparison.Ordinal))
+                else if (i + 1 < args.Length
+                         && (!args[i + 1].StartsWith("-", StringComparison.Ordinal) || IsNumeric(args[i + 1])))
                 {
                     a._options[nameRaw] = args[++i];
                 }
