@@ -136,6 +136,8 @@ public sealed partial class McpVerb : IVerb
             }
             outDir = Path.Combine(buildDir, batch);
         }
+        else if (Workspace != null && !Path.IsPathRooted(outDir))
+            outDir = Path.Combine(Workspace.Root, outDir);
         batch ??= Path.GetFileName(outDir.TrimEnd('\\', '/'));
 
         if (Directory.Exists(outDir) && Directory.EnumerateFileSystemEntries(outDir).Any() &&
