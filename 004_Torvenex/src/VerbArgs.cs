@@ -6,8 +6,8 @@ namespace Torvenex
 {
     /// <summary>
     /// Hand-rolled argument parsing. Flags are GNU-style: --name value,
-    /// --name=value, or bare --flag. A dash followed by a number is kept as
-    /// a positional argument.
+    /// --name=value, or bare --flag. A dash followed by a number is never an
+    /// option name; it is an option's value or a positional argument.
     /// </summary>
     public sealed class VerbArgs
     {
@@ -49,7 +49,7 @@ namespace Torvenex
                         // first one splits. A repeated option keeps its last value.
                         parsed._options[body.Substring(0, eq)] = body.Substring(eq + 1);
                     }
-                    else if (i + 1 < args.Length && !args[i + 1].StartsWith("-", StringComparison.Ordinal))
+                    else if (i + 1 < args.Length && (!args[i + 1].StartsWith("-", StringComparison.Ordinal) || IsNumeric(args[i + 1])))
                     {
                         parsed._options[body] = args[++i];
                     }
