@@ -70,7 +70,10 @@ namespace Torvenex.Verbs {
             // Neutralising runs of three angle brackets first means the text can never contain a
             // closing delimiter, so the wrapped block cannot be ended early from inside. Trailing
             // newlines are trimmed before hashing, so "abc\n" and "abc" get the same tag.
-            text = (text ?? "").Replace("<<<", "< < <").Replace(">>>", "> > >").TrimEnd('\n', '\r');
+            text = text ?? "";
+            while (text.Contains("<<<") || text.Contains(">>>"))
+                text = text.Replace("<<<", "< < <").Replace(">>>", "> > >");
+            text = text.TrimEnd('\n', '\r');
             string digest;
             // The tag is the first 8 hex characters (32 bits) of the SHA-256 of the neutralised
             // text. It pairs the opening and closing markers; it is not meant as a strong identity
