@@ -53,6 +53,7 @@ namespace Torvenex.Verbs
             var previous = File.Exists(lockPath) ? JObject.Parse(File.ReadAllText(lockPath)) : null;
 
             var outPath = (string)a["out"];
+            if (Workspace != null && !string.IsNullOrEmpty(outPath) && !Path.IsPathRooted(outPath)) outPath = Path.Combine(Workspace.Root, outPath);
             var batch = (string)a["batch"];
             if (string.IsNullOrEmpty(outPath))
             {
