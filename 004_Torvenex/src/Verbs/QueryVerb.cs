@@ -85,8 +85,9 @@ EXAMPLES
             string warn = index.StalenessWarning();
             if (warn != null)
             {
-                log.WriteLine(warn);
-                log.WriteLine();
+                TextWriter warnOut = asJson ? Console.Error : log;
+                warnOut.WriteLine(warn);
+                warnOut.WriteLine();
             }
 
             // The query word is lower-cased, so "Writes" and "WRITES" also work. Arguments such as
