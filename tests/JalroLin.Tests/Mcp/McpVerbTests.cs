@@ -199,4 +199,21 @@ public sealed class McpVerbTests : IDisposable
         Assert.Null(a["isError"]);
         Assert.Contains("TankHigh", string.Concat(Directory.GetFiles(alarms, "*", SearchOption.AllDirectories).Select(File.ReadAllText)));
     }
+
+    [Fact]
+    public void Model_generate_writes_a_relative_out_folder_inside_the_workspace()
+    {
+        var verb = Served();
+        var ws = Path.Combine(_dir.Path, "ws");
+        Assert.Null(Call(verb, "workspace_init", new JObject { ["folder"] = ws })["isError"]);
+        var samples = JalroLin.Core.Setup.DemoWorkspace.FindSamples(AppContext.BaseDirectory)!;
+        Directory.CreateDirectory(Path.Combine(ws, "model"));
+        File.Copy(Path.Combine(samples.Model, "equipment.json"), Path.Combine(ws, "model", "equipment.json"));
+        var outFolder = Path.Combine("build", "line-" + Path.GetFileName(_dir.Path));
+
+        var r = Call(verb, "model_generate", new JObject { ["out"] = outFolder });
+        Assert.True(r["isError"] == null, TextOf(r));
+        Assert.True(File.Exists(Path.Combine(ws, outFolder, "40_FC_Equipment.scl")));
+        Assert.False(Directory.Exists(Path.GetFullPath(outFolder)));
+    }
 }

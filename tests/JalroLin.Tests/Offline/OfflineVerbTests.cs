@@ -67,6 +67,24 @@ public class OfflineVerbTests
     }
 
     [Fact]
+    public void Scl_lifts_stl_logic_and_arithmetic_with_their_precedence()
+    {
+        using var t = new TempDir();
+        var file = Path.Combine(t.Path, "FC_Stl.xml");
+        var stl = string.Concat(new[] { "A a", "O b", "A c", "= q1", "A d", "A e", "NOT", "= q2", "L x", "L y", "+I", "T z", "L x", "L y", ">I", "= q3" }
+            .Select(s => "<StmText>" + s + "</StmText>"));
+        File.WriteAllText(file, Exports.Orphan.Replace("</AttributeList></SW.Blocks.FC>",
+            "</AttributeList><ObjectList><SW.Blocks.CompileUnit ID=\"1\"><AttributeList><NetworkSource><StatementList>" + stl
+            + "</StatementList></NetworkSource><ProgrammingLanguage>STL</ProgrammingLanguage></AttributeList></SW.Blocks.CompileUnit></ObjectList></SW.Blocks.FC>"));
+        var r = Run(new SclVerb(), file);
+        Assert.Equal(0, r.Code);
+        Assert.Contains("q1 := a OR b AND c;", r.Out);
+        Assert.Contains("q2 := NOT (d AND e);", r.Out);
+        Assert.Contains("z := (x + y);", r.Out);
+        Assert.Contains("q3 := (x > y);", r.Out);
+    }
+
+    [Fact]
     public void Setup_writes_the_running_program_as_the_command()
     {
         using var t = new TempDir();
@@ -117,5 +135,16 @@ public class OfflineVerbTests
         Assert.Equal(2, broken.Code);
         var problem = Newtonsoft.Json.Linq.JObject.Parse(broken.Out)["problems"]!.Single();
         Assert.Equal(3, (int)problem["line"]!);
+    }
+
+    [Fact]
+    public void Journal_append_looks_past_a_last_line_whose_seq_is_not_a_number()
+    {
+        using var t = new TempDir();
+        var path = Path.Combine(t.Path, "journal.jsonl");
+        new JalroLin.Core.Workspace.Journal(path).Append("tool_write", new JObject { ["tool"] = "compile_project" });
+        File.AppendAllText(path, "{\"seq\":{\"n\":1}}\n");
+        var entry = new JalroLin.Core.Workspace.Journal(path).Append("tool_write", new JObject { ["tool"] = "import_block" });
+        Assert.Equal(2, (long)entry["seq"]!);
     }
 }
