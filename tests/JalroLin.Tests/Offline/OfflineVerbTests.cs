@@ -89,7 +89,7 @@ public class OfflineVerbTests
     {
         using var t = new TempDir();
         // torvenex as built, no agent beside it, started as its apphost and as `dotnet torvenex.dll`.
-        var bin = AppContext.BaseDirectory.Replace(Path.Combine("tests", "JalroLin.Tests"), "004_Torvenex");
+        var bin = AppContext.BaseDirectory.Replace(Path.Combine("tests", "JalroLin.Tests"), "Torvenex");
         JToken Entry(string file, params string[] first)
         {
             var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true };
