@@ -156,7 +156,7 @@ namespace JalroLin.Services
         /// Devices inside groups, searched depth-first across nested groups. Ungrouped devices in
         /// the project's own Devices list are not visited here.
         /// </summary>
-        private IEnumerable<object> UngroupedAndGroupedDevices()
+        private IEnumerable<object> GroupedDevices()
         {
             var stack = new Stack<object>(Items(Get(_project, "DeviceGroups")));
             while (stack.Count > 0)

@@ -133,7 +133,7 @@ public sealed class OpennessPro(object project, object? portal, Action<string> l
         }
     }
 
-    private IEnumerable<object> UngroupedAndGroupedDevices() {
+    private IEnumerable<object> GroupedDevices() {
         // Depth-first over nested device groups with an explicit stack, so deep nesting does not
         // recurse. Sibling order comes out reversed.
         var stack = new Stack<object>(Items(Get(_project, "DeviceGroups")));
