@@ -86,13 +86,13 @@ namespace JalroLin.Services
             var methods = t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
                 .Where(m => m.Name == method && !m.IsGenericMethodDefinition && m.GetParameters().Length == args.Length)
                 .ToList();
-            var m0 = methods
+            var chosen = methods
                 .FirstOrDefault(m => m.GetParameters().Select((p, i) => args[i] == null || p.ParameterType.IsInstanceOfType(args[i])
                                                             || Convertible(args[i], p.ParameterType)).All(x => x))
                 ?? throw new MissingMethodException(t.FullName, $"{method}/{args.Length}");
-            var ps = m0.GetParameters();
+            var ps = chosen.GetParameters();
             var converted = args.Select((a, i) => Coerce(a, ps[i].ParameterType)).ToArray();
-            try { return m0.Invoke(target, converted); }
+            try { return chosen.Invoke(target, converted); }
             catch (TargetInvocationException ex) when (ex.InnerException != null) { throw ex.InnerException; }
         }
 
@@ -380,7 +380,7 @@ namespace JalroLin.Services
             }
 
             // Pick the version asked for (or the newest released one), then instantiate.
-            object version2 = null;
+            object pickedVersion = null;
             foreach (var v in Items(Get(lt.Type, "Versions")))
             {
                 var num = Get(v, "VersionNumber")?.ToString();
@@ -389,10 +389,10 @@ namespace JalroLin.Services
                 // Otherwise the highest released version by System.Version order wins, so "1.10.0"
                 // beats "1.9.0". A version number that is not in dotted form throws here.
                 if (!string.IsNullOrWhiteSpace(version) ? num == version
-                    : released && (version2 == null || new Version(num) > new Version(Get(version2, "VersionNumber").ToString())))
-                    version2 = v;
+                    : released && (pickedVersion == null || new Version(num) > new Version(Get(pickedVersion, "VersionNumber").ToString())))
+                    pickedVersion = v;
             }
-            if (version2 == null)
+            if (pickedVersion == null)
                 throw new InvalidOperationException($"No {(string.IsNullOrWhiteSpace(version) ? "released" : version)} version of '{lt.Path}'. Versions: " + string.Join(", ", lt.Versions));
 
             // A PLC data type instantiates into the PLC's TypeGroup, a block into its BlockGroup.
@@ -402,14 +402,14 @@ namespace JalroLin.Services
             try
             {
                 var mode = Enum("Siemens.Engineering.Library.Types.UpdatePathsMode", "UpdatePathsInTarget");
-                created = Call(group, "CreateFrom", version2, mode);
+                created = Call(group, "CreateFrom", pickedVersion, mode);
             }
             catch (Exception ex) when (ex is MissingMethodException || ex is InvalidOperationException)
             {
                 // Fall back to the overload that takes only the version.
-                created = Call(group, "CreateFrom", version2);
+                created = Call(group, "CreateFrom", pickedVersion);
             }
-            lines.Add($"Created {(isPlcType ? "PLC data type" : "block")} '{NameOf(created)}' from {lt.Path} V{Get(version2, "VersionNumber")} in {NameOf(plc)}.");
+            lines.Add($"Created {(isPlcType ? "PLC data type" : "block")} '{NameOf(created)}' from {lt.Path} V{Get(pickedVersion, "VersionNumber")} in {NameOf(plc)}.");
             return lines;
         }
 
