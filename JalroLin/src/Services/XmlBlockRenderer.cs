@@ -564,7 +564,7 @@ public static class XmlBlockRenderer
                     pKind = PartNameMap.TryGetValue(partName, out mappedName) ? mappedName : partName;
 
                     // pins the user intentionally wired up (TemplateValue elements)
-                    var pCards = new List<string>();
+                    var pTemplateValues = new List<string>();
                     foreach (var tv in el.Elements().Where(e => e.Name.LocalName == "TemplateValue"))
                     {
                         var tvName = tv.Attribute("Name")?.Value;
@@ -573,7 +573,7 @@ public static class XmlBlockRenderer
                         // such as a type or input count, is listed in angle brackets after the
                         // part name.
                         if (tvName == "Card") continue;             // card-count markers are noise
-                        if (!string.IsNullOrEmpty(tvVal)) pCards.Add(tvVal);
+                        if (!string.IsNullOrEmpty(tvVal)) pTemplateValues.Add(tvVal);
                     }
 
                     // qualified instance name for timer/counter DB blocks
@@ -600,7 +600,7 @@ public static class XmlBlockRenderer
                     if (negSet.Count > 0) negatedPins[uid] = negSet;
 
                     var plSb = new StringBuilder(pKind);
-                    if (pCards.Count > 0) plSb.Append("<" + string.Join(", ", pCards) + ">");
+                    if (pTemplateValues.Count > 0) plSb.Append("<" + string.Join(", ", pTemplateValues) + ">");
                     if (plInstName != null) plSb.Append("  [" + plInstName + "]");
                     if (pDisEN == "true") plSb.Append("  [ENO off]");
                     var plLine = plSb.ToString();
