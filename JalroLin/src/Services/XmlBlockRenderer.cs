@@ -782,9 +782,9 @@ public static class XmlBlockRenderer
             }
         }
         // FBD-style: Component->Name attribute value directly
-        var comps2 = part.Descendants().Where(e => e.Name.LocalName == "Component")
+        var components = part.Descendants().Where(e => e.Name.LocalName == "Component")
                           .Select(c => c.Attribute("Name")?.Value ?? "?").ToList();
-        if (comps2.Any()) return string.Join(".", comps2);
+        if (components.Any()) return string.Join(".", components);
         // Without any components, the text of a Name element is used, and "?" when there is none.
         return part.Descendants().FirstOrDefault(e => e.Name.LocalName == "Name")?.Value ?? "?";
     }
