@@ -1909,13 +1909,13 @@ namespace JalroLin.Services
                 return sbAcc.ToString() + suffix;
             }
 
-            var parts3 = new List<string>();
+            var decorators = new List<string>();
             foreach (var child in childNodes)
             {
-                if (child.Name.LocalName == "Access") parts3.Add(BuildAccessLabel(child));
-                else if (child.Name.LocalName == "Token") parts3.Add(child.Attribute("Text")?.Value ?? "");
+                if (child.Name.LocalName == "Access") decorators.Add(BuildAccessLabel(child));
+                else if (child.Name.LocalName == "Token") decorators.Add(child.Attribute("Text")?.Value ?? "");
             }
-            return parts3.Count > 0 ? (name + "[" + string.Join(",", parts3) + "]" + suffix) : (name + suffix);
+            return decorators.Count > 0 ? (name + "[" + string.Join(",", decorators) + "]" + suffix) : (name + suffix);
         }
 
         private static string BuildInlineOperandLabel(XElement part)
