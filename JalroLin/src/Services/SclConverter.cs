@@ -1346,7 +1346,7 @@ namespace JalroLin.Services
 
         private static string EmitFlgNetScl(FlgNetContext ctx)
         {
-            var cond = new StringBuilder();
+            var scl = new StringBuilder();
             var emitted = new HashSet<string>();
 
             foreach (var uid in ctx.PartOrder)
@@ -1366,19 +1366,19 @@ namespace JalroLin.Services
                     var valExpr = BuildExpression(uid, null, ctx, new HashSet<string>());
                     if (node.IsSet)
                     {
-                        cond.AppendLine("IF " + valExpr + " THEN");
-                        cond.AppendLine("    " + node.Label + " := TRUE;");
-                        cond.AppendLine("END_IF;");
+                        scl.AppendLine("IF " + valExpr + " THEN");
+                        scl.AppendLine("    " + node.Label + " := TRUE;");
+                        scl.AppendLine("END_IF;");
                     }
                     else if (node.IsReset)
                     {
-                        cond.AppendLine("IF " + valExpr + " THEN");
-                        cond.AppendLine("    " + node.Label + " := FALSE;");
-                        cond.AppendLine("END_IF;");
+                        scl.AppendLine("IF " + valExpr + " THEN");
+                        scl.AppendLine("    " + node.Label + " := FALSE;");
+                        scl.AppendLine("END_IF;");
                     }
                     else
                     {
-                        cond.AppendLine(node.Label + " := " + valExpr + ";");
+                        scl.AppendLine(node.Label + " := " + valExpr + ";");
                     }
                     continue;
                 }
@@ -1429,20 +1429,20 @@ namespace JalroLin.Services
 
                     if (needsCallIf)
                     {
-                        cond.AppendLine("IF " + enExpr + " THEN");
-                        cond.AppendLine("    " + statement);
+                        scl.AppendLine("IF " + enExpr + " THEN");
+                        scl.AppendLine("    " + statement);
                         foreach (var assign in outputAssignments)
                         {
-                            cond.AppendLine("    " + assign);
+                            scl.AppendLine("    " + assign);
                         }
-                        cond.AppendLine("END_IF;");
+                        scl.AppendLine("END_IF;");
                     }
                     else
                     {
-                        cond.AppendLine(statement);
+                        scl.AppendLine(statement);
                         foreach (var assign in outputAssignments)
                         {
-                            cond.AppendLine(assign);
+                            scl.AppendLine(assign);
                         }
                     }
                     continue;
@@ -1450,7 +1450,7 @@ namespace JalroLin.Services
 
                 if (node.Kind == "Part")
                 {
-                    if (TryEmitSinkPart(uid, node, ctx, cond))
+                    if (TryEmitSinkPart(uid, node, ctx, scl))
                         continue;
 
                     string? enExpr = GetInputExpression(uid, "en", ctx, new HashSet<string>());
@@ -1499,22 +1499,22 @@ namespace JalroLin.Services
                     {
                         if (needsIf)
                         {
-                            cond.AppendLine("IF " + enExpr + " THEN");
+                            scl.AppendLine("IF " + enExpr + " THEN");
                             foreach (var line in sb.ToString().TrimEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                             {
-                                cond.AppendLine("    " + line);
+                                scl.AppendLine("    " + line);
                             }
-                            cond.AppendLine("END_IF;");
+                            scl.AppendLine("END_IF;");
                         }
                         else
                         {
-                            cond.Append(sb.ToString());
+                            scl.Append(sb.ToString());
                         }
                     }
                 }
             }
 
-            string result = cond.ToString().TrimEnd();
+            string result = scl.ToString().TrimEnd();
             if (!string.IsNullOrEmpty(result)) return result;
             return "// (no executable statements)";
         }
