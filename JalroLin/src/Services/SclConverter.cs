@@ -924,13 +924,13 @@ namespace JalroLin.Services
                 // Edge Detection
                 case "PBOX":
                 {
-                    var en = GetPinExpr("CLK") ?? GetPinExpr("in") ?? GetPinExpr("in1");
-                    return (node.InstanceName != null ? InstRef(node) : "#_edge") + "(CLK := " + (en ?? "?") + ")";
+                    var clk = GetPinExpr("CLK") ?? GetPinExpr("in") ?? GetPinExpr("in1");
+                    return (node.InstanceName != null ? InstRef(node) : "#_edge") + "(CLK := " + (clk ?? "?") + ")";
                 }
                 case "NBOX":
                 {
-                    var en = GetPinExpr("CLK") ?? GetPinExpr("in") ?? GetPinExpr("in1");
-                    return (node.InstanceName != null ? InstRef(node) : "#_edge") + "(CLK := " + (en ?? "?") + ")";
+                    var clk = GetPinExpr("CLK") ?? GetPinExpr("in") ?? GetPinExpr("in1");
+                    return (node.InstanceName != null ? InstRef(node) : "#_edge") + "(CLK := " + (clk ?? "?") + ")";
                 }
 
                 // Timers (TON/TOF/TP/TONR)
@@ -1335,9 +1335,9 @@ namespace JalroLin.Services
                     if (gLval == null) return false;
                     string call = node.Name + "( IN := " + gin + ", OUT => " + gLval + " );";
                     // An unwired or TRUE EN gives an unconditional call.
-                    string? before = cond("en");   // EN gates execution
-                    if (before != null && before != "TRUE")
-                    { sb.AppendLine("IF " + before + " THEN"); sb.AppendLine("    " + call); sb.AppendLine("END_IF;"); }
+                    string? en = cond("en");   // EN gates execution
+                    if (en != null && en != "TRUE")
+                    { sb.AppendLine("IF " + en + " THEN"); sb.AppendLine("    " + call); sb.AppendLine("END_IF;"); }
                     else sb.AppendLine(call);
                     return true;
             }
