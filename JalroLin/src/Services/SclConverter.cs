@@ -717,8 +717,7 @@ namespace JalroLin.Services
 
                 case "Coil":
                     {
-                        string? expr = GetInputExpression(uid, "in", ctx, visited);
-                        return expr ?? "TRUE";
+                        return GetInputExpression(uid, "in", ctx, visited) ?? "TRUE";
                     }
 
                 case "Part":
@@ -876,13 +875,11 @@ namespace JalroLin.Services
                 // Move / Convert
                 case "MOVE":
                     {
-                        var operand = GetPinExpr("in") ?? GetPinExpr("in1") ?? "?";
-                        return operand;
+                        return GetPinExpr("in") ?? GetPinExpr("in1") ?? "?";
                     }
                 case "CONVERT":
                     {
-                        var operand = GetPinExpr("in") ?? GetPinExpr("in1") ?? "?";
-                        return operand;
+                        return GetPinExpr("in") ?? GetPinExpr("in1") ?? "?";
                     }
 
                 // Selection
