@@ -1244,7 +1244,7 @@ namespace JalroLin.Services
             }
             return parts.Count > 0
                 ? string.Join(".", parts.Select(BuildComponentName))
-                : (string?)null;
+                : null;
         }
 
         private static string MaybeParenthesizeOr(string expr)
