@@ -84,10 +84,10 @@ namespace JalroLin.Services
             // The block element is the first child of the root that is neither DocumentInfo nor
             // Engineering. Its local name, such as a tag table or a watch table, decides which
             // comparison runs below.
-            var rootA = docA.Root ?? null;
+            var rootA = docA.Root;
             var blockElemA = rootA?.Elements().FirstOrDefault(e =>
                 e.Name.LocalName != "DocumentInfo" && e.Name.LocalName != "Engineering");
-            var rootB = docB.Root ?? null;
+            var rootB = docB.Root;
             var blockElemB = rootB?.Elements().FirstOrDefault(e =>
                 e.Name.LocalName != "DocumentInfo" && e.Name.LocalName != "Engineering");
 
