@@ -298,18 +298,18 @@ namespace JalroLin.Services
 
         public string GetFullDump()
         {
-            var sb = new List<string>();
-            sb.Add(GetSummary());
-            sb.Add("");
+            var lines = new List<string>();
+            lines.Add(GetSummary());
+            lines.Add("");
 
             foreach (var doc in _blocks.Values.OrderBy(b => b.BlockType).ThenBy(b => b.Name))
             {
-                sb.Add(new string('═', 80));
-                sb.Add(doc.ToFullTextDump());
-                sb.Add("");
+                lines.Add(new string('═', 80));
+                lines.Add(doc.ToFullTextDump());
+                lines.Add("");
             }
 
-            return string.Join(Environment.NewLine, sb);
+            return string.Join(Environment.NewLine, lines);
         }
 
         // ---- Cross-reference (find callers) ----
