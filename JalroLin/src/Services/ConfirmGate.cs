@@ -6,7 +6,7 @@ using System.Text;
 namespace JalroLin.Services
 {
     /// <summary>
-    /// Server-controlled confirmation for destructive actions (Prime Directive #2):
+    /// Server-controlled confirmation for destructive actions:
     /// the caller never supplies the confirm token — the server mints one from the
     /// action + canonical args, so it cannot depend on anything an agent types. A
     /// process-lifetime secret makes tokens unforgeable across restarts; tokens are
