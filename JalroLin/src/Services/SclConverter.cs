@@ -682,7 +682,7 @@ namespace JalroLin.Services
             sb.AppendLine("// TORVENEX-LOSSY ─ this rendering is INCOMPLETE. Do not judge or edit logic from it.");
             // The issue lines must start with exactly LossyMarker, because LossyIssuesIn strips
             // that prefix to recover each issue.
-            foreach (var i in issues) sb.AppendLine("// TORVENEX-LOSSY: " + i);
+            foreach (var i in issues) sb.AppendLine(LossyMarker + " " + i);
             sb.Append(code);
             return sb.ToString();
         }
