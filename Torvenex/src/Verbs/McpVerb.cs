@@ -231,19 +231,19 @@ public sealed partial class McpVerb : IVerb
             // Classification goes by tool name alone. Only "paid" and "conditional" gain the extra
             // parameters.
             var licence = LicensePolicy.Classify((string)t["name"]!);
-            var p0 = t["inputSchema"]?["properties"] as JObject;
-            if (p0 is null || p0["task"] is not null) continue;
+            var props = t["inputSchema"]?["properties"] as JObject;
+            if (props is null || props["task"] is not null) continue;
             if (licence is "paid" or "conditional")
             {
-                p0["task"] = new JObject { ["type"] = "string",
+                props["task"] = new JObject { ["type"] = "string",
                     ["description"] = "Plan task id (e.g. T3) this write serves: recorded as a change set; an approved/staged task moves to built." };
                 // Tools listed in NoPipelineTools get the plan task but no verify options, since
                 // no post-write pipeline runs for them.
                 if (Array.IndexOf(NoPipelineTools, (string)t["name"]!) < 0)
                 {
-                    p0["verify"] = new JObject { ["type"] = "boolean",
+                    props["verify"] = new JObject { ["type"] = "boolean",
                         ["description"] = "Run the post-write pipeline (export → scan → verify_change vs the baseline). Default: the workspace's pipeline.auto_verify." };
-                    p0["verify_targets"] = new JObject { ["type"] = "array", ["items"] = new JObject { ["type"] = "string" },
+                    props["verify_targets"] = new JObject { ["type"] = "array", ["items"] = new JObject { ["type"] = "string" },
                         ["description"] = "Blocks this write is meant to change, for the verify gate (default: derived from the source folder / block XML)." };
                 }
             }
