@@ -203,13 +203,13 @@ namespace Torvenex.Verbs
 
             var browser = FindBrowser();
             if (browser == null) return Text($"Wrote {htmlPath}. No Edge/Chrome found to render PDF — open it and Print → Save as PDF.", false);
-            var psi2 = new System.Diagnostics.ProcessStartInfo(browser,
+            var psi = new System.Diagnostics.ProcessStartInfo(browser,
                 WindowsArgv.Join(new[] { "--headless", "--disable-gpu", "--no-pdf-header-footer", "--print-to-pdf=" + path,
                     new Uri(htmlPath).AbsoluteUri }))
             { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
             // The headless browser gets two minutes; on timeout it is killed, and a failed kill is
             // ignored because the outcome is judged only by whether the PDF file exists.
-            using (var p = System.Diagnostics.Process.Start(psi2)) { if (!p.WaitForExit(120000)) try { p.Kill(); } catch { } }
+            using (var p = System.Diagnostics.Process.Start(psi)) { if (!p.WaitForExit(120000)) try { p.Kill(); } catch { } }
             // The error flag follows the file check, so a browser that exits without writing the
             // PDF still reports failure and points to the HTML.
             return Text(File.Exists(path) ? $"Wrote {path} (and {htmlPath})." : $"PDF rendering failed; HTML is at {htmlPath}.", !File.Exists(path));
