@@ -592,8 +592,8 @@ namespace Torvenex.Verbs
             // offline-only script is unaffected.
             if (c.OnlineUses.Count > 0)
             {
-                var pp = CurrentPolicy(PolicyRootFor(a));
-                var dec = pp?.CheckOnline(tool);
+                var policy = CurrentPolicy(PolicyRootFor(a));
+                var dec = policy?.CheckOnline(tool);
                 if (dec != null && !dec.Allowed)
                 {
                     // The refusal is recorded on the current call, when there is one, so that the
