@@ -991,7 +991,7 @@ namespace Torvenex.Verbs
             catch (ArgumentException e) { return Text("extension_save: " + e.Message, true); }
             catch (InvalidOperationException e) { return Text("extension_save: " + e.Message, true); }
 
-            string angle = "";
+            string journalNote = "";
             if (Workspace != null)
             {
                 var entry = Workspace.Journal.Append("extension_save", new JObject { ["id"] = m.Id, ["mode"] = m.Mode,
@@ -1005,10 +1005,10 @@ namespace Torvenex.Verbs
                 // The second save always overwrites, because the folder was created by the save
                 // just above.
                 ExtensionLibrary.Save(root, m, code, true);
-                angle = $" (journal #{entry["seq"]})";
+                journalNote = $" (journal #{entry["seq"]})";
             }
 
-            return Text($"Saved extension '{m.Id}' ({m.Mode}, status unverified) to {folder}{angle}.\n" +
+            return Text($"Saved extension '{m.Id}' ({m.Mode}, status unverified) to {folder}{journalNote}.\n" +
                         (remembered != null
                             ? $"Provenance: run {remembered.RunId} ({remembered.Mode}, Openness {remembered.TiaVersion}), script sha256 {codeSha.Substring(0, 16)}…\n"
                             : "Provenance: force_unverified — it compiled but has NOT run; " +
