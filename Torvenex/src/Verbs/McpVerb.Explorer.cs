@@ -200,12 +200,12 @@ namespace Torvenex.Verbs
         /// yields nothing.</summary>
         internal static IEnumerable<string> ExplorerVerifyTargets(JObject a)
         {
-            JalroLin.Core.Openness.ObjectPath who;
+            JalroLin.Core.Openness.ObjectPath path;
             // An absent path parses as "", the Project; only a parse failure ends the sequence with no
             // targets.
-            try { who = ObjectPath.Parse((string?)a["path"] ?? ""); }
+            try { path = ObjectPath.Parse((string?)a["path"] ?? ""); }
             catch (ObjectPathException) { yield break; }
-            foreach (var seg in who.Segments)
+            foreach (var seg in path.Segments)
                 if (seg.Key != null && seg.Name is "Blocks" or "Types" or "TagTables")
                     yield return seg.Key;
         }
