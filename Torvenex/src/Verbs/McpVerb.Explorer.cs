@@ -110,7 +110,7 @@ namespace Torvenex.Verbs
                     {
                         ["type"] = "integer",
                         ["minimum"] = 0,
-                        ["maximum"] = 3,
+                        ["maximum"] = ObjectExplorer.MaxDepth,
                         ["description"] = "0 = counts only, 1 = child names (default), 2-3 = nested child summaries.",
                     },
                 },
@@ -222,7 +222,7 @@ namespace Torvenex.Verbs
                     {
                         // Depth is checked by hand because the host may not enforce the schema's 0..3
                         // range.
-                        if (a["depth"]!.Type != JTokenType.Integer || (int)a["depth"]! < 0 || (int)a["depth"]! > 3)
+                        if (a["depth"]!.Type != JTokenType.Integer || (int)a["depth"]! < 0 || (int)a["depth"]! > ObjectExplorer.MaxDepth)
                             return Text("openness_browse: depth must be an integer 0..3.", isError: true);
                         depth = (int)a["depth"]!;
                     }
