@@ -650,7 +650,7 @@ namespace Torvenex.Verbs
                         plan.AppendLine("  code:");
                         foreach (string line in code.Replace("\r\n", "\n").TrimEnd('\n').Split('\n')) plan.AppendLine("    | " + line);
                     }
-                    plan.AppendLine($"  args        {(args.Count == 0 ? "(none)" : ((JToken)args).ToString(Newtonsoft.Json.Formatting.None))}")
+                    plan.AppendLine($"  args        {(args.Count == 0 ? "(none)" : args.ToString(Newtonsoft.Json.Formatting.None))}")
                         .AppendLine("  steps       1 zip backup of the project folder  2 open the project in the engine")
                        .AppendLine(noTransaction
                             ? "              3 run WITHOUT a transaction (no rollback; a failure is not saved and the session is reset)"
@@ -683,7 +683,7 @@ namespace Torvenex.Verbs
             string argsPath = Path.Combine(dir, "args.json");
             string resultPath = Path.Combine(dir, "result.json");
             // UTF-8 WITHOUT a BOM
-            File.WriteAllText(argsPath, ((JToken)args).ToString(Formatting.None), new UTF8Encoding(false));
+            File.WriteAllText(argsPath, args.ToString(Formatting.None), new UTF8Encoding(false));
 
             var argv = new List<string> { "script", proj, "--assembly=" + c.AssemblyPath, "--mode=" + (write ? "write" : "read"),
                 "--args-file=" + argsPath, "--result-file=" + resultPath };

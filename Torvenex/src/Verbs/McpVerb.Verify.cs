@@ -194,7 +194,7 @@ namespace Torvenex.Verbs
             {
                 // verify.json is rewritten on every run and holds only the latest result; the
                 // history is in the journal.
-                AtomicFile.WriteAllText(Path.Combine(ws.Root, "verify.json"), ((JToken)result).ToString(Formatting.Indented) + "\n");
+                AtomicFile.WriteAllText(Path.Combine(ws.Root, "verify.json"), result.ToString(Formatting.Indented) + "\n");
                 var journaled = ws.Journal.Append("verify", new JObject
                 {
                     ["verdict"] = verdict, ["task"] = decl.Task, ["baseline"] = ws.Relative(basePath),
