@@ -371,23 +371,23 @@ var __result = function (v) { return v === undefined ? null : JSON.stringify(v);
         private JToken Call(string op, JObject a) => op switch
         {
             "project" => _ix.Project?.DeepClone(),
-            "manifest" => new JArray(_ix.Manifest.Select(r => ((JToken)r).DeepClone())),
-            "blocks" => new JArray(BlockRows(a).Select(r => ((JToken)r).DeepClone())),
+            "manifest" => new JArray(_ix.Manifest.Select(r => r.DeepClone())),
+            "blocks" => new JArray(BlockRows(a).Select(r => r.DeepClone())),
             "block" => _ix.GetBlock(S(a, "name"))?.DeepClone(),
             "record" => Record(a),
             "tags" => new JArray(TagRows("tags", a)),
             "constants" => new JArray(TagRows("constants", a)),
-            "edges" => new JArray(Edges().Where(e => Match(e, a)).Select(e => ((JToken)e).DeepClone())),
+            "edges" => new JArray(Edges().Where(e => Match(e, a)).Select(e => e.DeepClone())),
             "whoWrites" => Sites(S(a, "symbol"), "write", (bool?)a["exact"] == true),
             "whoReads" => Sites(S(a, "symbol"), "read", (bool?)a["exact"] == true),
-            "callers" => new JArray(_ix.WhoCalls(S(a, "block")).Select(r => ((JToken)r).DeepClone())),
-            "calls" => new JArray(_ix.Calls(S(a, "block")).Select(r => ((JToken)r).DeepClone())),
+            "callers" => new JArray(_ix.WhoCalls(S(a, "block")).Select(r => r.DeepClone())),
+            "calls" => new JArray(_ix.Calls(S(a, "block")).Select(r => r.DeepClone())),
             "unreachable" => new JArray(_ix.UnreachableBlocks().Cast<object>().ToArray()),
-            "search" => new JArray(_ix.Search(S(a, "text"), Math.Max(1, Math.Min(500, (int?)a["limit"] ?? 50))).Select(r => ((JToken)r).DeepClone())),
-            "screens" => new JArray(_ix.ListScreens(S(a, "device")).Select(r => ((JToken)r).DeepClone())),
+            "search" => new JArray(_ix.Search(S(a, "text"), Math.Max(1, Math.Min(500, (int?)a["limit"] ?? 50))).Select(r => r.DeepClone())),
+            "screens" => new JArray(_ix.ListScreens(S(a, "device")).Select(r => r.DeepClone())),
             "screen" => _ix.GetScreen(S(a, "name"))?.DeepClone(),
-            "hmiTags" => new JArray(_ix.HmiTagMap(S(a, "filter")).Select(r => ((JToken)r).DeepClone())),
-            "hmi" => new JArray(HmiRows(S(a, "type"), S(a, "device")).Select(r => ((JToken)r).DeepClone())),
+            "hmiTags" => new JArray(_ix.HmiTagMap(S(a, "filter")).Select(r => r.DeepClone())),
+            "hmi" => new JArray(HmiRows(S(a, "type"), S(a, "device")).Select(r => r.DeepClone())),
             _ => throw new ArgumentException($"tia: unknown call '{op}'"),
         };
 
@@ -442,7 +442,7 @@ var __result = function (v) { return v === undefined ? null : JSON.stringify(v);
                 {
                     if (name != null && !Has((string)t["name"], name)) continue;
                     // Cloned before table and plc are added, so the loaded record stays unchanged.
-                    var c = (JObject)((JToken)t).DeepClone();
+                    var c = (JObject)t.DeepClone();
                     c["table"] = row["name"];
                     c["plc"] = row["plc"];
                     yield return c;
