@@ -97,7 +97,7 @@ namespace Torvenex.Verbs
             {
                 return Text("cache_query: pass exactly one of code or extension.", true);
             }
-            // A present but non-object args must be TOLD, not turned into {}: the worksheet would
+            // A present but non-object args must be TOLD, not turned into {}: the extension would
             // then run with every parameter missing and fail somewhere confusing.
             if (a["args"] != null && a["args"].Type != JTokenType.Object && a["args"].Type != JTokenType.Null)
             {
@@ -110,28 +110,28 @@ namespace Torvenex.Verbs
             string label = "query";
             if (!string.IsNullOrWhiteSpace(extension))
             {
-                ExtensionManifest worksheet;
-                if (!LoadExtensions().Extensions.TryGetValue(extension, out worksheet))
+                ExtensionManifest manifest;
+                if (!LoadExtensions().Extensions.TryGetValue(extension, out manifest))
                 {
                     return Text("No extension '" + extension + "'. extension_list kind=cache lists the offline ones.", true);
                 }
                 // A script-kind extension needs a live project, so it is pointed to extension_run
                 // instead of being run over the offline cache.
-                if (!worksheet.IsCache)
+                if (!manifest.IsCache)
                 {
                     return Text("'" + extension + "' is a live script extension (kind script): run it with extension_run id=" +
                                 extension + " project=<.apXX>.", true);
                 }
-                // Arguments are checked before the worksheet runs, so a wrong type is reported by
+                // Arguments are checked before the extension runs, so a wrong type is reported by
                 // argument name rather than as a JavaScript error inside the code.
-                IList<string> missing = CheckArgs(worksheet.Parameters, requestedArgs);
+                IList<string> missing = CheckArgs(manifest.Parameters, requestedArgs);
                 if (missing.Count > 0)
                 {
                     return Text("cache_query " + extension + ": " + string.Join("; ", missing) +
-                                ". Parameters: " + worksheet.Parameters.ToString(Formatting.None), true);
+                                ". Parameters: " + manifest.Parameters.ToString(Formatting.None), true);
                 }
-                code = worksheet.Code;
-                label = extension + " (" + worksheet.Origin + ")";
+                code = manifest.Code;
+                label = extension + " (" + manifest.Origin + ")";
             }
 
             JObject r = CacheQueryRunner(_index, code, requestedArgs);
