@@ -165,11 +165,11 @@ namespace Torvenex.Verbs
 
             // The tool result is flagged as an error whenever the script does not pass, even
             // though the text is a normal report.
-            var tool = Text(text.ToString().TrimEnd(), !r.Ok);
+            var result = Text(text.ToString().TrimEnd(), !r.Ok);
             // The code hash goes into the metadata so a later extension_save can tie saved code to
             // what was checked.
-            tool["_meta"] = CompileMeta(r, CodeSha256(code));
-            return tool;
+            result["_meta"] = CompileMeta(r, CodeSha256(code));
+            return result;
         }
 
         // ------------------------------------------------------------------ run
