@@ -101,10 +101,9 @@ namespace Torvenex.Verbs {
         private string PolicyRootFor(JObject a) {
             // A bound workspace always wins. Implicit lookup by the project argument happens only
             // when no workspace is bound and implicit mode is on.
-            string boundRoot = Workspace != null ? Workspace.Root
+            return Workspace != null ? Workspace.Root
                 : (ImplicitWorkspaceRoot == null ? null
                     : ProjectWorkspace.FindImplicit(Str(a?["project"]), ImplicitWorkspaceRoot)?.Root);
-            return boundRoot;
         }
 
     /// <summary>The facts a call's policy is judged on.</summary>
