@@ -293,7 +293,7 @@ namespace Torvenex.Verbs {
             return (reason == null ? "" : reason + " ") + "Confirmation is required by " + rule + ".";
         }
 
-        private (string canonical, string plan) ApprovalPlan(string name, JObject a) { string _; return ApprovalPlan(name, a, out _); }
+        private (string canonical, string plan) ApprovalPlan(string name, JObject a) { return ApprovalPlan(name, a, out _); }
 
         /// <summary>Same plan, plus the SHA-256 of the code for script tools
         /// (null when this is not one).</summary>
