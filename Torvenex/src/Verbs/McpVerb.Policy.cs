@@ -301,8 +301,8 @@ namespace Torvenex.Verbs {
             codeSha256 = null;
             if (name == "plc_download") return (DownloadCanonical(a), DownloadPlan(a));
             if (name == "restore_backup") {
-                var (canonical, preview, target) = RestoreCanonical(a);
-                return (canonical, RestorePlan(preview, target));
+                var (canonical, project, zip) = RestoreCanonical(a);
+                return (canonical, RestorePlan(project, zip));
             }
             var canon = CanonicalArguments(a);
             var sb = new StringBuilder();
