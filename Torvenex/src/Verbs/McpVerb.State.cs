@@ -29,11 +29,11 @@ namespace Torvenex.Verbs
         internal Func<LicenseStatus> LicenseProvider { get; set; } = DefaultLicense;
 
         /// <summary>
-        /// Keeps up to 32 results; the 32 is passed as-is to ToolResultStore.
+        /// Keeps up to ToolResultStore.DefaultCapacity (32) results.
         /// </summary>
         private readonly ToolResultStore _results =
             // No TTL: stale-cache and context-pressure are the host's decision, not a constant.
-            new ToolResultStore(32, ttl: null);
+            new ToolResultStore(ToolResultStore.DefaultCapacity, ttl: null);
 
         /// <summary>
         /// Guards _scriptRuns and _writes. Both are plain Lists, so any access from more than one
