@@ -326,7 +326,7 @@ namespace Torvenex.Verbs
 
         static JArray ModelToolDefinitions()
         {
-            var t = new JArray
+            return new JArray
             {
                 Tool("template_list",
                     "List the equipment templates (built-in, %APPDATA%\\JalroLin\\templates overrides, <workspace>/templates overrides) with " +
@@ -342,7 +342,6 @@ namespace Torvenex.Verbs
                           ("include_source", "boolean", "Include fb.scl / udt.scl.")),
                     new[] { "id" })
             };
-            return t;
         }
 
         TemplateLibrary.LoadResult LoadTemplates() => TemplateLibrary.Load(Workspace?.Root);
@@ -427,7 +426,7 @@ namespace Torvenex.Verbs
 
         static JArray ModelGenToolDefinitions()
         {
-            var t = new JArray
+            return new JArray
             {
                 Tool("model_validate",
                     "Check the equipment model (<workspace>/model/equipment.json, schema jalrolin.equipment/1) without TIA Portal: " +
@@ -469,7 +468,6 @@ namespace Torvenex.Verbs
                           ("overwrite", "boolean", "Replace an existing folder.")),
                     new[] { "block", "id" })
             };
-            return t;
         }
 
         string ModelPath(JObject a)
