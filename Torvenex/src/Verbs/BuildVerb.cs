@@ -547,7 +547,7 @@ EXAMPLE
             // so it is never confused with a deliberate named backup.
             var info = ProjectBackup.Create(projectPath, backupDir, log, "pre-write (torvenex build)");
             // Keeps at most 20 backups for this project, so repeated builds do not fill the disk.
-            ProjectBackup.Prune(projectPath, backupDir, 20);
+            ProjectBackup.Prune(projectPath, backupDir, ProjectBackup.DefaultKeep);
             return info.ZipPath;
         }
 

@@ -133,7 +133,7 @@ EXIT CODES
                     BackupInfo backup = ProjectBackup.Create(projectPath, args.GetString("backup-dir", null), log, "pre-write (torvenex script)");
                     // Prune runs after Create, so the backup just taken counts among the 20 that
                     // are kept.
-                    ProjectBackup.Prune(projectPath, args.GetString("backup-dir", null), 20);
+                    ProjectBackup.Prune(projectPath, args.GetString("backup-dir", null), ProjectBackup.DefaultKeep);
                     log.WriteLine("Backup  : " + backup.ZipPath);
                 }
 
