@@ -267,8 +267,8 @@ EXAMPLE
                 if (Directory.Exists(tagFolder))
                 {
                     log.WriteLine("Tag tables:");
-                    var templates = svc.ImportPlcTagTables(tagFolder, plcName);
-                    log.WriteLine($"  {templates} imported");
+                    var imported = svc.ImportPlcTagTables(tagFolder, plcName);
+                    log.WriteLine($"  {imported} imported");
                     log.WriteLine();
                 }
 
