@@ -290,7 +290,7 @@ ENVIRONMENT
             var s = PersistentSession.Current;
             return new JObject
             {
-                ["protocol"] = 1,
+                ["protocol"] = EngineProtocol.ProtocolVersion,
                 ["flavour"] = flavour,
                 ["pid"] = Process.GetCurrentProcess().Id,
                 ["persistent"] = s != null,
