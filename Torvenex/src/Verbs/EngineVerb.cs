@@ -218,12 +218,11 @@ ENVIRONMENT
 
                     case "run":
                     {
-                        var runId = id;
                         var argArr = req["argv"] as JArray;
                         // A missing or non-array argv becomes an empty argument list and is still
                         // dispatched.
                         var verbArgs = argArr?.ToObject<string[]>() ?? Array.Empty<string>();
-                        RunVerb(runId, verbArgs, writer);
+                        RunVerb(id, verbArgs, writer);
                         break;
                     }
 
