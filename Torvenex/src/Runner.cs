@@ -97,7 +97,7 @@ namespace Torvenex
             {
                 PrintUsage(verbs);
                 // A bare invocation is a usage error, while an explicit help request succeeds.
-                return args.Length == 0 ? (int)ExitCode.UsageError : (int)ExitCode.Success;
+                return args.Length == 0 ? ExitCode.UsageError : ExitCode.Success;
             }
 
             var verbName = args[0];
@@ -116,7 +116,7 @@ namespace Torvenex
                 Console.Error.WriteLine($"torvenex: unknown verb '{verbName}'");
                 Console.Error.WriteLine();
                 PrintUsage(verbs);
-                return (int)ExitCode.UsageError;
+                return ExitCode.UsageError;
             }
 
             VerbArgs parsed;
@@ -129,13 +129,13 @@ namespace Torvenex
             catch (ArgumentException ex)
             {
                 Console.Error.WriteLine($"torvenex {verbName}: {ex.Message}");
-                return (int)ExitCode.UsageError;
+                return ExitCode.UsageError;
             }
 
             if (parsed.HasFlag("help") || parsed.HasFlag("h"))
             {
                 Console.WriteLine(verb.Usage);
-                return (int)ExitCode.Success;
+                return ExitCode.Success;
             }
 
             // Hand off TIA Portal verbs to the matching flavour before any of
@@ -154,7 +154,7 @@ namespace Torvenex
                 {
                     Console.Error.WriteLine($"torvenex {verbName}: this engine speaks Openness {BuiltForVersion}; " +
                                             $"the project is {hostVersion}. Route it to the {hostVersion} engine.");
-                    return (int)ExitCode.UsageError;
+                    return ExitCode.UsageError;
                 }
             }
 
@@ -238,7 +238,7 @@ namespace Torvenex
                 Console.Error.WriteLine($"torvenex {verbName}: {ex.Message}");
                 Console.Error.WriteLine();
                 Console.Error.WriteLine(verb.Usage);
-                code = (int)ExitCode.UsageError;
+                code = ExitCode.UsageError;
             }
             catch (Exception ex)
             {
@@ -257,7 +257,7 @@ namespace Torvenex
                     Console.Error.WriteLine();
                     Console.Error.WriteLine(ex.ToString());
                 }
-                code = (int)ExitCode.FatalError;
+                code = ExitCode.FatalError;
             }
             return code;
         }
@@ -373,7 +373,7 @@ namespace Torvenex
                 Console.Error.WriteLine($"  Expected to hand off to: {sibling ?? "(could not determine path)"}");
                 Console.Error.WriteLine("  Build the matching flavour (Torvenex.csproj = V19, Torvenex.V21.csproj = V21, /p:TiaFlavour=V17|V18 on Torvenex.csproj, /p:TiaFlavour=V20 on Torvenex.V21.csproj)");
                 Console.Error.WriteLine("  and place it beside this executable.");
-                return (int)ExitCode.FatalError;
+                return ExitCode.FatalError;
             }
 
             log.WriteLine($"Project is {required}; handing off to {Path.GetFileName(sibling)}.");
