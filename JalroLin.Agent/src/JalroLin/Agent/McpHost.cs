@@ -306,10 +306,10 @@ internal sealed class McpHost
         }
         // Who is calling — captured with the call itself so a background step later can be
         // attributed to the same host, not to whatever client happens to be connected by then.
-        var me = srv?.ClientInfo;
+        var caller = srv?.ClientInfo;
         // The client is recorded per call, before dispatch, so the journal attributes the work to
         // the host that issued it.
-        JournalActor.McpClient = me == null ? null : new JObject { ["name"] = me.Name, ["version"] = me.Version };
+        JournalActor.McpClient = caller == null ? null : new JObject { ["name"] = caller.Name, ["version"] = caller.Version };
 
         // Elicitation needs the host to declare the capability. An SDK stateless request
         // carries it on its own JSON-RPC context; in non-stateless modes where that comes back
@@ -326,7 +326,7 @@ internal sealed class McpHost
             // elicitation has to be a package this same server sends back before the answer
             // arrives on a later request (ADR-0039). If the answer is already here, an
             // elicitation cannot block this handler.
-            var answered = RoundTripAnswer(p.Name, args, p.RequestState, p.InputResponses, me?.Name,
+            var answered = RoundTripAnswer(p.Name, args, p.RequestState, p.InputResponses, caller?.Name,
                 out var approvedBinding);
             approver = prompt =>
             {
@@ -344,7 +344,7 @@ internal sealed class McpHost
         {
             // A host that declares the capability but did not negotiate MRTR gets the old
             // single-round-trip elicitation.
-            approver = prompt => Elicit((req, c) => srv.ElicitAsync(req, c), prompt, me?.Name, ct);
+            approver = prompt => Elicit((req, c) => srv.ElicitAsync(req, c), prompt, caller?.Name, ct);
         }
 
         var r = await InvokeAsync(p.Name, args, ct, progress, pt?.ToString(), approver);
