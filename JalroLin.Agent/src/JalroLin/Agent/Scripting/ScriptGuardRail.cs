@@ -207,8 +207,7 @@ internal static class ScriptGuardRail
         {
             case INamedTypeSymbol { } named: type = named; break;
             case IMethodSymbol { } method:
-                var owner = (method.ReducedFrom ?? method).ContainingType;
-                type = owner;
+                type = (method.ReducedFrom ?? method).ContainingType;
                 member = method.MethodKind == MethodKind.Constructor ? null : method.Name;
                 break;
             case IPropertySymbol { } property: type = property.ContainingType; member = property.Name; break;
