@@ -347,8 +347,8 @@ internal static class ScriptGuardRail
         if (IsPortalType(model.GetTypeInfo(e, ct).Type))
             return true;
         var symbol = model.GetSymbolInfo(e, ct).Symbol;
-        return symbol is IPropertySymbol { Name: "Portal", ContainingType: { } t2 }
-                 && FullName(t2) == "JalroLin.Scripting.ScriptContext"
+        return symbol is IPropertySymbol { Name: "Portal", ContainingType: { } owner }
+                 && FullName(owner) == "JalroLin.Scripting.ScriptContext"
             || symbol is IMethodSymbol { Name: "Portal", ContainingType: { Name: "Tia" } };
     }
 
