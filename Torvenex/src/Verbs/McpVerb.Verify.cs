@@ -234,8 +234,8 @@ namespace Torvenex.Verbs
             textResult["_meta"] = new JObject { ["verdict"] = verdict };
             // The structured result is a deep clone, so trimming the check lists below never
             // alters the verify.json already written from the untrimmed result.
-            var ctx = (JObject)result.DeepClone();
-            foreach (var c in (ctx["checks"] as JArray ?? new JArray()).OfType<JObject>())
+            var structured = (JObject)result.DeepClone();
+            foreach (var c in (structured["checks"] as JArray ?? new JArray()).OfType<JObject>())
                 foreach (var key in new[] { "findings", "warnings" })
                 {
                     // Lists of 25 entries or fewer are left whole; longer ones keep the first 25
@@ -245,7 +245,7 @@ namespace Torvenex.Verbs
                     c[key + "_total"] = list.Count;
                     c[key] = new JArray(list.Take(25).ToArray());
                 }
-            return WithStructured(textResult, ctx);
+            return WithStructured(textResult, structured);
         }
 
         internal static string Need(JObject a, string key)
