@@ -713,7 +713,7 @@ public static class Program
         // jalrolin-support-20250101-093000.zip, in the current folder.
         var path = a.GetString("out") ?? Path.Combine(Directory.GetCurrentDirectory(), $"jalrolin-support-{DateTime.Now:yyyyMMdd-HHmmss}.zip");
         var bundle = SupportBundle.ForThisMachine(
-            () => { var o2 = new StringWriter(); Doctor(o2, checkUpdates: true); return o2.ToString(); },
+            () => { var doctorOut = new StringWriter(); Doctor(doctorOut, checkUpdates: true); return doctorOut.ToString(); },
             () => { var m = new LicenseManager(); var s = m.Evaluate();
                 // PeriodEnd is in Unix seconds. The Plan and "Paid until" lines appear only when
                 // the licence state has claims.
