@@ -135,7 +135,7 @@ EXAMPLE
             System.Collections.Generic.List<string> compileMessages = new System.Collections.Generic.List<string>();
             // This list also collects per-table tag failure summaries, not only screen failures;
             // any entry at all leads to exit code 2.
-            System.Collections.Generic.List<string> screenFailures = new System.Collections.Generic.List<string>();
+            System.Collections.Generic.List<string> importFailures = new System.Collections.Generic.List<string>();
 
             OpennessSession.WithProject(projectPath, delegate(string msg) { log.WriteLine(msg); },
                 delegate(JalroLin.Services.TiaPortalService svc) {
@@ -179,7 +179,7 @@ EXAMPLE
                             // failures show 10 lines and "... and 15 more".
                             foreach (string f in tagFailures.Take(10)) log.WriteLine("    ! " + f);
                             if (tagFailures.Count > 10) log.WriteLine(string.Format("    ... and {0} more", tagFailures.Count - 10));
-                            if (tagFailures.Count > 0) screenFailures.Add(string.Format("{0}: {1} tag(s) failed", tableName, tagFailures.Count));
+                            if (tagFailures.Count > 0) importFailures.Add(string.Format("{0}: {1} tag(s) failed", tableName, tagFailures.Count));
                         }
                         log.WriteLine();
                     }
@@ -200,7 +200,7 @@ EXAMPLE
                         var result = svc.ImportHmiScreens(fullScreens, hmiName);
                         int done = result.Item1;
                         var failed = result.Item2;
-                        screenFailures.AddRange(failed);
+                        importFailures.AddRange(failed);
                         log.WriteLine(string.Format("  {0} imported, {1} failed", done, failed.Count));
                         foreach (string f in failed) log.WriteLine("  ! " + f);
                         log.WriteLine();
@@ -247,7 +247,7 @@ EXAMPLE
 
             // Import failures take precedence over the compile result; both give exit code 2, and
             // only a compile failure prints the summary line.
-            if (screenFailures.Count > 0) return 2;
+            if (importFailures.Count > 0) return 2;
             if (doCompile && writes && errors > 0)
             {
                 log.WriteLine(string.Format("COMPILE FAILED: {0} error(s), {1} warning(s).", errors, warnings));
