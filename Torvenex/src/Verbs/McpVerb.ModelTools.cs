@@ -377,11 +377,10 @@ namespace Torvenex.Verbs
             }
         }
 
-        /// <summary>
-        /// Clip reuses MaxScriptMinutes as its cut length, so changing that limit also changes how
-        /// much of a refused value is echoed back.
-        /// </summary>
-        static string Clip(string s) => s.Length <= MaxScriptMinutes ? s : s.Substring(0, MaxScriptMinutes) + "…";
+        /// <summary>How much of a refused value Clip echoes back, in characters.</summary>
+        const int ClipLength = 40;
+
+        static string Clip(string s) => s.Length <= ClipLength ? s : s.Substring(0, ClipLength) + "…";
 
         static JObject InvalidArguments(string tool, string problem, string argument)
         {
