@@ -16,8 +16,8 @@ using JalroLin.Services;
 namespace Torvenex.Verbs
 {
     /// <summary>
-    /// The members that only the older McpVerb copy held: argument readers, the Openness explorer
-    /// tools, the live script run and the extension library's save.
+    /// Argument readers, the Openness explorer tools, the live script run and the extension
+    /// library's save.
     /// </summary>
     public sealed partial class McpVerb : IVerb
     {
