@@ -99,10 +99,9 @@ public static class HmiGenerator {
         int tagId = 2;
         for (int sn = 0; sn < screens.Count; sn++) {
             var (page, area, items) = screens[sn];
-            var scC = new List<ClassicScreenWriter.E>();
-            scC.Add(w.Text("title", 10, 5, 500, 36, L(area), 18, "Bold", align: "Left"));
-            scC.Add(w.NavButton("nav_overview", W - 130, 5, 120, 36, L("Overview"), "Overview", 14));
-            var sc = scC;
+            var sc = new List<ClassicScreenWriter.E>();
+            sc.Add(w.Text("title", 10, 5, 500, 36, L(area), 18, "Bold", align: "Left"));
+            sc.Add(w.NavButton("nav_overview", W - 130, 5, 120, 36, L("Overview"), "Overview", 14));
             for (int i = 0; i < items.Count; i++) {
                 var it = items[i]; int ox = (i % cols) * CellW, oy = top0 + (i / cols) * CellH;
                 int e = 0;
@@ -128,9 +127,8 @@ public static class HmiGenerator {
             files["HMI/Screens/" + sn switch { _ => page } + ".xml"] = w.Screen(page, tagId++, new[] { w.Layer(0, sc) });
         }
         // overview screen
-        var ovC = new List<ClassicScreenWriter.E>();
-        ovC.Add(w.Text("title", 10, 5, 500, 36, L(m.Plc + " overview"), 18, "Bold", align: "Left"));
-        var ov = ovC;
+        var ov = new List<ClassicScreenWriter.E>();
+        ov.Add(w.Text("title", 10, 5, 500, 36, L(m.Plc + " overview"), 18, "Bold", align: "Left"));
         // The classic overview uses 3 buttons per row, which fits the 800 px width: 10 + 2*260 +
         // 240 = 770.
         for (int i = 0; i < screens.Count; i++)
