@@ -124,7 +124,7 @@ public static class HmiGenerator {
                     }
                 }
             }
-            files["HMI/Screens/" + sn switch { _ => page } + ".xml"] = w.Screen(page, tagId++, new[] { w.Layer(0, sc) });
+            files["HMI/Screens/" + page + ".xml"] = w.Screen(page, tagId++, new[] { w.Layer(0, sc) });
         }
         // overview screen
         var ov = new List<ClassicScreenWriter.E>();
