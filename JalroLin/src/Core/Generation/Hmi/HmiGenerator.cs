@@ -24,7 +24,7 @@ public static class HmiGenerator {
         // tags, because the tag loop walks the full list.
         var vis = list.Where(x => !x.I.Deprecated && x.I.T != null).ToList();
         // The {unit} placeholder is always blanked. A missing description falls back to the tag.
-        string Fill(string ps, ModelInstance sb) => (ps ?? "").Replace("{tag}", sb.Tag).Replace("{description}", sb.Description ?? sb.Tag).Replace("{unit}", "");
+        string Fill(string text, ModelInstance instance) => (text ?? "").Replace("{tag}", instance.Tag).Replace("{description}", instance.Description ?? instance.Tag).Replace("{unit}", "");
 
         // tag table for HMI (one per display; same names regardless)
         var tagJson = new JArray();
