@@ -107,7 +107,7 @@ namespace JalroLin.Core.Verification
             if (!persisted) rem.Inconclusive($"cache format {baseline.CacheFormat}/{candidate.CacheFormat}: remanence and External* are only captured from format 3 — re-scan both");
 
             // 2 + 3 + 5 over changed pairs.
-            foreach (var (id, a, ra, rbz) in changes)
+            foreach (var (id, a, ra, rb) in changes)
             {
                 string name = (string)a["name"];
                 var attrE = decl.AttributeChanges;
@@ -115,14 +115,14 @@ namespace JalroLin.Core.Verification
                 // 2: block attributes.
                 bool attrAllowed = VerifyDeclaration.Matches(attrE, name);
                 foreach (string f in new[] { "raw_language", "is_safety" })
-                    if (!JToken.DeepEquals(ra[f], rbz[f]) && !attrAllowed) attrs.Fail($"{id}: {f} {S(ra[f])} → {S(rbz[f])}");
+                    if (!JToken.DeepEquals(ra[f], rb[f]) && !attrAllowed) attrs.Fail($"{id}: {f} {S(ra[f])} → {S(rb[f])}");
                 foreach (string h in HeaderAttributes)
-                    if (!JToken.DeepEquals(ra["header"]?[h], rbz["header"]?[h]) && !attrAllowed)
-                        attrs.Fail($"{id}: {h} {S(ra["header"]?[h])} → {S(rbz["header"]?[h])}");
+                    if (!JToken.DeepEquals(ra["header"]?[h], rb["header"]?[h]) && !attrAllowed)
+                        attrs.Fail($"{id}: {h} {S(ra["header"]?[h])} → {S(rb["header"]?[h])}");
 
                 // 3: interface.
                 var ma = ProjectDiff.MemberMap(ra);
-                var mb = ProjectDiff.MemberMap(rbz);
+                var mb = ProjectDiff.MemberMap(rb);
                 bool ifaceAllowed = VerifyDeclaration.Matches(decl.InterfaceDelta, name);
                 // Members are matched by name, ignoring case. A rename therefore shows up as one
                 // removal plus one addition.
