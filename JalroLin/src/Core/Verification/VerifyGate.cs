@@ -110,10 +110,9 @@ namespace JalroLin.Core.Verification
             foreach (var (id, a, ra, rb) in changes)
             {
                 string name = (string)a["name"];
-                var attrE = decl.AttributeChanges;
 
                 // 2: block attributes.
-                bool attrAllowed = VerifyDeclaration.Matches(attrE, name);
+                bool attrAllowed = VerifyDeclaration.Matches(decl.AttributeChanges, name);
                 foreach (string f in new[] { "raw_language", "is_safety" })
                     if (!JToken.DeepEquals(ra[f], rb[f]) && !attrAllowed) attrs.Fail($"{id}: {f} {S(ra[f])} → {S(rb[f])}");
                 foreach (string h in HeaderAttributes)
