@@ -32,13 +32,13 @@ namespace JalroLin.Core.Verification
             // A null declaration acts as an empty one, so every difference counts as undeclared.
             decl = decl ?? new VerifyDeclaration();
 
-            var checks = new Check { Id = "1", Name = "blast radius" };
+            var blast = new Check { Id = "1", Name = "blast radius" };
             var attrs = new Check { Id = "2", Name = "block attributes" };
             var iface = new Check { Id = "3", Name = "interface" };
             var scan = new Check { Id = "4", Name = "scan shape" };
             var rem = new Check { Id = "5", Name = "remanence + External* per member" };
 
-            var all = new[] { checks, attrs, iface, scan, rem };
+            var all = new[] { blast, attrs, iface, scan, rem };
 
             // With either cache missing, all five checks are inconclusive, so the verdict can
             // never be pass.
@@ -71,12 +71,12 @@ namespace JalroLin.Core.Verification
             foreach (var a in right.Where(r => !left.ContainsKey(r.Key)))
             {
                 touched.Add((string)a.Value["name"]);
-                if (!Covered(a.Value, candidate.LoadRecord(a.Value))) checks.Fail("added, not declared: " + a.Key);
+                if (!Covered(a.Value, candidate.LoadRecord(a.Value))) blast.Fail("added, not declared: " + a.Key);
             }
             foreach (var r in left.Where(l => !right.ContainsKey(l.Key)))
             {
                 touched.Add((string)r.Value["name"]);
-                if (!Covered(r.Value, baseline.LoadRecord(r.Value))) checks.Fail("removed, not declared: " + r.Key);
+                if (!Covered(r.Value, baseline.LoadRecord(r.Value))) blast.Fail("removed, not declared: " + r.Key);
             }
 
             var changes = new List<(string Id, JObject B, JObject RecA, JObject RecB)>();
@@ -86,7 +86,7 @@ namespace JalroLin.Core.Verification
                 var rb = candidate.LoadRecord(right[pair.Key]);
                 // An unreadable record on either side makes check 1 inconclusive for that pair,
                 // and the pair is left out of checks 2, 3 and 5.
-                if (ra == null || rb == null) { checks.Inconclusive("record unreadable: " + pair.Key); continue; }
+                if (ra == null || rb == null) { blast.Inconclusive("record unreadable: " + pair.Key); continue; }
 
                 var diff = ProjectDiff.DiffRecord(ra, rb);
                 // Pairs with no record difference are not added to changes, so checks 2, 3 and 5
@@ -94,13 +94,13 @@ namespace JalroLin.Core.Verification
                 if (diff.Count == 0) continue;
                 changes.Add((pair.Key, right[pair.Key], ra, rb));
                 touched.Add((string)pair.Value["name"]);
-                if (!Covered(right[pair.Key], rb)) checks.Fail($"changed, not declared: {pair.Key} ({diff.Count} difference(s), first: {First(diff[0])})");
+                if (!Covered(right[pair.Key], rb)) blast.Fail($"changed, not declared: {pair.Key} ({diff.Count} difference(s), first: {First(diff[0])})");
             }
 
             // Wildcard targets are skipped because they name no single block that must have
             // changed. An unchanged declared target only warns and never fails.
             foreach (var t in decl.Targets.Where(t => !t.Contains("*") && !touched.Contains(t)))
-                checks.Warn("declared target unchanged: " + t);
+                blast.Warn("declared target unchanged: " + t);
 
             // Remanence + ExternalAccessible need CacheFormat 3.
             bool persisted = baseline.CacheFormat >= 3 && candidate.CacheFormat >= 3;
