@@ -357,7 +357,7 @@ namespace JalroLin.Core.Analysis
                         // "opaque" is accepted here at network level but is not counted by the
                         // block-level tallies above. A block not yet counted that contributes a
                         // mention this way is counted once in OtherUnreadable.
-                        bool opaque = pd(n, "STL") || pd(n, "GRAPH") || Eq(nfid, "lossy") || Eq(nfid, "opaque") || Eq(nfid, "projection_partial");
+                        bool opaque = HasLanguage(n, "STL") || HasLanguage(n, "GRAPH") || Eq(nfid, "lossy") || Eq(nfid, "opaque") || Eq(nfid, "projection_partial");
                         if (opaque && Contains((string)n["scl"], symbol))
                         {
                             report.TextMentions.Add(string.Format("{0} network {1} ({2})", name, (int?)n["index"] ?? 0, (string)n["language"] ?? lang));
@@ -368,7 +368,7 @@ namespace JalroLin.Core.Analysis
             return report;
         }
 
-        internal static bool pd(JObject n, string lang) { return Eq((string)n["language"], lang); }
+        internal static bool HasLanguage(JObject n, string lang) { return Eq((string)n["language"], lang); }
 
         // ---- call relations -------------------------------------------------
 
