@@ -552,7 +552,7 @@ namespace JalroLin.Core.Analysis
         {
             // The format check runs first, so an old format hides any revision warning. At most
             // one warning is returned.
-            if (CacheFormat < 3)
+            if (CacheFormat < ProjectScanner.MinimumTrustedFormat)
                 return "CACHE FORMAT " + CacheFormat + ": built by an older torvenex — LAD/FBD coil writes are missing "
                      + "from who_writes and member remanence/External* attributes are absent. Re-scan (refresh_scan or "
                      + "'torvenex scan') before trusting write/verify answers.";
