@@ -151,11 +151,11 @@ namespace JalroLin.Core.Serialization
             }
 
             var cmp = PathComparer;
-            var produced1 = new HashSet<string>((produced ?? Enumerable.Empty<string>()).Select(Normalize), cmp);
+            var producedSet = new HashSet<string>((produced ?? Enumerable.Empty<string>()).Select(Normalize), cmp);
             var remove = new SortedSet<string>(StringComparer.Ordinal);
             // With nothing produced, nothing counts as stale; this keeps a failed export from
             // emptying the destination.
-            if (produced1.Count == 0 || !Directory.Exists(destination)) return remove.ToList();
+            if (producedSet.Count == 0 || !Directory.Exists(destination)) return remove.ToList();
             destination = System.IO.Path.GetFullPath(destination);
             // Length of "destination\" used to cut walked paths down to relative form.
             var prefix = destination.TrimEnd(System.IO.Path.DirectorySeparatorChar).Length + 1;
@@ -163,7 +163,7 @@ namespace JalroLin.Core.Serialization
             // 1. What the previous run recorded and this one did not produce.
             if (previous != null)
                 foreach (var rel in previous.Artifacts.Keys.Select(Normalize))
-                    if (!produced1.Contains(rel) && !Protected(rel)
+                    if (!producedSet.Contains(rel) && !Protected(rel)
                         && File.Exists(Full(destination, rel))) remove.Add(rel);
 
             if (!includeUnlisted) return remove.ToList();
@@ -171,14 +171,14 @@ namespace JalroLin.Core.Serialization
             // 2. Files under the top-level folders this run produced, in this tool's shapes
             //    (XML, or anything under ExternalSources) — never a file this run produced.
             //    Shape is positive evidence here; absence of the manifest never is.
-            foreach (var dir in new HashSet<string>(produced1.Where(r => r.Contains("/")).Select(r => r.Split('/')[0]), cmp))
+            foreach (var dir in new HashSet<string>(producedSet.Where(r => r.Contains("/")).Select(r => r.Split('/')[0]), cmp))
             {
                 var full = Full(destination, dir);
                 if (!Directory.Exists(full) || dir.StartsWith(".", StringComparison.Ordinal)) continue;
                 foreach (var f in FilesWithoutFollowingLinks(full))
                 {
                     var rel = Normalize(f.Substring(prefix));
-                    if (produced1.Contains(rel) || Protected(rel)) continue;
+                    if (producedSet.Contains(rel) || Protected(rel)) continue;
                     var tail = rel.Split('/');
                     // A non-XML file is removed only under "<device>/ExternalSources/...".
                     if (rel.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)
