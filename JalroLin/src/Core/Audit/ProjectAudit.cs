@@ -112,8 +112,8 @@ namespace JalroLin.Core.Audit
             // Parsed readers/writers are only complete when no block is STL/GRAPH or
             // rendered lossy. Heuristics are confidence-labelled off that instead of staying silent.
             bool lossy = code.Any(r => {
-                string dcf = ((string)r["raw_language"] ?? "").ToUpperInvariant();
-                return dcf == "STL" || dcf == "GRAPH" || (string)r["fidelity"] == "lossy"; });
+                string lang = ((string)r["raw_language"] ?? "").ToUpperInvariant();
+                return lang == "STL" || lang == "GRAPH" || (string)r["fidelity"] == "lossy"; });
 
             // ---------------------------------------------------------------
             // Cross-block symbol facts
