@@ -17,8 +17,8 @@ namespace JalroLin.Core.Serialization
             var root = new JObject
             {
                 ["torvenex_version"] = "0.2.0",
-                ["format"] = 3,
-                ["record_revision"] = 2,
+                ["format"] = ProjectScanner.CacheFormat,
+                ["record_revision"] = ProjectScanner.RecordRevision,
                 ["generated_utc"] = r.GeneratedUtc.ToString("yyyy-MM-ddTHH:mm:ssZ"),
                 ["source"] = r.SourceFolder?.Replace('\\', '/'),
             };
