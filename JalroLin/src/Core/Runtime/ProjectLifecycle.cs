@@ -6,7 +6,7 @@ using JalroLin.Services;
 
 namespace JalroLin.Core.Runtime
 {
-    // The A.25 project verbs, Openness-free (F2): the extension ↔ version rule
+    // The project verbs, Openness-free: the extension ↔ version rule
     // and the create/archive/retrieve path plans are pure and need no TIA.
     //
     // WHY the extension rule is strict: an .ap19 file is not "a project under a
@@ -130,7 +130,7 @@ namespace JalroLin.Core.Runtime
         }
 
         // Retrieve target check: a NEW (missing or empty) folder, never over a
-        // project (A.13) and never reusing existing content.
+        // project and never reusing existing content.
         public static string CheckRetrieveTarget(string archive, string outDir)
         {
             if (string.IsNullOrWhiteSpace(archive)) return "no archive given";
