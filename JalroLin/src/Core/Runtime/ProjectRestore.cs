@@ -69,7 +69,7 @@ namespace JalroLin.Core.Runtime
             // The pre-restore backup is skipped when the project folder is already gone; then
             // PreRestoreBackup stays null.
             result.PreRestoreBackup = Directory.Exists(folder)
-                ? ProjectBackup.Create(projectPath, (string)null, log, "pre-restore").ZipPath
+                ? ProjectBackup.Create(projectPath, null, log, "pre-restore").ZipPath
                 : null;
 
             // The staging folder starts with a dot and sits next to the project, so the extraction
