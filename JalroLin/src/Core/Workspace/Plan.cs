@@ -60,9 +60,9 @@ namespace JalroLin.Core.Workspace
         /// <summary>Whether a task may move between two states, so a caller can explain before it acts.</summary>
         public static bool CanMove(string from, string to)
         {
-            string[] to2;
+            string[] next;
             // An unknown or null from-state allows nothing, and neither does a null target.
-            return Allowed.TryGetValue(from ?? "", out to2) && to2.Contains(to);
+            return Allowed.TryGetValue(from ?? "", out next) && next.Contains(to);
         }
 
         /// <summary>Time source, injectable for tests.</summary>
