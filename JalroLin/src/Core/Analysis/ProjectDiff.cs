@@ -190,7 +190,7 @@ public static class ProjectDiff
         for (int i = xa.Length - 1; i >= 0; i--)
             for (int j = xb.Length - 1; j >= 0; j--)
                 dp[i, j] = xa[i] == xb[j] ? dp[i + 1, j + 1] + 1 : System.Math.Max(dp[i + 1, j], dp[i, j + 1]);
-        var sb2 = new StringBuilder(); int shown = 0;
+        var sb = new StringBuilder(); int shown = 0;
         int x = 0, y = 0;
         // Output stops after 60 changed lines. Equal lines are skipped without counting, so long
         // unchanged stretches do not use up the budget.
@@ -200,13 +200,13 @@ public static class ProjectDiff
             // An added line is emitted when skipping it keeps at least as long a common suffix as
             // skipping a left line. On ties, + lines therefore come before - lines. The check x ==
             // xa.Length guards the dp[x + 1, y] read once the left side is exhausted.
-            if (y < xb.Length && (x == xa.Length || dp[x, y + 1] >= dp[x + 1, y])) { sb2.Append("    + ").AppendLine(xb[y++].TrimEnd()); shown++; continue; }
-            sb2.Append("    - ").AppendLine(xa[x++].TrimEnd()); shown++;
+            if (y < xb.Length && (x == xa.Length || dp[x, y + 1] >= dp[x + 1, y])) { sb.Append("    + ").AppendLine(xb[y++].TrimEnd()); shown++; continue; }
+            sb.Append("    - ").AppendLine(xa[x++].TrimEnd()); shown++;
         }
-        if (shown >= 60) sb2.AppendLine("    …");
+        if (shown >= 60) sb.AppendLine("    …");
         // Only newline characters are trimmed, to drop AppendLine's final line break. The
         // indentation of the first line is kept.
-        return sb2.ToString().TrimEnd('\n', '\r');
+        return sb.ToString().TrimEnd('\n', '\r');
     }
 
     public static string Render(List<Change> changes, string leftLabel, string rightLabel)
