@@ -96,12 +96,12 @@ public static class ProjectDiff
         // everything else (body XML etc.)
         if (d.Count == 0)
         {
-            var ca2 = (JObject)a.DeepClone(); var cb2 = (JObject)b.DeepClone();
+            var copyA = (JObject)a.DeepClone(); var copyB = (JObject)b.DeepClone();
             // These keys are removed from clones, so the records passed in are left unchanged.
-            foreach (var k in Ignored) { ca2.Remove(k); cb2.Remove(k); }
-            if (!JToken.DeepEquals(ca2, cb2))
-                foreach (var p in cb2.Properties().Select(p => p.Name).Union(ca2.Properties().Select(p => p.Name)))
-                    if (!JToken.DeepEquals(ca2[p], cb2[p])) d.Add("~ " + p + " changed");
+            foreach (var k in Ignored) { copyA.Remove(k); copyB.Remove(k); }
+            if (!JToken.DeepEquals(copyA, copyB))
+                foreach (var p in copyB.Properties().Select(p => p.Name).Union(copyA.Properties().Select(p => p.Name)))
+                    if (!JToken.DeepEquals(copyA[p], copyB[p])) d.Add("~ " + p + " changed");
         }
         return d;
     }
