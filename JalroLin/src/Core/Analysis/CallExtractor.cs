@@ -107,10 +107,10 @@ namespace JalroLin.Core.Analysis
                                 // or reading that slot.
                                 var ends = wire.Elements().ToList();
                                 // Slot-Ende des Aufrufs: <NameCon UId=.. Name=..>.
-                                bool anyEnd(System.Xml.Linq.XElement x) =>
+                                bool isSlotEnd(System.Xml.Linq.XElement x) =>
                                     x.Name.LocalName == "NameCon" && (string)x.Attribute("UId") == cuid
                                     && (string)x.Attribute("Name") == name;
-                                if (!ends.Any(anyEnd))
+                                if (!ends.Any(isSlotEnd))
                                     continue;
 
                                 var ident = ends.FirstOrDefault(x => x.Name.LocalName == "IdentCon");
