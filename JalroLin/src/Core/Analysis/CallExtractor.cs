@@ -155,17 +155,17 @@ namespace JalroLin.Core.Analysis
                     // Parameter: <Parameter ...>, innerhalb von <CallInfo> oder als
                     // direkte Geschwister danach, bis zum naechsten CallInfo.
                     var parent = ci.Parent;
-                    IEnumerable<XElement> aktele = ci.Elements().Where(e => e.Name.LocalName == "Parameter");
+                    IEnumerable<XElement> paramElements = ci.Elements().Where(e => e.Name.LocalName == "Parameter");
                     // Siblings are searched only when the CallInfo holds no Parameter children of
                     // its own.
-                    if (!aktele.Any() && parent != null)
+                    if (!paramElements.Any() && parent != null)
                     {
                         // The sibling scan stops at the next CallInfo so parameters of a following
                         // call are not attributed to this one.
-                        aktele = ci.ElementsAfterSelf().TakeWhile(e => e.Name.LocalName != "CallInfo")
+                        paramElements = ci.ElementsAfterSelf().TakeWhile(e => e.Name.LocalName != "CallInfo")
                                 .Where(e => e.Name.LocalName == "Parameter");
                     }
-                    foreach (var p in aktele)
+                    foreach (var p in paramElements)
                     {
                         var val = p.Descendants().FirstOrDefault(e => e.Name.LocalName == "Access");
                         site.Params.Add(new CallSiteParam
