@@ -212,8 +212,8 @@ namespace JalroLin.Core.Analysis
             {
                 // A Constant next to a Symbol is treated as part of a symbolic operand, so control
                 // falls through to the Component path instead of returning the literal.
-                var show = acc.Elements().Any(e => e.Name.LocalName == "Symbol");
-                if (!show)
+                var hasSymbol = acc.Elements().Any(e => e.Name.LocalName == "Symbol");
+                if (!hasSymbol)
                 {
                     // The Name attribute of the constant is preferred; ConstantValue text is
                     // trimmed and used only when Name is absent.
