@@ -22,7 +22,7 @@ namespace JalroLin.Core.Generation.Templates
         /// Reads key k as a string, returning d when the object or key is missing or the value is
         /// JSON null; a present empty string is returned as is, not replaced by d.
         /// </summary>
-        internal static string oz(JToken o, string k, string d = null)
+        internal static string ReadString(JToken o, string k, string d = null)
             => (o?[k]?.Type == JTokenType.Null ? null : (string)o?[k]) ?? d;
 
         public string Id, Version, Title, Kind, Fb, Udt, Category, Description, Docs, PlantModel,
@@ -50,11 +50,11 @@ namespace JalroLin.Core.Generation.Templates
             var t = new EquipmentTemplate
             {
                 Json = j, FbSource = fbSource, UdtSource = udtSource, Origin = origin, OriginPath = originPath,
-                Id = oz(j, "id"), Version = oz(j, "version", "1.0"), Title = oz(j, "title"),
-                Kind = oz(j, "kind"), Fb = oz(j, "fb"), Udt = oz(j, "udt"),
-                Category = oz(j, "category", "equipment"), Description = oz(j, "description"),
-                Docs = oz(j, "docs"), PlantModel = oz(j, "plant_model"),
-                Interlock = oz(j["interlock"] as JObject, "param") ?? (j["interlock"]?.Type == JTokenType.String ? (string)j["interlock"] : null),
+                Id = ReadString(j, "id"), Version = ReadString(j, "version", "1.0"), Title = ReadString(j, "title"),
+                Kind = ReadString(j, "kind"), Fb = ReadString(j, "fb"), Udt = ReadString(j, "udt"),
+                Category = ReadString(j, "category", "equipment"), Description = ReadString(j, "description"),
+                Docs = ReadString(j, "docs"), PlantModel = ReadString(j, "plant_model"),
+                Interlock = ReadString(j["interlock"] as JObject, "param") ?? (j["interlock"]?.Type == JTokenType.String ? (string)j["interlock"] : null),
                 Faceplate = j["faceplate"] as JObject ?? new JObject(),
                 Tests = j["tests"] as JArray ?? new JArray()
             };
@@ -62,25 +62,25 @@ namespace JalroLin.Core.Generation.Templates
                 t.Kind = string.Concat(t.Id.Split('_').Select(p => p.Length == 0 ? p : char.ToUpperInvariant(p[0]) + p.Substring(1)));
             if (string.IsNullOrEmpty(t.Fb)) t.Fb = "FB_" + t.Kind;
             foreach (var s in j["signals"] as JArray ?? new JArray())
-                t.Signals.Add(new TemplateSignal { Role = oz(s, "role"), Dir = ((oz(s, "dir", "I") + "I").ToUpperInvariant())[0],
-                    Type = oz(s, "type", "Bool"), Param = oz(s, "param"), TagSuffix = oz(s, "tag_suffix"),
-                    Required = (bool?)s["required"] ?? true, Comment = oz(s, "comment") });
+                t.Signals.Add(new TemplateSignal { Role = ReadString(s, "role"), Dir = ((ReadString(s, "dir", "I") + "I").ToUpperInvariant())[0],
+                    Type = ReadString(s, "type", "Bool"), Param = ReadString(s, "param"), TagSuffix = ReadString(s, "tag_suffix"),
+                    Required = (bool?)s["required"] ?? true, Comment = ReadString(s, "comment") });
             foreach (var p in j["parameters"] as JArray ?? new JArray())
-                t.Parameters.Add(new TemplateParameter { Name = oz(p, "name"), Type = oz(p, "type"),
-                    Default = oz(p, "default"), Unit = oz(p, "unit"), Comment = oz(p, "comment") });
+                t.Parameters.Add(new TemplateParameter { Name = ReadString(p, "name"), Type = ReadString(p, "type"),
+                    Default = ReadString(p, "default"), Unit = ReadString(p, "unit"), Comment = ReadString(p, "comment") });
             foreach (var c in j["commands"] as JArray ?? new JArray())
-                t.Commands.Add(new TemplateMember { Name = oz(c, "name"), Param = oz(c, "param") ?? oz(c, "name"),
-                    Type = oz(c, "type", "Bool"), Pulse = (bool?)c["pulse"] ?? (oz(c, "type", "Bool") == "Bool" && (oz(c, "name") ?? "").StartsWith("Cmd", StringComparison.Ordinal)),
-                    Comment = oz(c, "comment") });
+                t.Commands.Add(new TemplateMember { Name = ReadString(c, "name"), Param = ReadString(c, "param") ?? ReadString(c, "name"),
+                    Type = ReadString(c, "type", "Bool"), Pulse = (bool?)c["pulse"] ?? (ReadString(c, "type", "Bool") == "Bool" && (ReadString(c, "name") ?? "").StartsWith("Cmd", StringComparison.Ordinal)),
+                    Comment = ReadString(c, "comment") });
             foreach (var s in j["statuses"] as JArray ?? new JArray())
-                t.Statuses.Add(new TemplateMember { Name = oz(s, "name"), Param = oz(s, "param") ?? oz(s, "name"),
-                    Type = oz(s, "type", "Bool"), Comment = oz(s, "comment") });
+                t.Statuses.Add(new TemplateMember { Name = ReadString(s, "name"), Param = ReadString(s, "param") ?? ReadString(s, "name"),
+                    Type = ReadString(s, "type", "Bool"), Comment = ReadString(s, "comment") });
             foreach (var a in j["alarms"] as JArray ?? new JArray())
             {
-                var al = new TemplateAlarm { Id = oz(a, "id"), Trigger = oz(a, "trigger"),
-                    Class = oz(a, "class", "Errors"), Priority = oz(a, "priority", "medium"),
-                    Category = oz(a, "category", "process"), Cause = oz(a, "cause"),
-                    Consequence = oz(a, "consequence"), Action = oz(a, "action"), ResponseTime = oz(a, "response_time") };
+                var al = new TemplateAlarm { Id = ReadString(a, "id"), Trigger = ReadString(a, "trigger"),
+                    Class = ReadString(a, "class", "Errors"), Priority = ReadString(a, "priority", "medium"),
+                    Category = ReadString(a, "category", "process"), Cause = ReadString(a, "cause"),
+                    Consequence = ReadString(a, "consequence"), Action = ReadString(a, "action"), ResponseTime = ReadString(a, "response_time") };
                 foreach (var tx in a["text"] as JObject ?? new JObject()) al.Text[tx.Key] = (string)tx.Value;
                 t.Alarms.Add(al);
             }
