@@ -165,7 +165,7 @@ namespace JalroLin.Core.Capabilities
                 return;
             }
 
-            var failed = new HashSet<string>(StringComparer.Ordinal);
+            var passed = new HashSet<string>(StringComparer.Ordinal);
             var failure = new Dictionary<string, string>(StringComparer.Ordinal);
             // Steps without a capabilities array, or a report without steps, contribute nothing.
             foreach (JObject step in (report["steps"] as JArray ?? new JArray()).OfType<JObject>())
@@ -177,7 +177,7 @@ namespace JalroLin.Core.Capabilities
                     // another step in the same report fails it.
                     if (outcome == "pass")
                     {
-                        failed.Add(cap);
+                        passed.Add(cap);
                     }
                     else if (outcome == "fail" && !failure.ContainsKey(cap))
                     {
@@ -209,7 +209,7 @@ namespace JalroLin.Core.Capabilities
                 }
                 // Proven and impossible are never changed by a pass, so a selftest cannot lower
                 // the strongest status or revive an impossible one.
-                if (failed.Contains(id) && (string)cap["status"] != "proven" && (string)cap["status"] != "impossible")
+                if (passed.Contains(id) && (string)cap["status"] != "proven" && (string)cap["status"] != "impossible")
                 {
                     cap["status"] = "selftest_verified";
                     // The note is appended on each applied report; with an empty prior evidence
