@@ -66,7 +66,7 @@ namespace JalroLin.Core.Scripting
             if (scripts.Count == 0)
                 throw new InvalidOperationException("The script has no class named 'Script'. Declare: public static class Script { public static object Run(ScriptContext ctx) { ... } }");
             if (scripts.Count > 1)
-                throw new InvalidOperationException($"The script declares {scripts.Count} classes named '{"Script"}' ({string.Join(", ", scripts.Select(t => t.FullName))}); keep one.");
+                throw new InvalidOperationException($"The script declares {scripts.Count} classes named 'Script' ({string.Join(", ", scripts.Select(t => t.FullName))}); keep one.");
 
             // Overloads with other parameters, and open generic Run methods, are skipped because
             // reflection could not call them with one ScriptContext.
