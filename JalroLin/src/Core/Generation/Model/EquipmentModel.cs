@@ -51,9 +51,9 @@ namespace JalroLin.Core.Generation.Model
             var m = new EquipmentModel
             {
                 Json = j,
-                Plc = Ot(j, "plc", "PLC_1"),
-                CpuFamily = Ot(j, "cpu_family", "S7-1500"),
-                TiaVersion = Ot(j, "tia_version", "V19"),
+                Plc = ReadString(j, "plc", "PLC_1"),
+                CpuFamily = ReadString(j, "cpu_family", "S7-1500"),
+                TiaVersion = ReadString(j, "tia_version", "V19"),
             };
             // An absent cultures array defaults to en-US. An absent alarm classes array defaults
             // to Errors and Warnings.
@@ -69,22 +69,22 @@ namespace JalroLin.Core.Generation.Model
                 m.Priorities.Clear();
                 foreach (var kv in pr) m.Priorities[kv.Key] = (int)kv.Value;
             }
-            m.Standard = Ot(alarms, "standard", null) ?? Ot(j, "standard", null);
+            m.Standard = ReadString(alarms, "standard", null) ?? ReadString(j, "standard", null);
             foreach (var a in j["areas"] as JArray ?? new JArray())
             {
                 // A bare string area uses the string as both id and name. An object area without a
                 // name takes its id as the name.
                 m.Areas.Add(a.Type != JTokenType.String
-                    ? new ModelArea { Id = Ot(a, "id"), Name = Ot(a, "name") ?? Ot(a, "id") }
+                    ? new ModelArea { Id = ReadString(a, "id"), Name = ReadString(a, "name") ?? ReadString(a, "id") }
                     : new ModelArea { Id = (string)a, Name = (string)a });
             }
             foreach (var e in j["equipment"] as JArray ?? new JArray()) Inst(e, false);
             foreach (var e in j["comms"] as JArray ?? new JArray()) Inst(e, true);
             if (j["hmi"] is JObject h)
             {
-                m.HmiDevice = Ot(h, "device");
-                m.HmiKind = Ot(h, "kind", "none");
-                m.HmiProfile = Ot(h, "profile");
+                m.HmiDevice = ReadString(h, "device");
+                m.HmiKind = ReadString(h, "kind", "none");
+                m.HmiProfile = ReadString(h, "profile");
             }
             return m;
 
@@ -94,10 +94,10 @@ namespace JalroLin.Core.Generation.Model
             {
                 var i = new ModelInstance
                 {
-                    Tag = Ot(e, "tag"),
-                    Template = Ot(e, "template"),
-                    Area = Ot(e, "area"),
-                    Description = Ot(e, "description"),
+                    Tag = ReadString(e, "tag"),
+                    Template = ReadString(e, "template"),
+                    Area = ReadString(e, "area"),
+                    Description = ReadString(e, "description"),
                     IsComms = comms,
                     Deprecated = (bool?)e["deprecated"] ?? false,
                     Params = e["params"] as JObject ?? new JObject(),
@@ -119,7 +119,7 @@ namespace JalroLin.Core.Generation.Model
         /// <summary>
         /// A key that is present but holds JSON null is treated as absent and yields the default.
         /// </summary>
-        internal static string Ot(JToken o, string k, string d = null)
+        internal static string ReadString(JToken o, string k, string d = null)
             => o?[k] != null && o[k].Type != JTokenType.Null ? (string)o[k] : d;
 
         public sealed class Issue {
