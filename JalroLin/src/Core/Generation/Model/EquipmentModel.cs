@@ -310,16 +310,16 @@ namespace JalroLin.Core.Generation.Model
 
             // ---------- symbol collisions in / across PLC tag tables ----------
             var rows = new List<IoRow>();
-            foreach (var kv in Instances.Where(x => x.T != null && !x.Deprecated))
-                foreach (var s in kv.T.Signals)
+            foreach (var inst in Instances.Where(x => x.T != null && !x.Deprecated))
+                foreach (var s in inst.T.Signals)
                 {
-                    if (!kv.Io.TryGetValue(s.Role, out var ad) || IoAddress.Parse(ad) == null) continue;
+                    if (!inst.Io.TryGetValue(s.Role, out var ad) || IoAddress.Parse(ad) == null) continue;
                     // One tag-table row per wired, parseable signal, named Dir_Tag_Suffix, for
                     // example "I_P101_" plus the suffix. Line is 1-based and matches rows.Count at
                     // insertion, so a result's Line maps back to this row and its Comment (the
                     // instance tag).
-                    rows.Add(new IoRow { Name = $"{s.Dir}_{kv.Tag}_{s.TagSuffix}", Address = ad, DataType = s.Type,
-                        Line = rows.Count + 1, Comment = kv.Tag });
+                    rows.Add(new IoRow { Name = $"{s.Dir}_{inst.Tag}_{s.TagSuffix}", Address = ad, DataType = s.Type,
+                        Line = rows.Count + 1, Comment = inst.Tag });
                 }
             foreach (var c in IoListValidator.Validate(rows))
             {
