@@ -267,17 +267,17 @@ namespace JalroLin.Core.Policy
 
             foreach (var named in c.ProjectPaths)
             {
-                var rule2 = PathRule(tool, named.Key, named.Value, c.BaseFolder,
+                var refusal = PathRule(tool, named.Key, named.Value, c.BaseFolder,
                     f => f.AllowedProjectRoots, "allowed_project_roots", null);
-                if (rule2 != null)
-                    return rule2;
+                if (refusal != null)
+                    return refusal;
             }
             foreach (var named in c.OutputPaths)
             {
-                var rule2 = PathRule(tool, named.Key, named.Value, c.BaseFolder,
+                var refusal = PathRule(tool, named.Key, named.Value, c.BaseFolder,
                     f => f.AllowedOutputRoots, "allowed_output_roots", protectedPaths);
-                if (rule2 != null)
-                    return rule2;
+                if (refusal != null)
+                    return refusal;
             }
 
             return PolicyDecision.Allow;
