@@ -399,24 +399,24 @@ namespace JalroLin.Core.Knowledge
                         // containment: the strongest kind of evidence
                         double containment = (n.Length >= 12 && q.Contains(n)) ||
                                              (q.Length >= 12 && n.Contains(q)) ? 1.0 : 0.0;
-                        double how;
+                        double score;
                         string howWord;
-                        if (containment > 0) { how = 1.0; howWord = "containment"; }
-                        else { how = Jaccard(qTri, Trigrams(n)); howWord = "trigram"; }
+                        if (containment > 0) { score = 1.0; howWord = "containment"; }
+                        else { score = Jaccard(qTri, Trigrams(n)); howWord = "trigram"; }
 
                         // Specificity: how much of THIS symptom's distinguishing
                         // substance the input carries, judged on the whole block.
-                        double s_spec = Jaccard(qTri, Trigrams(Normalise(s)));
+                        double specificity = Jaccard(qTri, Trigrams(Normalise(s)));
 
                         // Prefer the stronger method; on equal evidence prefer the
                         // MORE SPECIFIC entry.
-                        if (best == null || how > best.Score ||
-                            (how == best.Score && s_spec > best.Specificity))
+                        if (best == null || score > best.Score ||
+                            (score == best.Score && specificity > best.Specificity))
                         {
                             best = new KnowledgeHit
                             {
-                                Entry = e, Score = how, MatchedSymptom = c,
-                                How = howWord, Specificity = s_spec
+                                Entry = e, Score = score, MatchedSymptom = c,
+                                How = howWord, Specificity = specificity
                             };
                         }
                     }
