@@ -218,7 +218,7 @@ namespace JalroLin.Core.Generation.Templates
                 // Dir 'I' expects VAR_INPUT. Every other direction value is expected in
                 // VAR_OUTPUT.
                 foreach (var s in t.Signals) Need(s.Param, s.Dir == 'I' ? "VAR_INPUT" : "VAR_OUTPUT", "signal " + s.Role);
-                foreach (var kv in t.Parameters) Need(kv.Name, "VAR_INPUT", "parameter");
+                foreach (var parameter in t.Parameters) Need(parameter.Name, "VAR_INPUT", "parameter");
                 foreach (var k in t.Commands) Need(k.Param, "VAR_INPUT", "command " + k.Name);
                 foreach (var k in t.Statuses) Need(k.Param, "VAR_OUTPUT", "status " + k.Name);
                 Need(t.Interlock, "VAR_INPUT", "interlock");
