@@ -437,7 +437,7 @@ namespace JalroLin.Core.Generation.Model
                     {
                         // The text is taken from the override for the culture first, then the
                         // template's text in that culture, then en-US, then any text.
-                        var raw = (string)textOv?[c] ?? (ta.Text.TryGetValue(c, out var t1) ? t1 : ta.Text.TryGetValue("en-US", out var t2) ? t2 : ta.Text.Values.FirstOrDefault());
+                        var raw = (string)textOv?[c] ?? (ta.Text.TryGetValue(c, out var cultureText) ? cultureText : ta.Text.TryGetValue("en-US", out var englishText) ? englishText : ta.Text.Values.FirstOrDefault());
                         rec.Text[c] = Fill(raw, i);
                     }
                     rows.Add((rec, i, ta, (string)ov?["priority"] ?? ta.Priority));
