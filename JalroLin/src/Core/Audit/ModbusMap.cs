@@ -80,7 +80,7 @@ namespace JalroLin.Core.Audit
         }
 
         /// Naming-convention check (HMI `_NN_` suffix vs Modbus bit, where declared).
-        public static IEnumerable<(string path, int naming, int modbus, int byteAddr)> Mismatches(JObject db)
+        public static IEnumerable<(string path, int naming, int modbus, int register)> Mismatches(JObject db)
         {
             // A block whose layout cannot be computed yields no mismatches at all rather than
             // partial ones.
