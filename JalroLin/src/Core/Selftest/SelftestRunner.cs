@@ -272,8 +272,8 @@ namespace JalroLin.Core.Selftest
             Step("18", "incremental export: a second run keeps every dated artifact", new[] { "live.export_incremental" }, () =>
             {
                 string incDir = Path.Combine(work, "export-inc");
-                TunedOk(new[] { "export", proj, incDir, "--incremental" });
-                string second = TunedOk(new[] { "export", proj, incDir, "--incremental" });
+                StrictOk(new[] { "export", proj, incDir, "--incremental" });
+                string second = StrictOk(new[] { "export", proj, incDir, "--incremental" });
                 Match m = IncrementalLine.Match(second);
                 if (!m.Success)
                 {
@@ -327,14 +327,14 @@ namespace JalroLin.Core.Selftest
             // ---- 20. Openness explorer: browse composition, get property --
             Step("20", "Openness explorer: browse and get the PLC", new[] { "work.openness_explorer" }, () =>
             {
-                string browse = TunedOk(new[] { "openness", proj, "browse", "--path=plc:", "--depth=1" });
+                string browse = StrictOk(new[] { "openness", proj, "browse", "--path=plc:", "--depth=1" });
                 // A PLC browse that lacks the BlockGroup composition means the path did not
                 // resolve to the PLC, even though the verb exited 0.
                 if (browse.IndexOf("BlockGroup", StringComparison.Ordinal) < 0)
                 {
                     throw new StepFailed(null, "browse plc: did not list the BlockGroup composition: " + Tail(browse));
                 }
-                string get = TunedOk(new[] { "openness", proj, "get", "--path=plc:@Name" });
+                string get = StrictOk(new[] { "openness", proj, "get", "--path=plc:@Name" });
                 return Tail(browse, 120) + " | " + Tail(get, 120);
             }, "3");
 
@@ -365,9 +365,9 @@ namespace JalroLin.Core.Selftest
                 string fcFile = Path.Combine(work, SelftestFcName + ".scl");
                 File.WriteAllText(fcFile, SelftestFc);
 
-                string applied = TunedOk(new[] { "scl-apply", proj, fcFile, "--result-json=" + Path.Combine(work, "scl-apply.json") });
+                string applied = StrictOk(new[] { "scl-apply", proj, fcFile, "--result-json=" + Path.Combine(work, "scl-apply.json") });
                 // Compile must reference the one block, not the project.
-                string compiled = TunedOk(new[] { "compile", proj, "--block=" + SelftestFcName, "--result-json=" + Path.Combine(work, "compile-block.json") });
+                string compiled = StrictOk(new[] { "compile", proj, "--block=" + SelftestFcName, "--result-json=" + Path.Combine(work, "compile-block.json") });
                 return "lint clean | " + Tail(applied, 300) + " | " + Tail(compiled, 300);
             }, "3");
 
@@ -439,7 +439,7 @@ namespace JalroLin.Core.Selftest
             }
 
             // Only exit 0 passes; returns the whole stdout for the caller to read.
-            string TunedOk(params string[] argv)
+            string StrictOk(params string[] argv)
             {
                 var (rc, so) = runVerb(argv);
                 if (rc != 0)
