@@ -303,7 +303,7 @@ namespace JalroLin.Core.Analysis
                 //
                 // A wire has no explicit direction. Every instance pin on the
                 // wire contributes its role; pins that disagree make it readwrite.
-                var writeName = default(string);
+                var wireDirection = default(string);
                 foreach (var pt in pts.Where(x => x.Name.LocalName == "NameCon"))
                 {
                     var uid = (string)pt.Attribute("UId");
@@ -319,7 +319,7 @@ namespace JalroLin.Core.Analysis
                     }
                     // The first known role sets the direction, a matching role keeps it, and any
                     // differing role turns it into readwrite for good.
-                    if (pin != null) writeName = writeName == null || writeName == pin ? pin : ReadWrite;
+                    if (pin != null) wireDirection = wireDirection == null || wireDirection == pin ? pin : ReadWrite;
                 }
 
                 for (var i = 0; i < pts.Count; i++)
@@ -336,7 +336,7 @@ namespace JalroLin.Core.Analysis
 
                     var source = BuildSymbolLabel(ident, stripIndices: true);
                     // No part on the wire at all: plain source -> sink assignment.
-                    var direction = writeName ?? (i == 0 ? Read : Write);
+                    var direction = wireDirection ?? (i == 0 ? Read : Write);
                     // Every ladder observation is recorded as high confidence; SCL observations
                     // are medium.
                     Merge(directions, symbol, source, (string)ident.Attribute("Scope"), direction, "high", "flgnet");
