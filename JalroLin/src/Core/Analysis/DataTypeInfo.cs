@@ -334,12 +334,12 @@ namespace JalroLin.Core.Analysis
                     // recorded.
                     if (string.IsNullOrEmpty(symbol) || IsLiteral(ident)) continue;
 
-                    var source = BuildSymbolLabel(ident, stripIndices: true);
+                    var baseSymbol = BuildSymbolLabel(ident, stripIndices: true);
                     // No part on the wire at all: plain source -> sink assignment.
                     var direction = wireDirection ?? (i == 0 ? Read : Write);
                     // Every ladder observation is recorded as high confidence; SCL observations
                     // are medium.
-                    Merge(directions, symbol, source, (string)ident.Attribute("Scope"), direction, "high", "flgnet");
+                    Merge(directions, symbol, baseSymbol, (string)ident.Attribute("Scope"), direction, "high", "flgnet");
                 }
             }
             return directions.Values.ToList();
