@@ -380,14 +380,14 @@ namespace JalroLin.Core.Analysis
                         .Select(t => (string)t.Attribute("Text")).FirstOrDefault(t => t == ":=" || t == "=>");
                     // The project usually declares the section outright. When it doesn't,
                     // an in/out-looking name is taken as readwrite.
-                    var prefix = FlgNetPins.ForCallSection((string)node.Attribute("Section"))
+                    var sectionDirection = FlgNetPins.ForCallSection((string)node.Attribute("Section"))
                         ?? (FlgNetPins.LooksLikeInOutName((string)node.Attribute("Name")) ? ReadWrite : Read);
                     // "=>" always means write, whatever the declared section; only ":=" uses the
                     // section-based direction.
                     var write = sign == "=>";
                     // The direction passes down to every Access inside the parameter, and it
                     // overrides the ":=" lookahead used outside calls.
-                    Walk(node, result, write ? Write : prefix);
+                    Walk(node, result, write ? Write : sectionDirection);
                     continue;
                 }
                 if (kind == "Access")
