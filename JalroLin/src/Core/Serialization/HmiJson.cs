@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 namespace JalroLin.Core.Serialization
 {
     /// <summary>
-    /// Plans 29/30 commit 2 — the one converter from HMI SimaticML to the curated JSON briefs.
+    /// The one converter from HMI SimaticML to the curated JSON briefs.
     /// Consumes the SAME parsed document <see cref="SimaticMlParse"/> produced and wraps into a
     /// <see cref="BlockFile"/>; nothing here opens a zip or knows about git. That is the whole
     /// point of the provider split — git gets this for free on every already-imported version.
@@ -17,7 +17,7 @@ namespace JalroLin.Core.Serialization
     /// idents). A brief is the same information buildable into HMI cheaply, and it costs far
     /// less context.
     ///
-    /// Deliberately NOT a lossless projection (see plan 29 L-3): geometry, colours, fonts,
+    /// Deliberately NOT a lossless projection: geometry, colours, fonts,
     /// NamingTemplates, StyleLibrary and Create/Modified attributes are out of scope. What IS
     /// captured — bindings, animations, events, and navigation targets — is exactly what a
     /// reviewer needs to answer "does this screen drive the right tags and go to the right
@@ -222,7 +222,7 @@ namespace JalroLin.Core.Serialization
                         DecodeEvent(sub, events, tagsUsed, navigations, idToName);
                         break;
                     case "Hmi.Globalization.MultiLingualFont":
-                        break; // per-item font — deliberately out of scope (L-3)
+                        break; // per-item font — deliberately out of scope
                     default:
                         // Primitives reuse the well-known sub-parts with the same composition
                         // names, so tag/screen references under them are decoded identically.
@@ -393,7 +393,7 @@ namespace JalroLin.Core.Serialization
                     }
                     // Literal operands live under the group's Value member (SetValue/
                     // SetLevelValue Params 'Value'), not as an attribute — keyed on the
-                    // group, never on the display alias ("Static value", E-02b).
+                    // group, never on the display alias ("Static value").
                     var val = AttrEl(param, "Value");
                     // The value is read only when the parameter is named 'Value', ignoring case.
                     // If several parameters match, the last one wins.
