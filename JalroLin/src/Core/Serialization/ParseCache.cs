@@ -27,7 +27,7 @@ namespace JalroLin.Core.Serialization
             _dir = dir;
             // The salt feeds every key, so changing any part of it (or the constants hash) orphans
             // all existing entries, which the next Prune then deletes.
-            _salt = "0.2.0|" + ProjectScanner.CacheFormat + "|r" + ProjectScanner.RecordRevision + "|" + constantsHash;
+            _salt = ProjectScanner.Version + "|" + ProjectScanner.CacheFormat + "|r" + ProjectScanner.RecordRevision + "|" + constantsHash;
             Directory.CreateDirectory(dir);
         }
 

@@ -16,7 +16,7 @@ namespace JalroLin.Core.Serialization
         {
             var root = new JObject
             {
-                ["torvenex_version"] = "0.2.0",
+                ["torvenex_version"] = ProjectScanner.Version,
                 ["format"] = ProjectScanner.CacheFormat,
                 ["record_revision"] = ProjectScanner.RecordRevision,
                 ["generated_utc"] = r.GeneratedUtc.ToString("yyyy-MM-ddTHH:mm:ssZ"),
