@@ -697,7 +697,7 @@ public static class ProjectScanner
     /// </summary>
     private static Dictionary<string, Dictionary<string, string>> CollectPlcConstants(string exportsFolder, int parallelism, Action<string> log)
     {
-        var files = new List<(string Plc, string Rel)>();
+        var files = new List<(string Plc, string File)>();
         foreach (var deviceFolder in Directory.GetDirectories(exportsFolder).OrderBy(d => d, StringComparer.Ordinal))
         {
             var tagFolder = Path.Combine(deviceFolder, "TagTables");
@@ -717,7 +717,7 @@ public static class ProjectScanner
         {
             // An unreadable file leaves a null entry, so the fold below skips it. The main scan
             // reports that file.
-            try { perFile[i] = BlockJson.ExtractUserConstants(SimaticMlDocument.Load(files[i].Rel)).ToList(); } catch { /* unreadable handled by scan */ }
+            try { perFile[i] = BlockJson.ExtractUserConstants(SimaticMlDocument.Load(files[i].File)).ToList(); } catch { /* unreadable handled by scan */ }
         });
 
         var byPlc = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
