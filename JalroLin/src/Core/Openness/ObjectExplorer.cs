@@ -364,7 +364,7 @@ namespace JalroLin.Core.Openness
         /// The node and attribute a get/set addresses, from the path's <c>@Name</c> ending or a
         /// separate <c>attribute</c>. One must be present, and they must agree.
         /// </summary>
-        private (Resolved node, string attribute) ResolveAttributeTarget(string path, string attribute)
+        private (Resolved resolved, string attribute) ResolveAttributeTarget(string path, string attribute)
         {
             var target = ParsePath(path);
             // The two forms may both be given only when they name the same attribute.
