@@ -725,8 +725,8 @@ namespace JalroLin.Core.Openness
                 // Any property that names no parameter is refused before conversion starts. A
                 // misspelt name then fails with its own message rather than as a missing
                 // parameter.
-                var known = named.Properties().Select(p => p.Name).Where(n => action.Parameters.All(x => x.Name != n)).ToList();
-                if (known.Count > 0) throw new ExplorerException("unknown parameter(s) " + string.Join(", ", known));
+                var unknown = named.Properties().Select(p => p.Name).Where(n => action.Parameters.All(x => x.Name != n)).ToList();
+                if (unknown.Count > 0) throw new ExplorerException("unknown parameter(s) " + string.Join(", ", unknown));
             }
             for (int i = 0; i < action.Parameters.Count; i++)
             {
