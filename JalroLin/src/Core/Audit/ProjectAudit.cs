@@ -225,7 +225,7 @@ namespace JalroLin.Core.Audit
                     .Select(p => (string)p["name"]), StringComparer.OrdinalIgnoreCase);
                 // Inputs to check: those named at the call site, plus the callee's declared
                 // Input members where the callee is known.
-                var aliased = new HashSet<string>(supplied.Where(p => (string)p["section"] == "Input")
+                var inputs = new HashSet<string>(supplied.Where(p => (string)p["section"] == "Input")
                     .Select(p => (string)p["name"]), StringComparer.OrdinalIgnoreCase);
                 // When the callee is not in the index, only the inputs named at the call site are
                 // checked, so an unknown callee's omitted inputs go unreported.
@@ -236,11 +236,11 @@ namespace JalroLin.Core.Audit
                     foreach (JObject sec in (def["interface"] as JArray ?? new JArray()).OfType<JObject>()
                         .Where(s => (string)s["section"] == "Input"))
                         foreach (JObject m in (sec["members"] as JArray ?? new JArray()).OfType<JObject>())
-                            aliased.Add((string)m["name"]);
+                            inputs.Add((string)m["name"]);
                 }
-                // A parameter that is both named and declared appears once, because aliased is a
+                // A parameter that is both named and declared appears once, because inputs is a
                 // case-insensitive set.
-                foreach (string missing in aliased.Where(i => !bound.Contains(i)))
+                foreach (string missing in inputs.Where(i => !bound.Contains(i)))
                     findings.Add(F("unwired-fb-input", (string)caller["name"],
                         target + "." + missing, "warning",
                         $"{(string)caller["name"]} calls {target}" + ((string)cs["instance"] != null ? $" ({(string)cs["instance"]})" : "")
