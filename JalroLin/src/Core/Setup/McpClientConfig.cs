@@ -228,8 +228,8 @@ namespace JalroLin.Core.Setup
             string named = p.Var("CLINE_MCP_SETTINGS_PATH");
             if (named != null) return named;
 
-            string projects = p.Var("CLINE_DATA_DIR");
-            if (projects != null) return Path.Combine(projects, "settings", "cline_mcp_settings.json");
+            string dataDir = p.Var("CLINE_DATA_DIR");
+            if (dataDir != null) return Path.Combine(dataDir, "settings", "cline_mcp_settings.json");
 
             string clineDir = p.Var("CLINE_DIR");
             if (clineDir != null) return Path.Combine(clineDir, "data", "settings", "cline_mcp_settings.json");
