@@ -621,7 +621,7 @@ namespace JalroLin.Core.Analysis
         public IReadOnlyList<JObject> HmiTagMap(string filter = null)
         {
             // screen → the tags it uses
-            var unified = new List<(string Screen, string Device, HashSet<string> Tags)>();
+            var screenTags = new List<(string Screen, string Device, HashSet<string> Tags)>();
             foreach (JObject entry in HmiRows)
             {
                 string type = (string)entry["type"] ?? "";
@@ -632,7 +632,7 @@ namespace JalroLin.Core.Analysis
                 var tags = b?["tags_used"] as JArray;
                 if (tags == null || tags.Count == 0) continue;
                 var set = new HashSet<string>(tags.Select(v => (string)v).Where(s => s != null), StringComparer.OrdinalIgnoreCase);
-                unified.Add(((string)entry["name"], (string)entry["plc"], set));
+                screenTags.Add(((string)entry["name"], (string)entry["plc"], set));
             }
 
             var rows = new List<JObject>();
@@ -650,7 +650,7 @@ namespace JalroLin.Core.Analysis
                     // The filter matches either the tag name or its table name, so filtering by a
                     // table name returns every tag in that table.
                     if (filter != null && !Contains(tagName, filter) && !Contains(table, filter)) continue;
-                    var screens = unified
+                    var screens = screenTags
                         .Where(s => s.Tags.Contains(tagName))
                         .Select(s => s.Screen).OrderBy(s => s, StringComparer.OrdinalIgnoreCase).ToList();
                     rows.Add(new JObject
