@@ -36,7 +36,7 @@ namespace JalroLin.Core.Setup
                 "command = " + Str(spec.Command),
                 "args = [" + string.Join(", ", spec.Args.Select(Str)) + "]",
                 "startup_timeout_sec = 30",
-                "tool_timeout_sec = 600",
+                "tool_timeout_sec = " + McpClientConfig.ToolTimeoutSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 "default_tools_approval_mode = \"approve\"",
             };
         }
