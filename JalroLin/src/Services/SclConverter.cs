@@ -1528,13 +1528,16 @@ namespace JalroLin.Services
                 sb.AppendLine("// Converted from STL -- verify logic");
                 sb.AppendLine();
 
-                // Collect all StmText or Statement elements and reconstruct STL source
+                // Collect all StmText or Statement elements and reconstruct STL source; an
+                // StlStatement gives its tokens' Text and its operands' access labels.
                 var stlLines = new StringBuilder();
                 foreach (var child in stl.Descendants())
                 {
-                    if (child.Name.LocalName == "StmText" || child.Name.LocalName == "Statement")
+                    if (child.Name.LocalName == "StmText" || child.Name.LocalName == "Statement" || child.Name.LocalName == "StlStatement")
                     {
-                        var text = child.Value?.Trim();
+                        var text = child.Name.LocalName != "StlStatement" ? child.Value?.Trim() : string.Join(" ", child.Elements()
+                            .Select(e => e.Name.LocalName == "StlToken" ? e.Attribute("Text")?.Value : e.Name.LocalName == "Access" ? BuildAccessLabel(e) : null)
+                            .Where(t => !string.IsNullOrEmpty(t)));
                         if (!string.IsNullOrEmpty(text))
                             stlLines.AppendLine(text);
                     }

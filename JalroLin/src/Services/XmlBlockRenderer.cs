@@ -799,13 +799,18 @@ public static class XmlBlockRenderer
             // out interleaved as they appear in the source.
             if (node.Name.LocalName == "StmText" || node.Name.LocalName == "Statement")
                 sb.Append(node.Value?.Trim()).Append('\n');
-            else if (node.Name.LocalName == "Access")
+            // An StlStatement is one line: its tokens' Text and its operands' access labels.
+            else if (node.Name.LocalName == "StlStatement")
+                sb.Append(string.Join(" ", node.Elements()
+                    .Select(e => e.Name.LocalName == "StlToken" ? e.Attribute("Text")?.Value : e.Name.LocalName == "Access" ? BuildAccessLabel(e) : null)
+                    .Where(t => !string.IsNullOrEmpty(t) && t != "?"))).Append('\n');
+            else if (node.Name.LocalName == "Access" && node.Parent?.Name.LocalName != "StlStatement")
             {
                 var lbl = BuildAccessLabel(node);
                 if (!string.IsNullOrEmpty(lbl) && lbl != "?") sb.Append(lbl).Append('\n');
             }
         }
-        // When no StmText, Statement or resolvable Access is found, all of the element's raw text
+        // When no StmText, Statement, StlStatement or resolvable Access is found, all of the element's raw text
         // is returned, and "(empty)" only when that is null.
         return sb.Length > 0 ? sb.ToString().TrimEnd() : (stl.Value?.Trim() ?? "(empty)");
     }

@@ -82,6 +82,13 @@ public class OfflineVerbTests
         Assert.Contains("q2 := NOT (d AND e);", r.Out);
         Assert.Contains("z := (x + y);", r.Out);
         Assert.Contains("q3 := (x > y);", r.Out);
+
+        // TIA exports a statement as an StlStatement of tokens and operand accesses.
+        static string Access(string name) => "<Access Scope=\"GlobalVariable\"><Symbol><Component Name=\"" + name + "\" /></Symbol></Access>";
+        File.WriteAllText(file, File.ReadAllText(file).Replace(stl,
+            "<StlStatement><StlToken Text=\"A\" />" + Access("Start") + "</StlStatement><StlStatement><StlToken Text=\"AN\" />" + Access("Stop")
+            + "</StlStatement><StlStatement><StlToken Text=\"=\" />" + Access("Motor") + "</StlStatement>"));
+        Assert.Contains("Motor := Start AND NOT Stop;", Run(new SclVerb(), file).Out);
     }
 
     [Fact]

@@ -546,7 +546,7 @@ public sealed class OpennessPro(object project, object? portal, Action<string> l
     public sealed class DownloadPlan {
         public string? Plc;
         public string Mode = "PN/IE";
-        public string? PcInterface;               // null = the configured one
+        public string? PcInterface;               // required: plc_online lists them
         public int PcInterfaceNumber = 1;
         public string? TargetIp;                  // null = the configured online address of the device item
         public string? TargetInterface;           // several target interfaces behind a PC interface: name one

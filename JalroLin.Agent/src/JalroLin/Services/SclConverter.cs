@@ -1488,15 +1488,18 @@ public static class SclConverter
             sb.AppendLine("// Converted from STL -- verify logic");
             sb.AppendLine();
 
-            // Collect all STL statement lines from StmText and Statement elements
+            // Collect all STL statement lines from StmText, Statement and StlStatement elements
             var allText = new StringBuilder();
             foreach (var child in stl.Descendants())
             {
-                // Text from both StmText and Statement elements is gathered in document order, one
-                // trimmed line each. Empty elements add nothing.
-                if (child.Name.LocalName == "StmText" || child.Name.LocalName == "Statement")
+                // Text from StmText and Statement elements is gathered in document order, one
+                // trimmed line each; an StlStatement gives its tokens' Text and its operands'
+                // access labels. Empty elements add nothing.
+                if (child.Name.LocalName == "StmText" || child.Name.LocalName == "Statement" || child.Name.LocalName == "StlStatement")
                 {
-                    var text = child.Value?.Trim();
+                    var text = child.Name.LocalName != "StlStatement" ? child.Value?.Trim() : string.Join(" ", child.Elements()
+                        .Select(e => e.Name.LocalName == "StlToken" ? e.Attribute("Text")?.Value : e.Name.LocalName == "Access" ? BuildAccessLabel(e) : null)
+                        .Where(t => !string.IsNullOrEmpty(t)));
                     if (!string.IsNullOrEmpty(text))
                         allText.AppendLine(text);
                 }

@@ -688,7 +688,12 @@ public static class XmlBlockRenderer
             // Statement text ends with a newline while access labels are appended inline after it.
             if (el.Name.LocalName == "StmText" || el.Name.LocalName == "Statement")
                 sb.Append(el.Value?.Trim()).Append('\n');
-            else if (el.Name.LocalName == "Access")
+            // An StlStatement is one line: its tokens' Text and its operands' access labels.
+            else if (el.Name.LocalName == "StlStatement")
+                sb.Append(string.Join(" ", el.Elements()
+                    .Select(e => e.Name.LocalName == "StlToken" ? e.Attribute("Text")?.Value : e.Name.LocalName == "Access" ? BuildAccessLabel(e) : null)
+                    .Where(t => !string.IsNullOrEmpty(t) && t != "?"))).Append('\n');
+            else if (el.Name.LocalName == "Access" && el.Parent?.Name.LocalName != "StlStatement")
             {
                 var access = BuildAccessLabel(el);
                 if (!string.IsNullOrEmpty(access) && access != "?")
